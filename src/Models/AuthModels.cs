@@ -37,6 +37,16 @@ namespace FenlaLor.Models
         [JsonProperty("message")] public string Message { get; set; }
     }
 
+    // Résultat de LicensingClient.LoginAsync : succès avec la réponse, ou code et message d'erreur.
+    public class LoginResult
+    {
+        public bool Success { get; set; }
+        public LoginResponse Response { get; set; }
+        public string ErrorCode { get; set; }
+        public string ErrorMessage { get; set; }
+        public int HttpStatus { get; set; }
+    }
+
     // Données de session conservées côté client en mémoire.
     public class SessionData
     {

@@ -1,0 +1,72 @@
+using System;
+using System.Drawing;
+using System.IO;
+using System.Reflection;
+using System.Runtime.InteropServices;
+using FenlaLor.Fonctions.MainTools;
+using FenlaLor.Services;
+using Office = Microsoft.Office.Core;
+
+namespace FenlaLor
+{
+    /// <summary>
+    /// Ruban de l'add-in (Ribbon.xml embarqué). Libellés par Tr ("Ribbon.{id}"), images des
+    /// ressources nommées dans l'attribut tag, actions aiguillées par l'id du contrôle.
+    /// </summary>
+    [ComVisible(true)]
+    public class Ribbon : Office.IRibbonExtensibility
+    {
+        private static Office.IRibbonUI ribbon;
+
+        public string GetCustomUI(string ribbonID)
+        {
+            using (Stream s = Assembly.GetExecutingAssembly().GetManifestResourceStream("FenlaLor.Ribbon.xml"))
+            using (var r = new StreamReader(s))
+                return r.ReadToEnd();
+        }
+
+        public void Ribbon_Load(Office.IRibbonUI ribbonUI)
+        {
+            ribbon = ribbonUI;
+        }
+
+        /// <summary>Redessine le ruban (langue, session).</summary>
+        public static void RefreshRibbon()
+        {
+            ribbon?.Invalidate();
+        }
+
+        public string GetLabel(Office.IRibbonControl control)
+        {
+            return Tr.Get("Ribbon." + control.Id);
+        }
+
+        public Bitmap GetImage(Office.IRibbonControl control)
+        {
+            if (string.IsNullOrEmpty(control.Tag)) return null;
+            return Properties.Resources.ResourceManager.GetObject(control.Tag, Properties.Resources.Culture) as Bitmap;
+        }
+
+        public void OnAction(Office.IRibbonControl control)
+        {
+            switch (control.Id)
+            {
+                // Outils de cellule : un ExcelFunctions par clic, il capture la sélection à sa construction.
+                case "BtnMajMin": new ExcelFunctions().Maj_Min(); break;
+                case "BtnChangeSign": new ExcelFunctions().ChangeSign(); break;
+                case "BtnRound": new ExcelFunctions().RunRoundUp(); break;
+                case "BtnCancelRound": new ExcelFunctions().CancelRound(); break;
+                case "BtnIfError0": new ExcelFunctions().RunIfError1(); break;
+                case "BtnIfErrorEmpty": new ExcelFunctions().RunIfError2(); break;
+                case "BtnCancelIfError": new ExcelFunctions().CancelIfError(); break;
+                case "BtnTrimSpaces": new ExcelFunctions().Supprespace(); break;
+                case "BtnSumUp": new ExcelFunctions().RunSumUp(); break;
+                case "BtnAudit": new ExcelFunctions().AuditFormule(); break;
+                case "BtnMagicNumbers": new ExcelFunctions().DetectMagicNumbers(); break;
+                default:
+                    Logger.Warn("Ribbon.OnAction: bouton inconnu " + control.Id);
+                    break;
+            }
+        }
+    }
+}

@@ -1,0 +1,41 @@
+// Stand-in of Microsoft.Office.Core (Office's shared object model): the ribbon interfaces, COM add-ins, task pane docking.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace Microsoft.Office.Core
+{
+    public interface IRibbonExtensibility { string GetCustomUI(string RibbonID); }
+    public interface IRibbonUI { void Invalidate(); void InvalidateControl(string ControlID); }
+    public interface IRibbonControl { string Id { get; } object Context { get; } string Tag { get; } }
+
+    public enum MsoTriState { msoFalse = 0, msoTrue = -1 }
+    public enum MsoCTPDockPosition { msoCTPDockPositionLeft = 0, msoCTPDockPositionTop = 1, msoCTPDockPositionRight = 2, msoCTPDockPositionBottom = 3, msoCTPDockPositionFloating = 4 }
+    public enum MsoCTPDockPositionRestrict { msoCTPDockPositionRestrictNone = 0, msoCTPDockPositionRestrictNoChange = 1, msoCTPDockPositionRestrictNoHorizontal = 2, msoCTPDockPositionRestrictNoVertical = 3 }
+
+    /// <summary>The loaded COM add-ins; Object is what the add-in handed out as its automation service.</summary>
+    public class COMAddIns : IEnumerable
+    {
+        private readonly List<COMAddIn> _list = new List<COMAddIn>();
+        public int Count => _list.Count;
+        public COMAddIn Item(object Index) => Index is string s
+            ? _list.FirstOrDefault(a => string.Equals(a.ProgId, s, StringComparison.OrdinalIgnoreCase)) ?? throw new ArgumentException("Complément introuvable : " + s)
+            : _list[Convert.ToInt32(Index) - 1];
+        public COMAddIn Add(string progId, string description, object automationObject)
+        {
+            var a = new COMAddIn { ProgId = progId, Description = description, Object = automationObject, Connect = true };
+            _list.Add(a);
+            return a;
+        }
+        public IEnumerator GetEnumerator() => _list.GetEnumerator();
+    }
+
+    public class COMAddIn
+    {
+        public string ProgId { get; set; }
+        public string Description { get; set; }
+        public bool Connect { get; set; }
+        public dynamic Object { get; set; }
+    }
+}

@@ -1,0 +1,142 @@
+// Stand-in of Excel's Application: workbooks, selection, calculation flags, OnKey/OnUndo bindings,
+// macros (Run) and the sheet events. The host stand-in (stubs/ExcelHost) drives it; no COM.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace Microsoft.Office.Interop.Excel
+{
+    public delegate void AppEvents_SheetSelectionChangeEventHandler(object Sh, Range Target);
+    public delegate void AppEvents_SheetChangeEventHandler(object Sh, Range Target);
+    public delegate void AppEvents_WorkbookActivateEventHandler(Workbook Wb);
+    public delegate void AppEvents_SheetActivateEventHandler(object Sh);
+    public delegate void AppEvents_WorkbookBeforeCloseEventHandler(Workbook Wb, ref bool Cancel);
+
+    public interface _Application
+    {
+        void OnKey(string Key, object Procedure = null);
+        void OnUndo(string Text, string Procedure);
+        dynamic Run(object Macro, params object[] args);
+    }
+
+    public class Application : _Application
+    {
+        public Application() { Workbooks = new Workbooks(this); }
+
+        public Workbooks Workbooks { get; }
+        internal Workbook ActiveWorkbookRef;
+        private Range _selection;
+
+        public string Name => "Microsoft Excel";
+        public string Version => "16.0";
+        public int Hwnd => 0;
+        public bool ScreenUpdating { get; set; } = true;
+        public bool EnableEvents { get; set; } = true;
+        public bool DisplayAlerts { get; set; } = true;
+        public bool Interactive { get; set; } = true;
+        public bool Visible { get; set; } = true;
+        public XlCalculation Calculation { get; set; } = XlCalculation.xlCalculationAutomatic;
+        public dynamic CutCopyMode { get; set; } = 0;
+        public dynamic StatusBar { get; set; } = false;
+        public string UserName { get; set; } = Environment.UserName;
+        public string DecimalSeparator => System.Globalization.CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator;
+
+        /// <summary>Set by the host while a cell is being edited: Excel then refuses writes to most properties.</summary>
+        public bool InEditMode { get; set; }
+        private XlReferenceStyle _refStyle = XlReferenceStyle.xlA1;
+        public XlReferenceStyle ReferenceStyle
+        {
+            get => _refStyle;
+            set { if (InEditMode) throw new InvalidOperationException("Excel est en mode édition."); _refStyle = value; }
+        }
+
+        public Workbook ActiveWorkbook => ActiveWorkbookRef;
+        public dynamic ActiveSheet => ActiveWorkbookRef?.ActiveSheetRef;
+        public Sheets Worksheets => ActiveWorkbookRef?.Sheets;
+        public Sheets Sheets => ActiveWorkbookRef?.Sheets;
+        public dynamic Selection => _selection;
+        public Range ActiveCell => _selection == null ? null : new Range(_selection.Sheet, _selection.Row, _selection.Column, _selection.Row, _selection.Column);
+        public Range Cells => (ActiveWorkbookRef?.ActiveSheetRef)?.Cells;
+        public Indexer<Range> Range => new Indexer<Range>(a => get_Range(a[0], a[1]));
+        public Range get_Range(object Cell1, object Cell2 = null) => ActiveWorkbookRef.ActiveSheetRef.get_Range(Cell1, Cell2);
+
+        /// <summary>Selects a range (as a click in the grid does) and raises SheetSelectionChange.</summary>
+        public void SetSelection(Range r)
+        {
+            _selection = r;
+            if (r != null)
+            {
+                r.Sheet.Workbook.ActiveSheetRef = r.Sheet;
+                r.Sheet.LastSelection = r;
+                ActiveWorkbookRef = r.Sheet.Workbook;
+                if (EnableEvents) SheetSelectionChange?.Invoke(r.Sheet, r);
+            }
+        }
+
+        public Range Intersect(Range Arg1, Range Arg2, params object[] more)
+        {
+            var ranges = new[] { Arg1, Arg2 }.Concat(more.OfType<Range>()).ToList();
+            if (ranges.Any(r => r == null) || ranges.Select(r => r.Sheet).Distinct().Count() > 1) return null;
+            List<Area> acc = Arg1.AreaList;
+            foreach (var other in ranges.Skip(1))
+            {
+                var next = new List<Area>();
+                foreach (var a in acc)
+                    foreach (var b in other.AreaList)
+                    {
+                        int r1 = Math.Max(a.R1, b.R1), c1 = Math.Max(a.C1, b.C1), r2 = Math.Min(a.R2, b.R2), c2 = Math.Min(a.C2, b.C2);
+                        if (r1 <= r2 && c1 <= c2) next.Add(new Area(r1, c1, r2, c2));
+                    }
+                acc = next;
+            }
+            return acc.Count == 0 ? null : new Range(Arg1.Sheet, acc);
+        }
+
+        public Range Union(Range Arg1, Range Arg2, params object[] more)
+            => new Range(Arg1.Sheet, Arg1.AreaList.Concat(Arg2.AreaList).Concat(more.OfType<Range>().SelectMany(r => r.AreaList)));
+
+        // ---- keys, undo and macros ----
+        /// <summary>Key bindings made with OnKey (key in Excel's notation → procedure), run by the host.</summary>
+        public Dictionary<string, string> KeyBindings { get; } = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+        public string UndoText { get; private set; }
+        public string UndoProcedure { get; private set; }
+        /// <summary>Macros that Run can call, by name (the host registers its stand-ins of VBA macros here).</summary>
+        public Dictionary<string, Func<object[], object>> Macros { get; } = new Dictionary<string, Func<object[], object>>(StringComparer.OrdinalIgnoreCase);
+
+        public void OnKey(string Key, object Procedure = null)
+        {
+            if (Procedure == null || Procedure is System.Reflection.Missing) KeyBindings.Remove(Key);
+            else KeyBindings[Key] = Convert.ToString(Procedure);
+        }
+
+        public void OnUndo(string Text, string Procedure) { UndoText = Text; UndoProcedure = Procedure; }
+
+        /// <summary>Runs a macro by name; "'book.xlam'!Module.Macro" is looked up by its "Module.Macro" part, then by the macro alone.</summary>
+        public dynamic Run(object Macro, params object[] args)
+        {
+            string name = Convert.ToString(Macro);
+            int bang = name.LastIndexOf('!');
+            if (bang >= 0) name = name.Substring(bang + 1);
+            if (Macros.TryGetValue(name, out var m)) return m(args);
+            int dot = name.LastIndexOf('.');
+            if (dot >= 0 && Macros.TryGetValue(name.Substring(dot + 1), out m)) return m(args);
+            throw new InvalidOperationException("Impossible d'exécuter la macro '" + Macro + "'.");
+        }
+
+        public Microsoft.Office.Core.COMAddIns COMAddIns { get; } = new Microsoft.Office.Core.COMAddIns();
+
+        // ---- events ----
+        public event AppEvents_SheetSelectionChangeEventHandler SheetSelectionChange;
+        public event AppEvents_SheetChangeEventHandler SheetChange;
+        public event AppEvents_WorkbookActivateEventHandler WorkbookActivate;
+        public event AppEvents_SheetActivateEventHandler SheetActivate;
+        public event AppEvents_WorkbookBeforeCloseEventHandler WorkbookBeforeClose;
+
+        internal void RaiseSheetChange(Worksheet ws) { if (EnableEvents) SheetChange?.Invoke(ws, null); }
+        public void RaiseWorkbookActivate(Workbook wb) { if (EnableEvents) WorkbookActivate?.Invoke(wb); }
+        public void RaiseSheetActivate(Worksheet ws) { if (EnableEvents) SheetActivate?.Invoke(ws); }
+        public bool RaiseWorkbookBeforeClose(Workbook wb) { bool cancel = false; WorkbookBeforeClose?.Invoke(wb, ref cancel); return cancel; }
+
+        public void Quit() { }
+    }
+}

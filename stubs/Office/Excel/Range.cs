@@ -1,0 +1,320 @@
+// Stand-in of Excel's Range: a set of rectangular areas on one in-memory Worksheet.
+// Reads and writes the sheet's cells; no formula is evaluated. Multi-cell values are 1-based object[,].
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Globalization;
+using System.Linq;
+using System.Text;
+
+namespace Microsoft.Office.Interop.Excel
+{
+    public struct Area
+    {
+        public int R1, C1, R2, C2;
+        public Area(int r1, int c1, int r2, int c2) { R1 = Math.Min(r1, r2); C1 = Math.Min(c1, c2); R2 = Math.Max(r1, r2); C2 = Math.Max(c1, c2); }
+        public int Rows => R2 - R1 + 1;
+        public int Cols => C2 - C1 + 1;
+    }
+
+    /// <summary>A parameterized property used as X[...]: calls back with the arguments.</summary>
+    public sealed class Indexer<T>
+    {
+        private readonly Func<object[], T> _get;
+        private readonly Action<object[], T> _set;
+        internal Indexer(Func<object[], T> get, Action<object[], T> set = null) { _get = get; _set = set; }
+        public T this[object a = null, object b = null, object c = null, object d = null, object e = null]
+        {
+            get => _get(new[] { a, b, c, d, e });
+            set => _set(new[] { a, b, c, d, e }, value);
+        }
+        public static implicit operator T(Indexer<T> i) => i._get(new object[5]);
+        public override string ToString() => Convert.ToString(_get(new object[5]), CultureInfo.InvariantCulture);
+    }
+
+    public class Range : IEnumerable
+    {
+        internal enum Mode { Cells, Rows, Columns }
+        internal readonly Worksheet Sheet;
+        internal readonly List<Area> AreaList;
+        internal readonly Mode Kind;
+
+        internal Range(Worksheet ws, IEnumerable<Area> areas, Mode kind = Mode.Cells)
+        {
+            Sheet = ws; AreaList = areas.ToList(); Kind = kind;
+        }
+        internal Range(Worksheet ws, int r1, int c1, int r2, int c2) : this(ws, new[] { new Area(r1, c1, r2, c2) }) { }
+
+        private Area First => AreaList[0];
+        internal IEnumerable<(int r, int c)> Positions()
+        {
+            foreach (var a in AreaList)
+                for (int r = a.R1; r <= a.R2; r++)
+                    for (int c = a.C1; c <= a.C2; c++)
+                        yield return (r, c);
+        }
+
+        public Application Application => Sheet.Application;
+        public Worksheet Worksheet => Sheet;
+        public dynamic Parent => Sheet;
+        public int Row => First.R1;
+        public int Column => First.C1;
+        public int Count => Kind == Mode.Rows ? AreaList.Sum(a => a.Rows) : Kind == Mode.Columns ? AreaList.Sum(a => a.Cols) : (int)Math.Min(int.MaxValue, CountLarge);
+        public long CountLarge => AreaList.Sum(a => (long)a.Rows * a.Cols);
+
+        public Range Cells => new Range(Sheet, AreaList);
+        public Range Rows => new Range(Sheet, AreaList, Mode.Rows);
+        public Range Columns => new Range(Sheet, AreaList, Mode.Columns);
+        public Range EntireRow => new Range(Sheet, AreaList.Select(a => new Area(a.R1, 1, a.R2, Worksheet.MaxCols)));
+        public Range EntireColumn => new Range(Sheet, AreaList.Select(a => new Area(1, a.C1, Worksheet.MaxRows, a.C2)));
+        /// <summary>Rows (for whole rows) or columns (for whole columns) hidden; other ranges read their rows.</summary>
+        public dynamic Hidden
+        {
+            get
+            {
+                var a = First;
+                if (a.R1 == 1 && a.R2 == Worksheet.MaxRows) return Enumerable.Range(a.C1, a.Cols).All(Sheet.HiddenCols.Contains);
+                return Enumerable.Range(a.R1, a.Rows).All(Sheet.HiddenRows.Contains);
+            }
+            set
+            {
+                bool h = Convert.ToBoolean(value);
+                foreach (var a in AreaList)
+                {
+                    bool cols = a.R1 == 1 && a.R2 == Worksheet.MaxRows;
+                    var set = cols ? Sheet.HiddenCols : Sheet.HiddenRows;
+                    for (int i = cols ? a.C1 : a.R1; i <= (cols ? a.C2 : a.R2); i++) { if (h) set.Add(i); else set.Remove(i); }
+                }
+            }
+        }
+        public Areas Areas => new Areas(AreaList.Select(a => new Range(Sheet, new[] { a })).ToList());
+
+        [System.Runtime.CompilerServices.IndexerName("_Default")]
+        /// <summary>Cells[row, col] relative to the first area; Rows[i] / Columns[i] in those modes; Cells[i] row-major.</summary>
+        public dynamic this[object row, object col = null]
+        {
+            get
+            {
+                var a = First;
+                if (Kind == Mode.Rows && IsMissing(col)) { int i = Convert.ToInt32(row); return new Range(Sheet, a.R1 + i - 1, a.C1, a.R1 + i - 1, a.C2); }
+                if (Kind == Mode.Columns && IsMissing(col)) { int i = Convert.ToInt32(row); return new Range(Sheet, a.R1, a.C1 + i - 1, a.R2, a.C1 + i - 1); }
+                if (IsMissing(col))
+                {
+                    if (row is string s) return get_Range(s);
+                    int i = Convert.ToInt32(row) - 1;
+                    return new Range(Sheet, a.R1 + i / a.Cols, a.C1 + i % a.Cols, a.R1 + i / a.Cols, a.C1 + i % a.Cols);
+                }
+                int r = a.R1 + Convert.ToInt32(row) - 1;
+                int c = col is string cs ? Worksheet.ColumnNumber(cs) : a.C1 + Convert.ToInt32(col) - 1;
+                return new Range(Sheet, r, c, r, c);
+            }
+        }
+        public Range Item(object row, object col = null) => this[row, col];
+
+        public Range get_Range(object cell1, object cell2 = null)
+        {
+            var inner = Sheet.get_Range(cell1, cell2);
+            return new Range(Sheet, inner.AreaList.Select(x => new Area(x.R1 + Row - 1, x.C1 + Column - 1, x.R2 + Row - 1, x.C2 + Column - 1)));
+        }
+        public Indexer<Range> Offset => new Indexer<Range>(a => get_Offset(a[0], a[1]));
+        public Range get_Offset(object rowOffset = null, object columnOffset = null)
+        {
+            int dr = IsMissing(rowOffset) ? 0 : Convert.ToInt32(rowOffset), dc = IsMissing(columnOffset) ? 0 : Convert.ToInt32(columnOffset);
+            return new Range(Sheet, AreaList.Select(a => new Area(a.R1 + dr, a.C1 + dc, a.R2 + dr, a.C2 + dc)));
+        }
+        public Indexer<Range> Resize => new Indexer<Range>(a => get_Resize(a[0], a[1]));
+        public Range get_Resize(object rowSize = null, object columnSize = null)
+        {
+            var a = First;
+            int rows = IsMissing(rowSize) ? a.Rows : Convert.ToInt32(rowSize), cols = IsMissing(columnSize) ? a.Cols : Convert.ToInt32(columnSize);
+            return new Range(Sheet, a.R1, a.C1, a.R1 + rows - 1, a.C1 + cols - 1);
+        }
+
+        public Indexer<string> Address => new Indexer<string>(a => get_Address(a[0], a[1], a[2], a[3], a[4]));
+        public string get_Address(object RowAbsolute = null, object ColumnAbsolute = null, object ReferenceStyle = null, object External = null, object RelativeTo = null)
+        {
+            bool ra = IsMissing(RowAbsolute) || Convert.ToBoolean(RowAbsolute);
+            bool ca = IsMissing(ColumnAbsolute) || Convert.ToBoolean(ColumnAbsolute);
+            string body = string.Join(",", AreaList.Select(a => Worksheet.FormatArea(a, ra, ca)));
+            if (!IsMissing(External) && Convert.ToBoolean(External))
+                return "[" + Sheet.Workbook.Name + "]" + Sheet.Name + "!" + body;
+            return body;
+        }
+
+        // ---- values ----
+        public dynamic Value2 { get => Read(c => c?.Value); set => Write((object)value, (c, v) => c.SetInput(v)); }
+        public object Value { get => Value2; set => Value2 = value; }
+        public dynamic get_Value(object type = null) => Value2;
+        public void set_Value(object type, object value) => Value2 = value;
+        public dynamic Formula { get => Read(c => c == null ? "" : c.FormulaText); set => Write((object)value, (c, v) => c.SetInput(v)); }
+        public dynamic FormulaLocal { get => Formula; set => Formula = value; }
+        public dynamic NumberFormat { get => Read(c => c == null ? "General" : c.NumberFormat); set => Write((object)value, (c, v) => c.NumberFormat = Convert.ToString(v, CultureInfo.InvariantCulture)); }
+        public dynamic NumberFormatLocal { get => NumberFormat; set => NumberFormat = value; }
+        public dynamic Text => Read(c => c?.Text ?? "", scalarOnly: true);
+        public dynamic HasFormula
+        {
+            get
+            {
+                var flags = Positions().Select(p => Sheet.Peek(p.r, p.c)?.Formula != null).Distinct().ToList();
+                return flags.Count == 1 ? (object)flags[0] : DBNull.Value;
+            }
+        }
+
+        private object Read(Func<Cell, object> f, bool scalarOnly = false)
+        {
+            var a = First;
+            if ((a.Rows == 1 && a.Cols == 1) || scalarOnly) return f(Sheet.Peek(a.R1, a.C1));
+            var m = (object[,])Array.CreateInstance(typeof(object), new[] { a.Rows, a.Cols }, new[] { 1, 1 });
+            for (int r = 0; r < a.Rows; r++)
+                for (int c = 0; c < a.Cols; c++)
+                    m[r + 1, c + 1] = f(Sheet.Peek(a.R1 + r, a.C1 + c));
+            return m;
+        }
+
+        private void Write(object value, Action<Cell, object> set)
+        {
+            if (value is Array arr && arr.Rank == 2)
+            {
+                int lr = arr.GetLowerBound(0), lc = arr.GetLowerBound(1);
+                foreach (var a in AreaList)
+                    for (int r = 0; r < a.Rows; r++)
+                        for (int c = 0; c < a.Cols; c++)
+                        {
+                            bool inside = r < arr.GetLength(0) && c < arr.GetLength(1);
+                            set(Sheet.At(a.R1 + r, a.C1 + c), inside ? arr.GetValue(lr + r, lc + c) : "#N/A");
+                        }
+                Sheet.Touch();
+                return;
+            }
+            if (value is Array row1 && row1.Rank == 1)
+            {
+                foreach (var a in AreaList)
+                    for (int r = 0; r < a.Rows; r++)
+                        for (int c = 0; c < a.Cols; c++)
+                            set(Sheet.At(a.R1 + r, a.C1 + c), c < row1.Length ? row1.GetValue(row1.GetLowerBound(0) + c) : "#N/A");
+                Sheet.Touch();
+                return;
+            }
+            foreach (var p in Positions()) set(Sheet.At(p.r, p.c), value);
+            Sheet.Touch();
+        }
+
+        public object Clear() { foreach (var p in Positions()) Sheet.Remove(p.r, p.c); Sheet.Touch(); return true; }
+        public object ClearContents() { foreach (var p in Positions()) { var c = Sheet.Peek(p.r, p.c); if (c != null) { c.Value = null; c.Formula = null; } } Sheet.Touch(); return true; }
+        public object ClearFormats() { foreach (var p in Positions()) Sheet.Peek(p.r, p.c)?.ResetFormats(); return true; }
+
+        // ---- formats ----
+        public Interior Interior => new Interior(this);
+        public Font Font => new Font(this);
+        public Borders Borders => new Borders(this);
+        internal IEnumerable<Cell> TouchCells() => Positions().Select(p => Sheet.At(p.r, p.c)).ToList();
+        internal Cell FirstCell => Sheet.Peek(First.R1, First.C1) ?? Cell.Blank;
+
+        public object Select() { Sheet.Application.SetSelection(this); return true; }
+        public object Activate() { Sheet.Application.SetSelection(this); return true; }
+
+        public IEnumerator GetEnumerator()
+        {
+            if (Kind == Mode.Rows) { foreach (var a in AreaList) for (int r = a.R1; r <= a.R2; r++) yield return new Range(Sheet, r, a.C1, r, a.C2); yield break; }
+            if (Kind == Mode.Columns) { foreach (var a in AreaList) for (int c = a.C1; c <= a.C2; c++) yield return new Range(Sheet, a.R1, c, a.R2, c); yield break; }
+            foreach (var p in Positions()) yield return new Range(Sheet, p.r, p.c, p.r, p.c);
+        }
+
+        internal static bool IsMissing(object o) => o == null || o is System.Reflection.Missing;
+        public override string ToString() => Sheet.Name + "!" + get_Address();
+    }
+
+    public class Areas : IEnumerable
+    {
+        private readonly List<Range> _items;
+        internal Areas(List<Range> items) { _items = items; }
+        public int Count => _items.Count;
+        [System.Runtime.CompilerServices.IndexerName("_Default")]
+        public Range this[int index] => _items[index - 1];
+        public Range Item(int index) => _items[index - 1];
+        public IEnumerator GetEnumerator() => _items.GetEnumerator();
+    }
+
+    /// <summary>Fill of the cells (Color is BGR as in Excel; ColorIndex -4142 = no fill).</summary>
+    public class Interior
+    {
+        private readonly Range _r;
+        internal Interior(Range r) { _r = r; }
+        public dynamic Color
+        {
+            get => (double)(_r.FirstCell.InteriorColor ?? 16777215);
+            set { foreach (var c in _r.TouchCells()) c.InteriorColor = Convert.ToInt32(value); }
+        }
+        public dynamic ColorIndex
+        {
+            get => _r.FirstCell.InteriorColor == null ? -4142 : 1;
+            set { if (Convert.ToInt32(value) == -4142 || Convert.ToInt32(value) == 0) foreach (var c in _r.TouchCells()) c.InteriorColor = null; }
+        }
+        public dynamic Pattern
+        {
+            get => _r.FirstCell.InteriorColor == null ? -4142 : 1;
+            set { if (Convert.ToInt32(value) == -4142) ColorIndex = -4142; }
+        }
+    }
+
+    /// <summary>Font of the cells (Color BGR; ColorIndex -4105 = automatic).</summary>
+    public class Font
+    {
+        private readonly Range _r;
+        internal Font(Range r) { _r = r; }
+        public dynamic Color
+        {
+            get => (double)(_r.FirstCell.FontColor ?? 0);
+            set { foreach (var c in _r.TouchCells()) c.FontColor = Convert.ToInt32(value); }
+        }
+        public dynamic ColorIndex
+        {
+            get => _r.FirstCell.FontColor == null ? -4105 : 1;
+            set { if (Convert.ToInt32(value) == -4105) foreach (var c in _r.TouchCells()) c.FontColor = null; }
+        }
+        public dynamic Bold { get => _r.FirstCell.Bold; set { foreach (var c in _r.TouchCells()) c.Bold = Convert.ToBoolean(value); } }
+        public dynamic Italic { get => _r.FirstCell.Italic; set { foreach (var c in _r.TouchCells()) c.Italic = Convert.ToBoolean(value); } }
+        public dynamic Size { get => _r.FirstCell.FontSize; set { foreach (var c in _r.TouchCells()) c.FontSize = Convert.ToDouble(value); } }
+        public dynamic Name { get => _r.FirstCell.FontName; set { foreach (var c in _r.TouchCells()) c.FontName = Convert.ToString(value); } }
+    }
+
+    public class Borders : IEnumerable
+    {
+        private readonly Range _r;
+        internal Borders(Range r) { _r = r; }
+        [System.Runtime.CompilerServices.IndexerName("_Default")]
+        public Border this[XlBordersIndex index] => new Border(_r, index);
+        public Border get_Item(XlBordersIndex index) => this[index];
+        public dynamic LineStyle
+        {
+            get => this[XlBordersIndex.xlEdgeTop].LineStyle;
+            set { foreach (XlBordersIndex i in Edges) this[i].LineStyle = value; }
+        }
+        public dynamic Weight { get => this[XlBordersIndex.xlEdgeTop].Weight; set { foreach (XlBordersIndex i in Edges) this[i].Weight = value; } }
+        public dynamic Color { get => this[XlBordersIndex.xlEdgeTop].Color; set { foreach (XlBordersIndex i in Edges) this[i].Color = value; } }
+        private static readonly XlBordersIndex[] Edges = { XlBordersIndex.xlEdgeLeft, XlBordersIndex.xlEdgeTop, XlBordersIndex.xlEdgeBottom, XlBordersIndex.xlEdgeRight };
+        public IEnumerator GetEnumerator() => Edges.Select(i => this[i]).GetEnumerator();
+    }
+
+    public class Border
+    {
+        private readonly Range _r;
+        private readonly XlBordersIndex _i;
+        internal Border(Range r, XlBordersIndex i) { _r = r; _i = i; }
+        private BorderState Get() { _r.FirstCell.Borders.TryGetValue(_i, out var b); return b ?? new BorderState(); }
+        private void Set(Action<BorderState> f)
+        {
+            foreach (var c in _r.TouchCells())
+            {
+                if (!c.Borders.TryGetValue(_i, out var b)) c.Borders[_i] = b = new BorderState();
+                f(b);
+            }
+        }
+        public dynamic LineStyle { get => Get().LineStyle; set => Set(b => b.LineStyle = Convert.ToInt32(value)); }
+        public dynamic Weight { get => Get().Weight; set => Set(b => b.Weight = Convert.ToInt32(value)); }
+        public dynamic Color { get => (double)Get().Color; set => Set(b => b.Color = Convert.ToInt32(value)); }
+        public dynamic ColorIndex { get => -4105; set { } }
+    }
+
+    internal class BorderState { public int LineStyle = -4142; public int Weight = 2; public int Color; }
+}
