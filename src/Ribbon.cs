@@ -4,6 +4,7 @@ using System.IO;
 using System.Reflection;
 using System.Runtime.InteropServices;
 using FenlaLor.Fonctions.MainTools;
+using FenlaLor.Interfaces;
 using FenlaLor.Services;
 using Office = Microsoft.Office.Core;
 
@@ -47,6 +48,10 @@ namespace FenlaLor
             return Properties.Resources.ResourceManager.GetObject(control.Tag, Properties.Resources.Culture) as Bitmap;
         }
 
+        // Bibliothèque des PDF liés au classeur. Fenêtre WPF : créée dans sa propre méthode pour
+        // qu'OnAction se compile sans charger WPF.
+        private static void ShowFichiersLies() => new FichiersLiesWindow().ShowDialog();
+
         public void OnAction(Office.IRibbonControl control)
         {
             switch (control.Id)
@@ -63,6 +68,7 @@ namespace FenlaLor
                 case "BtnSumUp": new ExcelFunctions().RunSumUp(); break;
                 case "BtnAudit": new ExcelFunctions().AuditFormule(); break;
                 case "BtnMagicNumbers": new ExcelFunctions().DetectMagicNumbers(); break;
+                case "BtnFichiersLies": ShowFichiersLies(); break;
                 default:
                     Logger.Warn("Ribbon.OnAction: bouton inconnu " + control.Id);
                     break;

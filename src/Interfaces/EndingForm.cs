@@ -8,9 +8,6 @@ using FenlaLor.Services;
 
 namespace FenlaLor.Interfaces
 {
-    // Ton du message : icône et couleurs d'EndingForm et de ConfirmForm.
-    public enum EndingKind { Success, Error, Warning, Info }
-
     public class EndingForm : Form
     {
         // design palette

@@ -37,7 +37,7 @@ namespace FenlaLor.Services
             // Two minutes covers the full request, including upload and reading the reply.
             return new HttpClient
             {
-                BaseAddress = new Uri("https://licensing-functions.example"),
+                BaseAddress = new Uri(Environment.GetEnvironmentVariable("FENLALOR_SERVER_URL") ?? "https://licensing-functions.example"),
                 Timeout = TimeSpan.FromMinutes(2)
             };
         }

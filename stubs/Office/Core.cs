@@ -31,6 +31,37 @@ namespace Microsoft.Office.Core
         public IEnumerator GetEnumerator() => _list.GetEnumerator();
     }
 
+    /// <summary>Custom XML parts a document carries: XML texts kept with the workbook.</summary>
+    public class CustomXMLParts : IEnumerable
+    {
+        private readonly List<CustomXMLPart> _list;
+        public CustomXMLParts() : this(new List<CustomXMLPart>()) { }
+        private CustomXMLParts(List<CustomXMLPart> list) { _list = list; }
+        public int Count => _list.Count;
+        public CustomXMLPart this[object Index] => _list[Convert.ToInt32(Index) - 1];
+        public CustomXMLPart Add(string XML = "", object SchemaCollection = null)
+        {
+            var part = new CustomXMLPart(this, XML);
+            _list.Add(part);
+            return part;
+        }
+        /// <summary>The parts whose root element is in the namespace (a snapshot, as Office returns).</summary>
+        public CustomXMLParts SelectByNamespace(string NamespaceURI)
+            => new CustomXMLParts(_list.Where(p => p.NamespaceURI == NamespaceURI).ToList());
+        internal void Remove(CustomXMLPart part) => _list.Remove(part);
+        public IEnumerator GetEnumerator() => _list.ToList().GetEnumerator();
+    }
+
+    public class CustomXMLPart
+    {
+        internal readonly CustomXMLParts Owner;
+        internal CustomXMLPart(CustomXMLParts owner, string xml) { Owner = owner; XML = xml; Id = "{" + Guid.NewGuid().ToString().ToUpperInvariant() + "}"; }
+        public string Id { get; }
+        public string XML { get; private set; }
+        public string NamespaceURI => System.Xml.Linq.XElement.Parse(XML).Name.NamespaceName;
+        public void Delete() => Owner.Remove(this);
+    }
+
     public class COMAddIn
     {
         public string ProgId { get; set; }

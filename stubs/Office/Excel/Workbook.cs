@@ -54,8 +54,7 @@ namespace Microsoft.Office.Interop.Excel
         public Sheets Worksheets => Sheets;
         public Names Names { get; }
         public dynamic ActiveSheet => ActiveSheetRef;
-        /// <summary>Files kept beside the workbook's content (the stand-in's own storage for what a document carries).</summary>
-        public Dictionary<string, byte[]> Parts { get; } = new Dictionary<string, byte[]>(StringComparer.OrdinalIgnoreCase);
+        public Microsoft.Office.Core.CustomXMLParts CustomXMLParts { get; } = new Microsoft.Office.Core.CustomXMLParts();
 
         public void Activate() { Application.ActiveWorkbookRef = this; if (ActiveSheetRef != null) ActiveSheetRef.Activate(); }
         public void Save() { Saved = true; }
