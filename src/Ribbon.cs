@@ -44,8 +44,9 @@ namespace FenlaLor
 
         public Bitmap GetImage(Office.IRibbonControl control)
         {
+            // tag = nom de la propriété de Properties.Resources.
             if (string.IsNullOrEmpty(control.Tag)) return null;
-            return Properties.Resources.ResourceManager.GetObject(control.Tag, Properties.Resources.Culture) as Bitmap;
+            return typeof(Properties.Resources).GetProperty(control.Tag, BindingFlags.Static | BindingFlags.NonPublic)?.GetValue(null) as Bitmap;
         }
 
         // Bibliothèque des PDF liés au classeur. Fenêtre WPF : créée dans sa propre méthode pour

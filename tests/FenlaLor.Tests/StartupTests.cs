@@ -29,7 +29,9 @@ namespace FenlaLor.Tests
             Assert.NotEmpty(callbacks);
             foreach (string cb in callbacks)
                 Assert.NotNull(typeof(Ribbon).GetMethod(cb, BindingFlags.Public | BindingFlags.Instance));
-            Assert.NotNull(loader.RibbonUI);
+            // Every icon the ribbon names comes from the add-in's resources.
+            foreach (XElement button in ui.Descendants().Where(e => e.Attribute("getImage") != null))
+                Assert.IsType<System.Drawing.Bitmap>(loader.Call("GetImage", new ExcelHost.HostRibbonControl((string)button.Attribute("id"), (string)button.Attribute("tag"), null)));
         }
     }
 }
