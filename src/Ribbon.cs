@@ -69,6 +69,9 @@ namespace FenlaLor
                 case "BtnAudit": new ExcelFunctions().AuditFormule(); break;
                 case "BtnMagicNumbers": new ExcelFunctions().DetectMagicNumbers(); break;
                 case "BtnFichiersLies": ShowFichiersLies(); break;
+                // Volets d'aide : leurs vues WPF sont créées par ThisAddIn, hors d'OnAction.
+                case "BtnHelp": Globals.ThisAddIn.ShowHelpPane(); break;
+                case "BtnAideAudit": Globals.ThisAddIn.ShowAideAuditPane(); break;
                 default:
                     Logger.Warn("Ribbon.OnAction: bouton inconnu " + control.Id);
                     break;

@@ -4,6 +4,8 @@ using FenlaLor.Fonctions.Shortcuts;
 using FenlaLor.Fonctions.Undo;
 using FenlaLor.Models;
 using FenlaLor.Services;
+using FenlaLor.TaskPanes;
+using Microsoft.Office.Tools;
 using Microsoft.Extensions.Logging;
 using Office = Microsoft.Office.Core;
 
@@ -15,6 +17,8 @@ namespace FenlaLor
         public static ILogger TelemetryLogger { get; private set; }
 
         private UndoAutomationService _automation;
+        private CustomTaskPane _helpPane;
+        private CustomTaskPane _aideAuditPane;
 
         private void ThisAddIn_Startup(object sender, EventArgs e)
         {
@@ -47,6 +51,20 @@ namespace FenlaLor
         protected override object RequestComAddInAutomationService()
         {
             return _automation ?? (_automation = new UndoAutomationService());
+        }
+
+        // Volets d'aide : créés au premier clic, puis seulement réaffichés. Leurs hôtes portent des vues
+        // WPF : chacun est créé dans sa propre méthode pour qu'OnAction se compile sans charger WPF.
+        internal void ShowHelpPane()
+        {
+            if (_helpPane == null) _helpPane = CustomTaskPanes.Add(new HelpTaskPaneHost(), Tr.Get("Pane.Help.title"));
+            _helpPane.Visible = true;
+        }
+
+        internal void ShowAideAuditPane()
+        {
+            if (_aideAuditPane == null) _aideAuditPane = CustomTaskPanes.Add(new AideAuditTaskPaneHost(), Tr.Get("Pane.AideAudit.title"));
+            _aideAuditPane.Visible = true;
         }
 
         private void InternalStartup()
