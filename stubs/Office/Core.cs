@@ -62,6 +62,13 @@ namespace Microsoft.Office.Core
         public void Delete() => Owner.Remove(this);
     }
 
+    public class CommandBars
+    {
+        /// <summary>Commands run by their id (the host shows no Office dialog).</summary>
+        public List<string> Executed { get; } = new List<string>();
+        public void ExecuteMso(string idMso) => Executed.Add(idMso);
+    }
+
     public class COMAddIn
     {
         public string ProgId { get; set; }

@@ -862,8 +862,10 @@ namespace FenlaLor.Fonctions.AI
                     }
                     else
                     {
-                        readRows = Math.Max(1, Math.Min(rows, maxCells));
-                        readCols = Math.Max(1, maxCells / readRows);
+                        // A tall range keeps its columns and loses rows: 10000 x 3 with maxCells
+                        // 5000 reads 1666 rows of 3 columns.
+                        readCols = Math.Max(1, Math.Min(cols, maxCells));
+                        readRows = Math.Max(1, maxCells / readCols);
                     }
                     // get_Resize keeps the top-left corner of the requested range, so the cut
                     // always drops the bottom or right part.

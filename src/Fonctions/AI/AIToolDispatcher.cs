@@ -113,13 +113,13 @@ namespace FenlaLor.Fonctions.AI
 
                         case "profile_data":
                             // An empty or all-blank "columns" array becomes null, the same as
-                            // omitting it; rows are capped at 500 000.
+                            // omitting it; reads are capped at 500 000 cells.
                             result.Result = AIExcelExplorer.ProfileData(
                                 app,
                                 (string)args["sheet"],
                                 (string)args["range"],
                                 ToStringList(args["columns"] as JArray),
-                                maxRows: 500_000);
+                                maxCells: 500_000);
                             break;
 
                         // --- Phase D : écriture valeurs/formules ---

@@ -183,5 +183,13 @@ namespace FenlaLor.Fonctions.AI
 
         public OleMessageFilter() { }
     }
+
+    /// <summary>Valeurs COM des réponses du filtre (SERVERCALL, PENDINGMSG) et annulation d'un appel refusé.</summary>
+    internal static class Consts
+    {
+        public enum SERVERCALL { ISHANDLED = 0, REJECTED = 1, RETRYLATER = 2 }
+        public enum PendingMsg { CANCELCALL = 0, WAITNOPROCESS = 1, WAITDEFPROCESS = 2 }
+        public enum TimeControl { Cancel = -1 }
+    }
     #endregion
 }

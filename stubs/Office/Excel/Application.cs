@@ -123,6 +123,10 @@ namespace Microsoft.Office.Interop.Excel
             throw new InvalidOperationException("Impossible d'exécuter la macro '" + Macro + "'.");
         }
 
+        /// <summary>"Trust access to the VBA project object model" (off by default, as in Excel).</summary>
+        public bool VbaProjectAccessTrusted { get; set; }
+        public Microsoft.Vbe.Interop.VBE VBE => new Microsoft.Vbe.Interop.VBE(this);
+        public Microsoft.Office.Core.CommandBars CommandBars { get; } = new Microsoft.Office.Core.CommandBars();
         public Microsoft.Office.Core.COMAddIns COMAddIns { get; } = new Microsoft.Office.Core.COMAddIns();
 
         // ---- events ----

@@ -16,6 +16,9 @@ namespace Microsoft.Office.Interop.Excel
         public bool Bold, Italic;
         public double FontSize = 11;
         public string FontName = "Calibri";
+        public ValidationState Validation;
+        public int HAlign = 1, VAlign = -4107;
+        public bool Wrap;
         public Dictionary<XlBordersIndex, BorderState> Borders = new Dictionary<XlBordersIndex, BorderState>();
 
         /// <summary>As a typed entry: "=..." is a formula, a number string under a non-text format becomes a number.</summary>

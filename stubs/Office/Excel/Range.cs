@@ -220,8 +220,216 @@ namespace Microsoft.Office.Interop.Excel
             foreach (var p in Positions()) yield return new Range(Sheet, p.r, p.c, p.r, p.c);
         }
 
+        // ---------- layout ----------
+        public dynamic HorizontalAlignment { get => FirstCell.HAlign; set { foreach (var c in TouchCells()) c.HAlign = Convert.ToInt32(value); } }
+        public dynamic VerticalAlignment { get => FirstCell.VAlign; set { foreach (var c in TouchCells()) c.VAlign = Convert.ToInt32(value); } }
+        public dynamic WrapText { get => FirstCell.Wrap; set { foreach (var c in TouchCells()) c.Wrap = Convert.ToBoolean(value); } }
+        public dynamic MergeCells => Sheet.Merged.Any(m => m.R1 <= First.R1 && First.R1 <= m.R2 && m.C1 <= First.C1 && First.C1 <= m.C2);
+        public void Merge(object Across = null) => Sheet.Merged.AddRange(AreaList);
+        public void UnMerge() => Sheet.Merged.RemoveAll(m => AreaList.Any(a => !(m.R2 < a.R1 || m.R1 > a.R2 || m.C2 < a.C1 || m.C1 > a.C2)));
+        public dynamic ColumnWidth
+        {
+            get => Sheet.ColumnWidths.TryGetValue(First.C1, out var w) ? w : 8.43;
+            set { for (int c = First.C1; c <= First.C2; c++) Sheet.ColumnWidths[c] = Convert.ToDouble(value); }
+        }
+        public dynamic RowHeight
+        {
+            get => Sheet.RowHeights.TryGetValue(First.R1, out var h) ? h : 15.0;
+            set { for (int r = First.R1; r <= First.R2; r++) Sheet.RowHeights[r] = Convert.ToDouble(value); }
+        }
+        /// <summary>Position in points from the sheet's corner (default widths and heights).</summary>
+        public dynamic Left => Enumerable.Range(1, First.C1 - 1).Sum(c => Sheet.ColumnWidths.TryGetValue(c, out var w) ? w * 5.25 : 48.0);
+        public dynamic Top => Enumerable.Range(1, First.R1 - 1).Sum(r => Sheet.RowHeights.TryGetValue(r, out var h) ? h : 15.0);
+        public dynamic FormulaR1C1 => Formula;
+        public Validation Validation => new Validation(this);
+        public FormatConditions FormatConditions => new FormatConditions(this);
+        public dynamic Calculate() => true;
+
+        // ---------- insert, delete ----------
+        /// <summary>Inserts blank cells in the range's place and pushes the others down or right (whole rows/columns push everything).</summary>
+        public dynamic Insert(object Shift = null, object CopyOrigin = null)
+        {
+            var a = First;
+            bool down = IsWhole(a, rows: true) || (!IsWhole(a, rows: false) && (IsMissing(Shift) || Convert.ToInt32(Shift) == (int)XlInsertShiftDirection.xlShiftDown));
+            if (down) Sheet.Shift((r, c) => r >= a.R1 && c >= a.C1 && c <= a.C2, a.Rows, 0);
+            else Sheet.Shift((r, c) => c >= a.C1 && r >= a.R1 && r <= a.R2, 0, a.Cols);
+            Sheet.Touch();
+            return true;
+        }
+
+        /// <summary>Removes the range's cells and pulls the others up or left.</summary>
+        public dynamic Delete(object Shift = null)
+        {
+            var a = First;
+            bool up = IsWhole(a, rows: true) || (!IsWhole(a, rows: false) && (IsMissing(Shift) || Convert.ToInt32(Shift) == (int)XlDeleteShiftDirection.xlShiftUp));
+            foreach (var p in Positions().ToList()) Sheet.Remove(p.r, p.c);
+            if (up) Sheet.Shift((r, c) => r > a.R2 && c >= a.C1 && c <= a.C2, -a.Rows, 0);
+            else Sheet.Shift((r, c) => c > a.C2 && r >= a.R1 && r <= a.R2, 0, -a.Cols);
+            Sheet.Touch();
+            return true;
+        }
+
+        private static bool IsWhole(Area a, bool rows) => rows ? a.C1 == 1 && a.C2 == Worksheet.MaxCols : a.R1 == 1 && a.R2 == Worksheet.MaxRows;
+
+        /// <summary>Copies the first row (or column) of this range over the destination, shifting relative references.</summary>
+        public dynamic AutoFill(Range Destination, XlAutoFillType Type = XlAutoFillType.xlFillDefault)
+        {
+            var src = First; var d = Destination.First;
+            for (int r = d.R1; r <= d.R2; r++)
+                for (int c = d.C1; c <= d.C2; c++)
+                {
+                    var from = Sheet.Peek(src.R1, c) ?? Cell.Blank;
+                    var cell = Sheet.At(r, c);
+                    cell.SetInput(from.Formula != null ? Refs.Shift(from.Formula, r - src.R1, 0) : from.Value);
+                }
+            Sheet.Touch();
+            return true;
+        }
+
+        // ---------- sort, duplicates ----------
+        /// <summary>Sorts the rows of the range by up to three key columns (numbers before text, blanks last).</summary>
+        public dynamic Sort(object Key1 = null, XlSortOrder Order1 = XlSortOrder.xlAscending, object Key2 = null, object Type = null, XlSortOrder Order2 = XlSortOrder.xlAscending,
+                            object Key3 = null, XlSortOrder Order3 = XlSortOrder.xlAscending, XlYesNoGuess Header = XlYesNoGuess.xlNo, object OrderCustom = null, object MatchCase = null,
+                            XlSortOrientation Orientation = XlSortOrientation.xlSortColumns, XlSortMethod SortMethod = XlSortMethod.xlPinYin,
+                            XlSortDataOption DataOption1 = XlSortDataOption.xlSortNormal, XlSortDataOption DataOption2 = XlSortDataOption.xlSortNormal, XlSortDataOption DataOption3 = XlSortDataOption.xlSortNormal)
+        {
+            var a = First;
+            int top = a.R1 + (Header == XlYesNoGuess.xlYes ? 1 : 0);
+            var keys = new[] { (Key1, Order1), (Key2, Order2), (Key3, Order3) }.Where(k => k.Item1 is Range).Select(k => (col: ((Range)k.Item1).Column, desc: k.Item2 == XlSortOrder.xlDescending)).ToList();
+            var rows = Enumerable.Range(top, a.R2 - top + 1).Select(r => Enumerable.Range(a.C1, a.Cols).Select(c => Sheet.Peek(r, c)).ToArray()).ToList();
+            IOrderedEnumerable<Cell[]> sorted = null;
+            foreach (var k in keys)
+            {
+                Func<Cell[], Cell> key = row => row[k.col - a.C1];
+                sorted = sorted == null
+                    ? (k.desc ? rows.OrderByDescending(key, SortOrder.Instance) : rows.OrderBy(key, SortOrder.Instance))
+                    : (k.desc ? sorted.ThenByDescending(key, SortOrder.Instance) : sorted.ThenBy(key, SortOrder.Instance));
+            }
+            var result = (sorted ?? rows.OrderBy(r => 0)).ToList();
+            for (int i = 0; i < result.Count; i++)
+                for (int c = 0; c < a.Cols; c++) Sheet.Put(top + i, a.C1 + c, result[i][c]);
+            Sheet.Touch();
+            return true;
+        }
+
+        /// <summary>Removes the rows whose values in the given columns (1-based in the range) repeat an earlier row; rows below move up.</summary>
+        public void RemoveDuplicates(object Columns, XlYesNoGuess Header = XlYesNoGuess.xlNo)
+        {
+            var a = First;
+            int top = a.R1 + (Header == XlYesNoGuess.xlYes ? 1 : 0);
+            var cols = (Columns is Array arr ? arr.Cast<object>() : new[] { Columns }).Select(Convert.ToInt32).ToList();
+            var seen = new HashSet<string>();
+            var keep = new List<Cell[]>();
+            for (int r = top; r <= a.R2; r++)
+            {
+                var row = Enumerable.Range(a.C1, a.Cols).Select(c => Sheet.Peek(r, c)).ToArray();
+                string key = string.Join("\u0001", cols.Select(c => Convert.ToString(row[c - 1]?.Value, System.Globalization.CultureInfo.InvariantCulture)?.ToLowerInvariant()));
+                if (seen.Add(key)) keep.Add(row);
+            }
+            for (int r = top; r <= a.R2; r++)
+                for (int c = 0; c < a.Cols; c++) Sheet.Put(r, a.C1 + c, r - top < keep.Count ? keep[r - top][c] : null);
+            Sheet.Touch();
+        }
+
+        // ---------- find, precedents, dependents ----------
+        /// <summary>First cell after "After" (row by row, wrapping) whose value or formula contains or equals What.</summary>
+        public Range Find(object What, object After = null, object LookIn = null, object LookAt = null, object SearchOrder = null,
+                          XlSearchDirection SearchDirection = XlSearchDirection.xlNext, object MatchCase = null, object MatchByte = null, object SearchFormat = null)
+        {
+            _find = (Convert.ToString(What), LookIn is XlFindLookIn li ? li : XlFindLookIn.xlFormulas, LookAt is XlLookAt la && la == XlLookAt.xlWhole, MatchCase is bool mc && mc);
+            return Next(After as Range ?? new Range(Sheet, First.R1, First.C1, First.R1, First.C1));
+        }
+        public Range FindNext(object After = null) => Next((Range)After);
+        private (string what, XlFindLookIn lookIn, bool whole, bool matchCase) _find;
+        private Range Next(Range after)
+        {
+            var cells = Positions().ToList();
+            int start = cells.FindIndex(p => p.r == after.Row && p.c == after.Column);
+            for (int i = 1; i <= cells.Count; i++)
+            {
+                var p = cells[(start + i) % cells.Count];
+                var cell = Sheet.Peek(p.r, p.c);
+                if (cell == null) continue;
+                string text = _find.lookIn == XlFindLookIn.xlValues ? cell.Text : cell.FormulaText;
+                var cmp = _find.matchCase ? StringComparison.Ordinal : StringComparison.OrdinalIgnoreCase;
+                if (_find.whole ? string.Equals(text, _find.what, cmp) : text.IndexOf(_find.what, cmp) >= 0)
+                {
+                    var found = new Range(Sheet, p.r, p.c, p.r, p.c);
+                    found._find = _find;
+                    return found;
+                }
+            }
+            return null;
+        }
+
+        /// <summary>Cells this cell's formula refers to on its sheet (read from the formula text).</summary>
+        public Range Precedents
+        {
+            get
+            {
+                var f = FirstCell.Formula;
+                var areas = f == null ? new List<Area>() : Refs.Areas(f).ToList();
+                if (areas.Count == 0) throw new System.Runtime.InteropServices.COMException("Aucune cellule n'a été trouvée.");
+                return new Range(Sheet, areas);
+            }
+        }
+
+        /// <summary>Cells whose formulas refer to this cell.</summary>
+        public Range Dependents
+        {
+            get
+            {
+                var areas = Sheet.Keys.Where(k => Sheet.Peek(k.r, k.c).Formula is string f
+                                                   && Refs.Areas(f).Any(x => x.R1 <= Row && Row <= x.R2 && x.C1 <= Column && Column <= x.C2))
+                                      .Select(k => new Area(k.r, k.c, k.r, k.c)).ToList();
+                if (areas.Count == 0) throw new System.Runtime.InteropServices.COMException("Aucune cellule n'a été trouvée.");
+                return new Range(Sheet, areas);
+            }
+        }
+
         internal static bool IsMissing(object o) => o == null || o is System.Reflection.Missing;
         public override string ToString() => Sheet.Name + "!" + get_Address();
+    }
+
+    /// <summary>A1 references inside a formula's text (same sheet only, strings skipped).</summary>
+    internal static class Refs
+    {
+        private static readonly System.Text.RegularExpressions.Regex Ref = new System.Text.RegularExpressions.Regex(@"(?<![A-Za-z0-9_!'""])(\$?)([A-Z]{1,3})(\$?)(\d+)(?::(\$?)([A-Z]{1,3})(\$?)(\d+))?(?![A-Za-z0-9_(])");
+        private static string Unquoted(string f) => System.Text.RegularExpressions.Regex.Replace(f, "\"[^\"]*\"", m => new string(' ', m.Length));
+
+        public static IEnumerable<Area> Areas(string formula)
+        {
+            foreach (System.Text.RegularExpressions.Match m in Ref.Matches(Unquoted(formula)))
+            {
+                int r1 = int.Parse(m.Groups[4].Value), c1 = Worksheet.ColumnNumber(m.Groups[2].Value);
+                yield return m.Groups[6].Success ? new Area(r1, c1, int.Parse(m.Groups[8].Value), Worksheet.ColumnNumber(m.Groups[6].Value)) : new Area(r1, c1, r1, c1);
+            }
+        }
+
+        /// <summary>The formula with its relative references moved by (dr, dc).</summary>
+        public static string Shift(string formula, int dr, int dc)
+            => Ref.Replace(formula, m => Part(m.Groups[1].Value, m.Groups[2].Value, m.Groups[3].Value, m.Groups[4].Value, dr, dc)
+                                        + (m.Groups[6].Success ? ":" + Part(m.Groups[5].Value, m.Groups[6].Value, m.Groups[7].Value, m.Groups[8].Value, dr, dc) : ""));
+
+        private static string Part(string colAbs, string col, string rowAbs, string row, int dr, int dc)
+            => colAbs + (colAbs == "$" ? col : Worksheet.ColumnLetters(Worksheet.ColumnNumber(col) + dc)) + rowAbs + (rowAbs == "$" ? row : (int.Parse(row) + dr).ToString());
+    }
+
+    /// <summary>Excel's ascending order: numbers, then text (case-insensitive), then booleans, blanks last.</summary>
+    internal sealed class SortOrder : IComparer<Cell>
+    {
+        public static readonly SortOrder Instance = new SortOrder();
+        private static int Rank(object v) => v is double ? 0 : v is string ? 1 : v is bool ? 2 : 3;
+        public int Compare(Cell x, Cell y)
+        {
+            object a = x?.Value, b = y?.Value;
+            int ra = Rank(a), rb = Rank(b);
+            if (ra != rb) return ra.CompareTo(rb);
+            if (a is double da) return da.CompareTo((double)b);
+            if (a is string sa) return string.Compare(sa, (string)b, StringComparison.CurrentCultureIgnoreCase);
+            if (a is bool ba) return ba.CompareTo((bool)b);
+            return 0;
+        }
     }
 
     public class Areas : IEnumerable
@@ -238,8 +446,9 @@ namespace Microsoft.Office.Interop.Excel
     /// <summary>Fill of the cells (Color is BGR as in Excel; ColorIndex -4142 = no fill).</summary>
     public class Interior
     {
-        private readonly Range _r;
-        internal Interior(Range r) { _r = r; }
+        private readonly CellSet _r;
+        internal Interior(Range r) { _r = new CellSet(r); }
+        internal Interior(Cell c) { _r = new CellSet(c); }
         public dynamic Color
         {
             get => (double)(_r.FirstCell.InteriorColor ?? 16777215);
@@ -260,8 +469,9 @@ namespace Microsoft.Office.Interop.Excel
     /// <summary>Font of the cells (Color BGR; ColorIndex -4105 = automatic).</summary>
     public class Font
     {
-        private readonly Range _r;
-        internal Font(Range r) { _r = r; }
+        private readonly CellSet _r;
+        internal Font(Range r) { _r = new CellSet(r); }
+        internal Font(Cell c) { _r = new CellSet(c); }
         public dynamic Color
         {
             get => (double)(_r.FirstCell.FontColor ?? 0);
@@ -276,6 +486,17 @@ namespace Microsoft.Office.Interop.Excel
         public dynamic Italic { get => _r.FirstCell.Italic; set { foreach (var c in _r.TouchCells()) c.Italic = Convert.ToBoolean(value); } }
         public dynamic Size { get => _r.FirstCell.FontSize; set { foreach (var c in _r.TouchCells()) c.FontSize = Convert.ToDouble(value); } }
         public dynamic Name { get => _r.FirstCell.FontName; set { foreach (var c in _r.TouchCells()) c.FontName = Convert.ToString(value); } }
+    }
+
+    /// <summary>The cells a format object writes: a range's cells, or one detached cell (a conditional format's look).</summary>
+    internal sealed class CellSet
+    {
+        private readonly Range _range;
+        private readonly Cell _cell;
+        public CellSet(Range r) { _range = r; }
+        public CellSet(Cell c) { _cell = c; }
+        public Cell FirstCell => _cell ?? _range.FirstCell;
+        public IEnumerable<Cell> TouchCells() => _cell != null ? new[] { _cell } : _range.TouchCells();
     }
 
     public class Borders : IEnumerable

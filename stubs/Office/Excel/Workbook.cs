@@ -42,6 +42,7 @@ namespace Microsoft.Office.Interop.Excel
             Application = app; Name = name; FullName = name;
             Sheets = new Sheets(this);
             Names = new Names(this);
+            VBProject = new Microsoft.Vbe.Interop.VBProject(this);
         }
 
         public Application Application { get; }
@@ -54,6 +55,10 @@ namespace Microsoft.Office.Interop.Excel
         public Sheets Worksheets => Sheets;
         public Names Names { get; }
         public dynamic ActiveSheet => ActiveSheetRef;
+        /// <summary>51 = .xlsx (no macros), 52 = .xlsm.</summary>
+        public dynamic FileFormat { get; set; } = 51;
+        public PivotCaches PivotCaches() => new PivotCaches(this);
+        public Microsoft.Vbe.Interop.VBProject VBProject { get; }
         public Microsoft.Office.Core.CustomXMLParts CustomXMLParts { get; } = new Microsoft.Office.Core.CustomXMLParts();
 
         public void Activate() { Application.ActiveWorkbookRef = this; if (ActiveSheetRef != null) ActiveSheetRef.Activate(); }
@@ -121,6 +126,7 @@ namespace Microsoft.Office.Interop.Excel
     {
         string Name { get; set; }
         string NameLocal { get; }
+        string RefersToLocal { get; set; }
         string RefersTo { get; set; }
         bool Visible { get; set; }
         dynamic Parent { get; }
@@ -135,6 +141,7 @@ namespace Microsoft.Office.Interop.Excel
         internal NameItem(Names owner, Workbook wb) { _owner = owner; _wb = wb; }
         public string Name { get; set; }
         public string NameLocal => Name;
+        public string RefersToLocal { get => RefersTo; set => RefersTo = value; }
         public string RefersTo { get; set; }
         public bool Visible { get; set; } = true;
         public dynamic Parent => _wb;

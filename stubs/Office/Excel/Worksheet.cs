@@ -8,7 +8,13 @@ using System.Text.RegularExpressions;
 
 namespace Microsoft.Office.Interop.Excel
 {
-    public interface _Worksheet { string Name { get; set; } }
+    public interface _Worksheet
+    {
+        string Name { get; set; }
+        Indexer<Range> Range { get; }
+        dynamic ChartObjects(object Index = null);
+        dynamic PivotTables(object Index = null);
+    }
 
     public class Worksheet : _Worksheet
     {
@@ -16,13 +22,19 @@ namespace Microsoft.Office.Interop.Excel
         private readonly Dictionary<(int, int), Cell> _cells = new Dictionary<(int, int), Cell>();
         internal Workbook Workbook;
 
-        internal Worksheet(Workbook wb, string name) { Workbook = wb; Name = name; Names = new Names(wb); }
+        internal Worksheet(Workbook wb, string name) { Workbook = wb; Name = name; Names = new Names(wb); ListObjects = new ListObjects(this); ChartObjectList = new ChartObjects(this); }
 
         public string Name { get; set; }
         public Application Application => Workbook.Application;
         public dynamic Parent => Workbook;
         public int Index => Workbook.SheetList.IndexOf(this) + 1;
         public bool ProtectContents { get; private set; }
+        public ListObjects ListObjects { get; }
+        internal readonly ChartObjects ChartObjectList;
+        internal readonly List<PivotTable> PivotTableList = new List<PivotTable>();
+        internal readonly List<object> Conditions = new List<object>();
+        public dynamic ChartObjects(object Index = null) => Index == null || Index is System.Reflection.Missing ? (object)ChartObjectList : ChartObjectList.Item(Index);
+        public dynamic PivotTables(object Index = null) => Index == null || Index is System.Reflection.Missing ? (object)new PivotTables(PivotTableList) : new PivotTables(PivotTableList).Item(Index);
         public XlSheetVisibility Visible { get; set; } = XlSheetVisibility.xlSheetVisible;
         public Names Names { get; }
 
@@ -69,6 +81,18 @@ namespace Microsoft.Office.Interop.Excel
             return cell;
         }
         internal void Remove(int r, int c) => _cells.Remove((r, c));
+        internal readonly Dictionary<int, double> RowHeights = new Dictionary<int, double>(), ColumnWidths = new Dictionary<int, double>();
+        internal readonly List<Area> Merged = new List<Area>();
+        internal IEnumerable<(int r, int c)> Keys => _cells.Keys.ToList();
+
+        /// <summary>Moves every stored cell that the predicate picks by (dr, dc).</summary>
+        internal void Shift(Func<int, int, bool> pick, int dr, int dc)
+        {
+            var moving = _cells.Where(k => pick(k.Key.Item1, k.Key.Item2)).ToList();
+            foreach (var k in moving) _cells.Remove(k.Key);
+            foreach (var k in moving) _cells[(k.Key.Item1 + dr, k.Key.Item2 + dc)] = k.Value;
+        }
+        internal void Put(int r, int c, Cell cell) { if (cell == null) _cells.Remove((r, c)); else _cells[(r, c)] = cell; }
         internal void Touch() => Application?.RaiseSheetChange(this);
 
         // ---- A1 addresses ----
