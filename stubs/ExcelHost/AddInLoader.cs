@@ -35,7 +35,11 @@ namespace ExcelHost
         public void Load(string assemblyPath)
         {
             Assembly asm = Assembly.LoadFrom(assemblyPath);
-            Type type = asm.GetTypes().First(t => typeof(AddInBase).IsAssignableFrom(t) && !t.IsAbstract);
+            Type[] types;
+            // Types that cannot load here (WPF under Mono) are left aside, as only the add-in class is looked for.
+            try { types = asm.GetTypes(); }
+            catch (ReflectionTypeLoadException ex) { types = ex.Types.Where(t => t != null).ToArray(); }
+            Type type = types.First(t => typeof(AddInBase).IsAssignableFrom(t) && !t.IsAbstract);
             AddIn = (AddInBase)Activator.CreateInstance(type, Factory, (IServiceProvider)this);
             AddIn.HostLoad();
             Excel.COMAddIns.Add(asm.GetName().Name, asm.GetName().Name, AddIn.HostGetAutomationObject());
