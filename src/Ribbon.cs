@@ -4,6 +4,7 @@ using System.IO;
 using System.Reflection;
 using System.Runtime.InteropServices;
 using FenlaLor.Fonctions.MainTools;
+using FenlaLor.Interfaces;
 using FenlaLor.Services;
 using Office = Microsoft.Office.Core;
 
@@ -63,6 +64,8 @@ namespace FenlaLor
                 case "BtnSumUp": new ExcelFunctions().RunSumUp(); break;
                 case "BtnAudit": new ExcelFunctions().AuditFormule(); break;
                 case "BtnMagicNumbers": new ExcelFunctions().DetectMagicNumbers(); break;
+                case "BtnShortcutManager": new ShortcutManagerForm().Show(); break;
+                case "BtnShortcutIndex": new ShortcutIndexForm().Show(); break;
                 default:
                     Logger.Warn("Ribbon.OnAction: bouton inconnu " + control.Id);
                     break;
