@@ -73,6 +73,8 @@ namespace FenlaLor
                 // Volets d'aide : leurs vues WPF sont créées par ThisAddIn, hors d'OnAction.
                 case "BtnHelp": Globals.ThisAddIn.ShowHelpPane(); break;
                 case "BtnAideAudit": Globals.ThisAddIn.ShowAideAuditPane(); break;
+                case "BtnShortcutManager": new ShortcutManagerForm().Show(); break;
+                case "BtnShortcutIndex": new ShortcutIndexForm().Show(); break;
                 default:
                     Logger.Warn("Ribbon.OnAction: bouton inconnu " + control.Id);
                     break;
