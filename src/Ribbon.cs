@@ -69,6 +69,12 @@ namespace FenlaLor
                 case "BtnAudit": new ExcelFunctions().AuditFormule(); break;
                 case "BtnMagicNumbers": new ExcelFunctions().DetectMagicNumbers(); break;
                 case "BtnFichiersLies": ShowFichiersLies(); break;
+                // Aperçu des PDF et clips : le volet est ouvert si besoin, le mode de clip armé dans son viewer.
+                case "BtnPdfPreview": Globals.ThisAddIn.ShowPdfPreview(); break;
+                case "BtnTextClip": Globals.ThisAddIn.ShowPdfPane().ActivateTextClipMode(); break;
+                case "BtnSumClip": Globals.ThisAddIn.ShowPdfPane().ActivateSumClipMode(); break;
+                case "BtnTableClip": Globals.ThisAddIn.ShowPdfPane().ActivateTableClipMode(); break;
+                case "BtnDeleteClip": Globals.ThisAddIn.DeleteActiveCellClip(); break;
                 default:
                     Logger.Warn("Ribbon.OnAction: bouton inconnu " + control.Id);
                     break;

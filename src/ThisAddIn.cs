@@ -1,10 +1,15 @@
 using System;
 using System.Threading.Tasks;
+using System.Windows.Forms;
+using FenlaLor.Fonctions.Pdf;
 using FenlaLor.Fonctions.Shortcuts;
 using FenlaLor.Fonctions.Undo;
+using FenlaLor.Interfaces;
 using FenlaLor.Models;
 using FenlaLor.Services;
+using FenlaLor.TaskPanes;
 using Microsoft.Extensions.Logging;
+using Excel = Microsoft.Office.Interop.Excel;
 using Office = Microsoft.Office.Core;
 
 namespace FenlaLor
@@ -15,6 +20,11 @@ namespace FenlaLor
         public static ILogger TelemetryLogger { get; private set; }
 
         private UndoAutomationService _automation;
+
+        // Aperçu des PDF : le volet qui l'héberge, ou la fenêtre flottante quand il est détaché.
+        private PdfTaskPaneHost _pdfHost;
+        private Microsoft.Office.Tools.CustomTaskPane _pdfPane;
+        private PdfPreviewForm _pdfWindow;
 
         private void ThisAddIn_Startup(object sender, EventArgs e)
         {
@@ -29,13 +39,94 @@ namespace FenlaLor
             try { Shortcuts.ScInit(); }
             catch (Exception ex) { Logger.Error("ThisAddIn.Startup: ScInit", ex); }
 
+            Application.SheetSelectionChange += Application_SheetSelectionChange;
+
             // Jamais bloquant au démarrage.
             Task.Run(() => UpdateChecker.CheckForUpdateAsync());
         }
 
         private void ThisAddIn_Shutdown(object sender, EventArgs e)
         {
+            _pdfWindow?.CloseWithoutRedock();
             UpdateChecker.LaunchPendingInstallOnExit();
+        }
+
+        /// <summary>L'aperçu des PDF, null tant qu'il n'a pas été ouvert.</summary>
+        internal PdfTaskPaneHost PdfHost => _pdfHost;
+
+        /// <summary>Montre l'aperçu des PDF (volet, ou fenêtre flottante s'il est détaché), créé au premier appel.</summary>
+        internal PdfTaskPaneHost ShowPdfPane()
+        {
+            if (_pdfHost == null)
+            {
+                _pdfHost = new PdfTaskPaneHost();
+                _pdfPane = CustomTaskPanes.Add(_pdfHost, Tr.Get("Pane.Pdf.title"));
+                _pdfPane.Width = 480;
+            }
+            if (_pdfWindow != null) _pdfWindow.Activate();
+            else _pdfPane.Visible = true;
+            return _pdfHost;
+        }
+
+        /// <summary>Bouton Aperçu : la liste des PDF est relue et le clip de la cellule active, s'il y en a un, montré.</summary>
+        internal void ShowPdfPreview()
+        {
+            ShowPdfPane().ReloadList();
+            FollowClipAt(Application.ActiveCell);
+        }
+
+        // Cellule liée à un clip : l'aperçu s'ouvre sur ce clip.
+        private void FollowClipAt(Excel.Range cell)
+        {
+            if (cell == null) return;
+            var (pdfId, clipId) = new PdfEmbedService().FindClipAt(cell);
+            if (clipId != null) ShowPdfPane().RequestFocusClip(pdfId, clipId);
+        }
+
+        // Réglage « à chaque sélection » : l'aperçu suit la cellule liée sélectionnée.
+        private void Application_SheetSelectionChange(object sh, Excel.Range target)
+        {
+            if (SettingsState.Current.PdfPreviewTrigger != PdfPreviewTrigger.OnEachSelection) return;
+            try { FollowClipAt(target); }
+            catch (Exception ex) { Logger.Error("SheetSelectionChange : suivi du clip échoué", ex); }
+        }
+
+        /// <summary>Détache l'aperçu dans une fenêtre flottante ; la fermer le ré-ancre dans un nouveau volet.</summary>
+        internal void FloatPdfPreview()
+        {
+            if (_pdfHost == null || _pdfWindow != null) return;
+            _pdfWindow = new PdfPreviewForm(_pdfHost);
+            _pdfPane.Visible = false;
+            _pdfWindow.FormClosed += PdfWindow_FormClosed;
+            _pdfWindow.Show();
+        }
+
+        // L'aperçu part avec la fenêtre : sauf SuppressRedock, un nouveau volet reprend le dernier PDF affiché.
+        private void PdfWindow_FormClosed(object sender, FormClosedEventArgs e)
+        {
+            var window = (PdfPreviewForm)sender;
+            CustomTaskPanes.Remove(_pdfPane);
+            _pdfHost = null;
+            _pdfPane = null;
+            _pdfWindow = null;
+            if (window.SuppressRedock) return;
+            ShowPdfPane().ShowPdf(window.LastPdfId);
+        }
+
+        /// <summary>Bouton Supprimer le clip : le clip de la cellule active quitte le store, son ancre et le viewer.</summary>
+        internal void DeleteActiveCellClip()
+        {
+            Excel.Range cell = Application.ActiveCell;
+            var service = new PdfEmbedService();
+            var (pdfId, clipId) = cell == null ? (null, null) : service.FindClipAt(cell);
+            if (clipId == null)
+            {
+                using (var form = new EndingForm(Tr.Get("Msg.NoClip.title"), Tr.Get("Msg.NoClip.body"), EndingKind.Warning))
+                    form.ShowDialog();
+                return;
+            }
+            service.DeleteClip(pdfId, clipId);
+            _pdfHost?.RemoveClipFromViewer(pdfId, clipId);
         }
 
         protected override Office.IRibbonExtensibility CreateRibbonExtensibilityObject()

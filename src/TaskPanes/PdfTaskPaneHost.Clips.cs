@@ -18,9 +18,17 @@ namespace FenlaLor.TaskPanes
     {
         private void CoreWebView2_WebMessageReceived(object sender, Microsoft.Web.WebView2.Core.CoreWebView2WebMessageReceivedEventArgs e)
         {
+            string msg;
+            try { msg = e.TryGetWebMessageAsString(); }
+            catch (Exception ex) { Logger.Error("PdfTaskPane WebMessageReceived failed", ex); return; }
+            OnWebMessage(msg);
+        }
+
+        // Message posté par le viewer (window.chrome.webview.postMessage), aiguillé d'après son préfixe.
+        internal void OnWebMessage(string msg)
+        {
             try
             {
-                var msg = e.TryGetWebMessageAsString();
                 if (string.IsNullOrEmpty(msg)) return;
                 if (msg.StartsWith("cliprect:", StringComparison.Ordinal))
                     OnClipRect(msg.Substring("cliprect:".Length));

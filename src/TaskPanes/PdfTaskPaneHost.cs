@@ -103,9 +103,9 @@ namespace FenlaLor.TaskPanes
                 // arrays and clears stale separators.
                 string json = JsonConvert.SerializeObject(new
                 {
-                    clipId      = clip.Id,
-                    colSeps     = clip.ColSeparators ?? new List<float>(),
-                    rowSeps     = clip.RowSeparators ?? new List<float>()
+                    id            = clip.Id,
+                    colSeparators = clip.ColSeparators ?? new List<float>(),
+                    rowSeparators = clip.RowSeparators ?? new List<float>()
                 });
                 Logger.Info(string.Format("PushClipSeparatorsToViewer: envoi col={0} row={1} pour clip {2}.",
                     clip.ColSeparators?.Count ?? 0, clip.RowSeparators?.Count ?? 0, clip.Id));
@@ -122,7 +122,7 @@ namespace FenlaLor.TaskPanes
             {
                 string json = JsonConvert.SerializeObject(new
                 {
-                    clipId       = clip.Id,
+                    id           = clip.Id,
                     createdBy    = clip.CreatedBy,
                     createdUtc   = clip.CreatedUtc,
                     reviewStatus = clip.ReviewStatus,

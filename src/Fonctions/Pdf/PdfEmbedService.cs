@@ -177,6 +177,31 @@ namespace FenlaLor.Fonctions.Pdf
                 if (string.Equals(n.Name, AnchorPrefix + clipId, StringComparison.OrdinalIgnoreCase)) n.Delete();
         }
 
+        /// <summary>Retire le clip de la liste du PDF, et son ancre.</summary>
+        public void DeleteClip(string pdfId, string clipId)
+        {
+            var clips = GetClips(pdfId);
+            if (clips.RemoveAll(c => c.Id == clipId) > 0) SaveClips(pdfId, clips);
+            DeleteClipAnchor(clipId);
+        }
+
+        /// <summary>Le clip ancré à la cellule : (id du PDF, id du clip), sinon (null, null).</summary>
+        public (string PdfId, string ClipId) FindClipAt(Excel.Range cell)
+        {
+            foreach (Excel.Name n in _wb.Names)
+            {
+                if (!n.Name.StartsWith(AnchorPrefix, StringComparison.OrdinalIgnoreCase)) continue;
+                Excel.Range target;
+                try { target = n.RefersToRange; }
+                catch { continue; } // ancre dont la cellule a été supprimée (#REF!)
+                if (target.Worksheet.Name != cell.Worksheet.Name || target.Row != cell.Row || target.Column != cell.Column) continue;
+                string clipId = n.Name.Substring(AnchorPrefix.Length);
+                var part = Items("clips").FirstOrDefault(e => JsonConvert.DeserializeObject<List<PdfClip>>(e.Value).Any(c => c.Id == clipId));
+                if (part != null) return ((string)part.Attribute("id"), clipId);
+            }
+            return (null, null);
+        }
+
         // ---------- dossiers ----------
 
         public FichiersLiesManifest GetManifest()

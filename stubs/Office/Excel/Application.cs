@@ -1,5 +1,5 @@
 // Stand-in of Excel's Application: workbooks, selection, calculation flags, OnKey/OnUndo bindings,
-// macros (Run) and the sheet events. The host stand-in (stubs/ExcelHost) drives it; no COM.
+// macros (Run), the sheet events and the active window. The host stand-in (stubs/ExcelHost) drives it; no COM.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -55,6 +55,7 @@ namespace Microsoft.Office.Interop.Excel
         public Sheets Worksheets => ActiveWorkbookRef?.Sheets;
         public Sheets Sheets => ActiveWorkbookRef?.Sheets;
         public dynamic Selection => _selection;
+        public Window ActiveWindow => ActiveWorkbookRef == null ? null : new Window();
         public Range ActiveCell => _selection == null ? null : new Range(_selection.Sheet, _selection.Row, _selection.Column, _selection.Row, _selection.Column);
         public Range Cells => (ActiveWorkbookRef?.ActiveSheetRef)?.Cells;
         public Indexer<Range> Range => new Indexer<Range>(a => get_Range(a[0], a[1]));
@@ -138,5 +139,11 @@ namespace Microsoft.Office.Interop.Excel
         public bool RaiseWorkbookBeforeClose(Workbook wb) { bool cancel = false; WorkbookBeforeClose?.Invoke(wb, ref cancel); return cancel; }
 
         public void Quit() { }
+    }
+
+    /// <summary>A workbook window: Activate gives it the keyboard, which holds no state in memory.</summary>
+    public class Window
+    {
+        public dynamic Activate() => true;
     }
 }
