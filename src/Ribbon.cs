@@ -75,6 +75,12 @@ namespace FenlaLor
                 case "BtnAideAudit": Globals.ThisAddIn.ShowAideAuditPane(); break;
                 case "BtnShortcutManager": new ShortcutManagerForm().Show(); break;
                 case "BtnShortcutIndex": new ShortcutIndexForm().Show(); break;
+                // Aperçu des PDF et clips : le volet est ouvert si besoin, le mode de clip armé dans son viewer.
+                case "BtnPdfPreview": Globals.ThisAddIn.ShowPdfPreview(); break;
+                case "BtnTextClip": Globals.ThisAddIn.ShowPdfPane().ActivateTextClipMode(); break;
+                case "BtnSumClip": Globals.ThisAddIn.ShowPdfPane().ActivateSumClipMode(); break;
+                case "BtnTableClip": Globals.ThisAddIn.ShowPdfPane().ActivateTableClipMode(); break;
+                case "BtnDeleteClip": Globals.ThisAddIn.DeleteActiveCellClip(); break;
                 default:
                     Logger.Warn("Ribbon.OnAction: bouton inconnu " + control.Id);
                     break;
