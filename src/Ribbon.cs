@@ -81,6 +81,7 @@ namespace FenlaLor
                 case "BtnSumClip": Globals.ThisAddIn.ShowPdfPane().ActivateSumClipMode(); break;
                 case "BtnTableClip": Globals.ThisAddIn.ShowPdfPane().ActivateTableClipMode(); break;
                 case "BtnDeleteClip": Globals.ThisAddIn.DeleteActiveCellClip(); break;
+                case "BtnAIAssistant": Globals.ThisAddIn.ShowAIAssistant(); break;
                 default:
                     Logger.Warn("Ribbon.OnAction: bouton inconnu " + control.Id);
                     break;

@@ -29,6 +29,11 @@ namespace FenlaLor
         private Microsoft.Office.Tools.CustomTaskPane _pdfPane;
         private PdfPreviewForm _pdfWindow;
 
+        // Assistant IA : l'hôte porte la conversation ; il passe du volet à la fenêtre flottante et revient.
+        private AIAssistantTaskPaneHost _aiHost;
+        private Microsoft.Office.Tools.CustomTaskPane _aiPane;
+        private AIAssistantWindow _aiWindow;
+
         private void ThisAddIn_Startup(object sender, EventArgs e)
         {
             TelemetryLogger = new TelemetryFileLogger();
@@ -51,6 +56,7 @@ namespace FenlaLor
         private void ThisAddIn_Shutdown(object sender, EventArgs e)
         {
             _pdfWindow?.CloseWithoutRedock();
+            _aiWindow?.CloseWithoutRedock();
             UpdateChecker.LaunchPendingInstallOnExit();
         }
 
@@ -145,6 +151,41 @@ namespace FenlaLor
 
         // Volets d'aide : créés au premier clic, puis seulement réaffichés. Leurs hôtes portent des vues
         // WPF : chacun est créé dans sa propre méthode pour qu'OnAction se compile sans charger WPF.
+        internal AIAssistantTaskPaneHost ShowAIAssistant()
+        {
+            if (_aiHost == null)
+            {
+                _aiHost = new AIAssistantTaskPaneHost();
+                _aiHost.FloatToggled += (s, e) => ToggleAIFloat();
+            }
+            if (_aiWindow != null) { _aiWindow.Activate(); return _aiHost; }
+            if (_aiPane == null)
+            {
+                _aiPane = CustomTaskPanes.Add(_aiHost, Tr.Get("Pane.AI.window.title"));
+                _aiPane.Width = 420;
+            }
+            _aiPane.Visible = true;
+            return _aiHost;
+        }
+
+        // Détache l'assistant dans sa fenêtre ; dans la fenêtre, le même bouton la ferme, ce qui le réancre.
+        internal void ToggleAIFloat()
+        {
+            if (_aiWindow != null) { _aiWindow.Close(); return; }
+            if (_aiPane != null) { CustomTaskPanes.Remove(_aiPane); _aiPane = null; }
+            _aiWindow = new AIAssistantWindow(_aiHost);
+            _aiWindow.FormClosed += AIWindow_FormClosed;
+            _aiWindow.Show();
+        }
+
+        private void AIWindow_FormClosed(object sender, FormClosedEventArgs e)
+        {
+            var window = (AIAssistantWindow)sender;
+            _aiWindow = null;
+            _aiHost.SetFloatingChrome(false);
+            if (!window.SuppressRedock) ShowAIAssistant();
+        }
+
         internal void ShowHelpPane()
         {
             if (_helpPane == null) _helpPane = CustomTaskPanes.Add(new HelpTaskPaneHost(), Tr.Get("Pane.Help.title"));
