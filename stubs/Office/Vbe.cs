@@ -40,7 +40,8 @@ namespace Microsoft.Vbe.Interop
     {
         private readonly VBProject _project;
         private readonly List<VBComponent> _list = new List<VBComponent>();
-        internal VBComponents(VBProject project) { _project = project; }
+        /// <summary>A new project holds the workbook's document module, as Excel's do.</summary>
+        internal VBComponents(VBProject project) { _project = project; _list.Add(new VBComponent(this, vbext_ComponentType.vbext_ct_Document) { Name = "ThisWorkbook" }); }
         public int Count => _list.Count;
         public VBProject Parent => _project;
         public VBComponent Item(object index) => index is string s

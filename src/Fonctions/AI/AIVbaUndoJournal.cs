@@ -119,8 +119,9 @@ namespace FenlaLor.Fonctions.AI
                     Label = label,
                     Operation = call.Tool,
                     WorkbookName = wb.Name,
-                    ComponentName = compName,
-                    NewName = (string)args["newName"],
+                    // Noms tels que les writers les donnent (SanitizeName), sinon l'undo ne retrouve rien.
+                    ComponentName = VbaProjectAccess.SanitizeName(compName),
+                    NewName = args["newName"] == null ? null : VbaProjectAccess.SanitizeName((string)args["newName"]),
                     Existed = comp != null
                 };
                 if (comp != null)

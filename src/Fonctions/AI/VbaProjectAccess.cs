@@ -58,7 +58,8 @@ namespace FenlaLor.Fonctions.AI
         }
 
         /// <summary>
-        /// Projet VBA actif, ou InvalidOperationException avec un message actionnable si le privilège manque.
+        /// Projet VBA du classeur actif (celui que RequireMacroEnabled vérifie et que AIVbaUndoJournal
+        /// capture), ou InvalidOperationException avec un message actionnable si le privilège manque.
         /// </summary>
         public static Vbe.VBProject RequireProject(Excel.Application app)
         {
@@ -69,10 +70,9 @@ namespace FenlaLor.Fonctions.AI
                     "de la confidentialité.");
             try
             {
-                // The VBE and project are fetched again after the trust check because IsTrusted
-                // released its own references. The caller owns the returned project and must
-                // release it.
-                var proj = app.VBE.ActiveVBProject;
+                // The project is fetched again after the trust check because IsTrusted released
+                // its own references. The caller owns the returned project and must release it.
+                var proj = app.ActiveWorkbook?.VBProject;
                 if (proj == null) throw new InvalidOperationException("Aucun projet VBA actif.");
                 return proj;
             }

@@ -90,17 +90,17 @@ namespace Microsoft.Office.Interop.Excel
         public Areas Areas => new Areas(AreaList.Select(a => new Range(Sheet, new[] { a })).ToList());
 
         [System.Runtime.CompilerServices.IndexerName("_Default")]
-        /// <summary>Cells[row, col] relative to the first area; Rows[i] / Columns[i] in those modes; Cells[i] row-major.</summary>
+        /// <summary>Cells[row, col] relative to the first area; Rows[i] / Columns[i] in those modes; Cells[i] row-major; an address ("5:7", "C:D") in any mode.</summary>
         public dynamic this[object row, object col = null]
         {
             get
             {
                 var a = First;
+                if (row is string s && IsMissing(col)) return get_Range(s);
                 if (Kind == Mode.Rows && IsMissing(col)) { int i = Convert.ToInt32(row); return new Range(Sheet, a.R1 + i - 1, a.C1, a.R1 + i - 1, a.C2); }
                 if (Kind == Mode.Columns && IsMissing(col)) { int i = Convert.ToInt32(row); return new Range(Sheet, a.R1, a.C1 + i - 1, a.R2, a.C1 + i - 1); }
                 if (IsMissing(col))
                 {
-                    if (row is string s) return get_Range(s);
                     int i = Convert.ToInt32(row) - 1;
                     return new Range(Sheet, a.R1 + i / a.Cols, a.C1 + i % a.Cols, a.R1 + i / a.Cols, a.C1 + i % a.Cols);
                 }
