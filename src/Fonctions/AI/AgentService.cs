@@ -134,6 +134,7 @@ namespace FenlaLor.Fonctions.AI
         {
             error = null;
             if (LastTurnId == null) { error = "Aucun tour à annuler."; return false; }
+            if (UndoJournal.CountForTurn(LastTurnId) == 0 && VbaUndoJournal.CountForTurn(LastTurnId) == 0) { error = "Aucune modification à annuler."; return false; }
             bool ok = true;
             if (UndoJournal.CountForTurn(LastTurnId) > 0) ok &= UndoJournal.RevertTurn(_app, LastTurnId, out error);
             if (VbaUndoJournal.CountForTurn(LastTurnId) > 0) { ok &= VbaUndoJournal.RevertTurn(_app, LastTurnId, out string vbaError); error = error ?? vbaError; }
