@@ -19,7 +19,7 @@ namespace FenlaLor.Services
         /// Relative paths passed to PostAsync resolve against this base; a path starting with "/"
         /// replaces any path segment the base might carry.
         /// </summary>
-        public const string ApiBaseUrl =
+        public static readonly string ApiBaseUrl = Environment.GetEnvironmentVariable("FENLALOR_SERVER_URL") ??
             "https://licensing-api.example";
 
         // 3 tentatives avec backoff : 1000ms puis 2000ms entre les essais.

@@ -26,7 +26,7 @@ namespace FenlaLor.Services
     public static class UpdateChecker
     {
         /// <summary>Racine des releases publiques GitHub (backend de distribution, RD-4).</summary>
-        private const string ManifestBaseUrl =
+        private static readonly string ManifestBaseUrl = Environment.GetEnvironmentVariable("FENLALOR_SERVER_URL") ??
             "https://github.com/example-org/excel-addin-releases/releases/download";
 
         /// <summary>Subject (sous-chaîne) exigé pour le certificat de signature du MSI.</summary>
