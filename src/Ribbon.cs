@@ -4,6 +4,7 @@ using System.IO;
 using System.Reflection;
 using System.Runtime.InteropServices;
 using FenlaLor.Fonctions.MainTools;
+using FenlaLor.Interfaces;
 using FenlaLor.Services;
 using Office = Microsoft.Office.Core;
 
@@ -47,6 +48,12 @@ namespace FenlaLor
             return Properties.Resources.ResourceManager.GetObject(control.Tag, Properties.Resources.Culture) as Bitmap;
         }
 
+        /// <summary>Connexion sans session, Déconnexion avec une session en cours.</summary>
+        public bool GetVisible(Office.IRibbonControl control)
+        {
+            return (control.Id == "BtnLogout") == SessionState.IsLoggedIn;
+        }
+
         public void OnAction(Office.IRibbonControl control)
         {
             switch (control.Id)
@@ -63,6 +70,9 @@ namespace FenlaLor
                 case "BtnSumUp": new ExcelFunctions().RunSumUp(); break;
                 case "BtnAudit": new ExcelFunctions().AuditFormule(); break;
                 case "BtnMagicNumbers": new ExcelFunctions().DetectMagicNumbers(); break;
+                case "BtnLogin": using (var f = new LoginForm()) f.ShowDialog(); break;
+                case "BtnLogout": SessionState.Clear(); SessionStore.Clear(); break;
+                case "BtnSettings": using (var f = new SettingsForm()) f.ShowDialog(); break;
                 default:
                     Logger.Warn("Ribbon.OnAction: bouton inconnu " + control.Id);
                     break;

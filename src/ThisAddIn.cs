@@ -22,6 +22,8 @@ namespace FenlaLor
             // Paramètres et culture avant tout libellé du ruban.
             SettingsState.Initialize();
 
+            // Le ruban montre Connexion ou Déconnexion selon la session.
+            SessionState.Changed += (s, a) => Ribbon.RefreshRibbon();
             // Session restaurée seulement si elle n'a pas expiré.
             SessionData session = SessionStore.Load();
             if (session != null && session.ExpiresAt > DateTime.UtcNow) SessionState.Set(session);

@@ -1,7 +1,10 @@
 using System;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
 using System.Runtime.CompilerServices;
 using ExcelHost;
+using Server;
 using Xunit;
 using Excel = Microsoft.Office.Interop.Excel;
 
@@ -22,7 +25,11 @@ namespace FenlaLor.Tests
     public static class TestHost
     {
         public static readonly string DataDir = Path.Combine(Path.GetTempPath(), "fenlalor-tests-" + Guid.NewGuid().ToString("N"));
+        public static readonly string UpdatesDir = Path.Combine(DataDir, "updates");
         private static AddInLoader _loader;
+
+        /// <summary>The servers' stand-in, in this process on a free loopback port; it serves UpdatesDir's files.</summary>
+        public static ServerHost Server { get; private set; }
 
         [ModuleInitializer]
         internal static void UseTemporaryDataFolder()
@@ -30,6 +37,19 @@ namespace FenlaLor.Tests
             Directory.CreateDirectory(DataDir);
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", DataDir);
             Environment.SetEnvironmentVariable("LOCALAPPDATA", DataDir);
+        }
+
+        /// <summary>Before any client reads its base URL (in static initialisers).</summary>
+        [ModuleInitializer]
+        internal static void StartServerStandIn()
+        {
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            Directory.CreateDirectory(UpdatesDir);
+            Server = ServerHost.Start(port, UpdatesDir);
+            Environment.SetEnvironmentVariable("FENLALOR_SERVER_URL", Server.Url);
         }
 
         public static string ShortcutsFile => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Apps", "2.0", "myshortcuts.json");
