@@ -24,6 +24,7 @@ namespace FenlaLor
 
             // Le ruban montre Connexion ou Déconnexion selon la session.
             SessionState.Changed += (s, a) => Ribbon.RefreshRibbon();
+
             // Session restaurée seulement si elle n'a pas expiré.
             SessionData session = SessionStore.Load();
             if (session != null && session.ExpiresAt > DateTime.UtcNow) SessionState.Set(session);
