@@ -53,6 +53,12 @@ namespace FenlaLor
         // qu'OnAction se compile sans charger WPF.
         private static void ShowFichiersLies() => new FichiersLiesWindow().ShowDialog();
 
+        /// <summary>Connexion sans session, Déconnexion avec une session en cours.</summary>
+        public bool GetVisible(Office.IRibbonControl control)
+        {
+            return (control.Id == "BtnLogout") == SessionState.IsLoggedIn;
+        }
+
         public void OnAction(Office.IRibbonControl control)
         {
             switch (control.Id)
@@ -82,6 +88,9 @@ namespace FenlaLor
                 case "BtnTableClip": Globals.ThisAddIn.ShowPdfPane().ActivateTableClipMode(); break;
                 case "BtnDeleteClip": Globals.ThisAddIn.DeleteActiveCellClip(); break;
                 case "BtnAIAssistant": Globals.ThisAddIn.ShowAIAssistant(); break;
+                case "BtnLogin": using (var f = new LoginForm()) f.ShowDialog(); break;
+                case "BtnLogout": SessionState.Clear(); SessionStore.Clear(); break;
+                case "BtnSettings": using (var f = new SettingsForm()) f.ShowDialog(); break;
                 default:
                     Logger.Warn("Ribbon.OnAction: bouton inconnu " + control.Id);
                     break;
