@@ -32,6 +32,8 @@ namespace Server
         {
             var server = new ServerHost(port, updatesDir);
             LicensingRoutes.Map(server);
+            OcrRoutes.Map(server);
+            AgentRoutes.Map(server);
             server._listener.Start();
             new Thread(server.Listen) { IsBackground = true, Name = "ServerHost" }.Start();
             return server;

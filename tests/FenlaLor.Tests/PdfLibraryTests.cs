@@ -1,5 +1,8 @@
+using System;
 using System.Linq;
 using System.Threading;
+using FenlaLor.Models;
+using FenlaLor.Services;
 using FenlaLor.Fonctions.Pdf;
 using FenlaLor.Interfaces;
 using Xunit;
@@ -105,6 +108,48 @@ namespace FenlaLor.Tests
             OcrPage page = service.GetOcr(info.Id).Pages.Single();
             Assert.Equal(new[] { 11f, 8.5f }, new[] { page.Width, page.Height });
             Assert.Equal(new[] { 9f, 1f, 9f, 3f, 7f, 3f, 7f, 1f }, page.Words.Single().Polygon);
+        }
+
+        [Fact]
+        public void APdfWithoutAFullTextLayerGoesToTheOcrServerWithTheSessionToken()
+        {
+            var vm = NewBook();
+            // Page 2 has no text layer, so the native extraction refuses the whole document.
+            string path = TestPdf.File("scan.pdf", new[] { "Releve 2026" }, new string[0]);
+            SessionState.Set(new SessionData { Token = "jeton", ExpiresAt = DateTime.UtcNow.AddHours(1) });
+            ImportResult r;
+            try { r = vm.ImporterFichiersAsync(new[] { path }, null, CancellationToken.None).GetAwaiter().GetResult(); }
+            finally { SessionState.Clear(); }
+
+            Assert.Equal(1, r.OcrOk);
+            FichierLie f = Assert.Single(vm.Fichiers);
+            Assert.Equal("azure", f.OcrSource);
+            var pages = new PdfEmbedService().GetOcr(f.Id).Pages;
+            Assert.Equal(new[] { "Releve", "2026" }, pages[0].Words.Select(w => w.Text));
+            Assert.Empty(pages[1].Words);
+
+            // Without a session the import keeps the file and reports the OCR failure.
+            r = vm.ImporterFichiersAsync(new[] { TestPdf.File("scan2.pdf", new[] { "Autre" }, new string[0]) }, null, CancellationToken.None).GetAwaiter().GetResult();
+            Assert.Equal(new[] { 1, 0, 1 }, new[] { r.Ok, r.OcrOk, r.OcrFailed });
+            Assert.Contains("Session non authentifiée.", r.Errors);
+        }
+
+        [Theory]
+        [InlineData(429, "quota_exceeded")]
+        [InlineData(400, "http_400")]
+        [InlineData(502, "server_error")]
+        public void OcrClientErrors(int status, string code)
+        {
+            TestHost.Start();
+            TestHost.Server.Map("POST", "/api/v1/analyze-document", ctx => Server.ServerHost.Json(ctx.Response, status, new { code = "x", message = "refus" }));
+            try
+            {
+                OcrResult r = DocumentIntelligenceClient.AnalyzeAsync(TestPdf.Make(new[] { "x" }), "id", "jeton").GetAwaiter().GetResult();
+                Assert.False(r.Success);
+                Assert.Equal(code, r.ErrorCode);
+                Assert.Equal(status, r.HttpStatus);
+            }
+            finally { Server.OcrRoutes.Map(TestHost.Server); }
         }
     }
 }

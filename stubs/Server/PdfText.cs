@@ -1,0 +1,57 @@
+// Part of the servers' stand-in: reads the words of a PDF's text layer with PdfPig, in inches from
+// the page's top-left corner (the shape the add-in's OCR documents use). No image is read: a page
+// without a text layer has no words.
+using System.Collections.Generic;
+using System.Linq;
+using UglyToad.PdfPig;
+using UglyToad.PdfPig.Content;
+
+namespace Server
+{
+    public sealed class PdfWord
+    {
+        public int Page;
+        public string Text;
+        public float X, Y, W, H;         // inches, top-left origin
+        public float PageWidth, PageHeight;
+        public float[] Polygon => new[] { X, Y, X + W, Y, X + W, Y + H, X, Y + H };
+    }
+
+    public static class PdfText
+    {
+        public static List<(int page, float width, float height, List<PdfWord> words)> Read(byte[] pdf)
+        {
+            var pages = new List<(int, float, float, List<PdfWord>)>();
+            using (var doc = PdfDocument.Open(pdf))
+            {
+                foreach (Page page in doc.GetPages())
+                {
+                    float w = (float)page.Width / 72f, h = (float)page.Height / 72f;
+                    var words = page.GetWords().Where(x => !string.IsNullOrWhiteSpace(x.Text)).Select(x => new PdfWord
+                    {
+                        Page = page.Number,
+                        Text = x.Text,
+                        X = (float)x.BoundingBox.Left / 72f,
+                        Y = h - (float)x.BoundingBox.Top / 72f,
+                        W = (float)x.BoundingBox.Width / 72f,
+                        H = (float)x.BoundingBox.Height / 72f,
+                        PageWidth = w,
+                        PageHeight = h,
+                    }).ToList();
+                    pages.Add((page.Number, w, h, words));
+                }
+            }
+            return pages;
+        }
+
+        /// <summary>The request body as bytes.</summary>
+        public static byte[] Body(System.Net.HttpListenerRequest request)
+        {
+            using (var ms = new System.IO.MemoryStream())
+            {
+                request.InputStream.CopyTo(ms);
+                return ms.ToArray();
+            }
+        }
+    }
+}
