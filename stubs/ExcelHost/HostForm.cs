@@ -16,7 +16,7 @@ namespace ExcelHost
         private const int ShownRows = 200, ShownCols = 30;
         private readonly AddInLoader _loader;
         private readonly Excel.Application _excel;
-        private readonly TabControl _ribbon = new TabControl { Dock = DockStyle.Top, Height = 130 };
+        private readonly TabControl _ribbon = new TabControl { Dock = DockStyle.Top, Height = 236 };
         private readonly TextBox _nameBox = new TextBox { Width = 90, ReadOnly = true };
         private readonly TextBox _formula = new TextBox { Dock = DockStyle.Fill };
         private readonly DataGridView _grid = new DataGridView();
@@ -30,7 +30,7 @@ namespace ExcelHost
             _loader = loader;
             _excel = loader.Excel;
             Text = "Excel (stand-in) - " + _excel.ActiveWorkbook?.Name;
-            Size = new Size(1200, 800);
+            Size = new Size(1400, 900);
             KeyPreview = true;
 
             var bar = new Panel { Dock = DockStyle.Top, Height = 26 };
@@ -94,7 +94,7 @@ namespace ExcelHost
             foreach (XElement tab in XElement.Parse(_loader.RibbonXml).Descendants(ns + "tab"))
             {
                 var page = new TabPage(Label(tab));
-                var groups = new FlowLayoutPanel { Dock = DockStyle.Fill, WrapContents = false, AutoScroll = true };
+                var groups = new FlowLayoutPanel { Dock = DockStyle.Fill, WrapContents = true, AutoScroll = true };
                 foreach (XElement group in tab.Elements(ns + "group"))
                 {
                     if (!IsShown(group)) continue;
@@ -113,7 +113,7 @@ namespace ExcelHost
         private Button MakeButton(XElement ctl)
         {
             var control = Control(ctl);
-            var b = new Button { Text = Label(ctl), Width = 84, Height = 70, TextImageRelation = TextImageRelation.ImageAboveText, Name = control.Id };
+            var b = new Button { Text = Label(ctl), Width = 78, Height = 66, TextImageRelation = TextImageRelation.ImageAboveText, Name = control.Id };
             string getImage = (string)ctl.Attribute("getImage");
             if (getImage != null) Guard(() => b.Image = _loader.Call(getImage, control) as Image);
             string getEnabled = (string)ctl.Attribute("getEnabled");
