@@ -4,6 +4,7 @@ using System.IO;
 using System.Reflection;
 using System.Runtime.InteropServices;
 using FenlaLor.Fonctions.MainTools;
+using FenlaLor.Fonctions.Tva;
 using FenlaLor.Interfaces;
 using FenlaLor.Services;
 using Office = Microsoft.Office.Core;
@@ -53,6 +54,37 @@ namespace FenlaLor
         // qu'OnAction se compile sans charger WPF.
         private static void ShowFichiersLies() => new FichiersLiesWindow().ShowDialog();
 
+        // Récap TVA : fenêtre WPF (choix des PDF, extraction, feuille « Récap TVA »), créée ici pour
+        // la même raison ; une seule à la fois. Son issue est rapportée une fois fermée.
+        private static void ShowTvaRecap()
+        {
+            if (TvaRecapWindow.IsRunning)
+            {
+                using (var info = new EndingForm(Tr.Get("Msg.TvaRecap.title"), Tr.Get("Msg.TvaRecap.running"), EndingKind.Info))
+                    info.ShowDialog();
+                return;
+            }
+            var w = new TvaRecapWindow();
+            w.ShowDialog();
+            ReportTvaRecap(w.Result, w.UserCanceled, w.WriteError, w.AuthError, w.TotalSelected);
+        }
+
+        /// <summary>Bilan du récap TVA : rien après une annulation, sinon erreur de session ou d'écriture, ou décompte des déclarations écrites et des échecs.</summary>
+        internal static void ReportTvaRecap(TvaRunResult result, bool userCanceled, string writeError, string authError, int totalSelected)
+        {
+            if (userCanceled) return;
+            string message;
+            EndingKind kind;
+            if (authError != null) { message = authError; kind = EndingKind.Error; }
+            else if (writeError != null) { message = Tr.Get("Msg.TvaRecap.writeError", writeError); kind = EndingKind.Error; }
+            else if (result.OkCount == 0) { message = Tr.Get("Msg.TvaRecap.noneRead"); kind = EndingKind.Error; }
+            else { message = Tr.Get("Msg.TvaRecap.done", result.OkCount, totalSelected); kind = result.FailedCount > 0 ? EndingKind.Warning : EndingKind.Success; }
+            if (authError == null && !string.IsNullOrWhiteSpace(result?.Errors))
+                message += "\n\n" + Tr.Get("Msg.TvaRecap.failures") + "\n" + result.Errors.TrimEnd();
+            using (var form = new EndingForm(Tr.Get("Msg.TvaRecap.title"), message, kind))
+                form.ShowDialog();
+        }
+
         public void OnAction(Office.IRibbonControl control)
         {
             switch (control.Id)
@@ -70,6 +102,7 @@ namespace FenlaLor
                 case "BtnAudit": new ExcelFunctions().AuditFormule(); break;
                 case "BtnMagicNumbers": new ExcelFunctions().DetectMagicNumbers(); break;
                 case "BtnFichiersLies": ShowFichiersLies(); break;
+                case "BtnTvaRecap": ShowTvaRecap(); break;
                 // Volets d'aide : leurs vues WPF sont créées par ThisAddIn, hors d'OnAction.
                 case "BtnHelp": Globals.ThisAddIn.ShowHelpPane(); break;
                 case "BtnAideAudit": Globals.ThisAddIn.ShowAideAuditPane(); break;

@@ -29,7 +29,7 @@ namespace FenlaLor.Services
 
             return new System.Net.Http.HttpClient
             {
-                BaseAddress = new Uri("https://functions.example"),
+                BaseAddress = new Uri(Environment.GetEnvironmentVariable("FENLALOR_SERVER_URL") ?? "https://functions.example"),
                 Timeout = TimeSpan.FromMinutes(2)
             };
         }
@@ -212,8 +212,8 @@ namespace FenlaLor.Services
                     string s = ((string)tok ?? string.Empty)
                         .Trim()
                         .Replace(" ", string.Empty)
-                        .Replace(" ", string.Empty)
-                        .Replace(" ", string.Empty)
+                        .Replace("\u00A0", string.Empty)
+                        .Replace("\u202F", string.Empty)
                         .Replace(",", ".");
                     // A string made only of spaces yields 0 instead of a parse failure.
                     if (string.IsNullOrEmpty(s)) return 0m;

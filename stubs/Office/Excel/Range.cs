@@ -199,7 +199,7 @@ namespace Microsoft.Office.Interop.Excel
             Sheet.Touch();
         }
 
-        public object Clear() { foreach (var p in Positions()) Sheet.Remove(p.r, p.c); Sheet.Touch(); return true; }
+        public object Clear() { foreach (var p in Sheet.Keys.Where(k => AreaList.Any(a => k.r >= a.R1 && k.r <= a.R2 && k.c >= a.C1 && k.c <= a.C2)).ToList()) Sheet.Remove(p.r, p.c); Sheet.Touch(); return true; }
         public object ClearContents() { foreach (var p in Positions()) { var c = Sheet.Peek(p.r, p.c); if (c != null) { c.Value = null; c.Formula = null; } } Sheet.Touch(); return true; }
         public object ClearFormats() { foreach (var p in Positions()) Sheet.Peek(p.r, p.c)?.ResetFormats(); return true; }
 
@@ -210,6 +210,8 @@ namespace Microsoft.Office.Interop.Excel
         internal IEnumerable<Cell> TouchCells() => Positions().Select(p => Sheet.At(p.r, p.c)).ToList();
         internal Cell FirstCell => Sheet.Peek(First.R1, First.C1) ?? Cell.Blank;
 
+        /// <summary>No column widths or row heights are kept: nothing to fit.</summary>
+        public object AutoFit() => true;
         public object Select() { Sheet.Application.SetSelection(this); return true; }
         public object Activate() { Sheet.Application.SetSelection(this); return true; }
 

@@ -69,6 +69,7 @@ namespace Microsoft.Office.Interop.Excel
             return cell;
         }
         internal void Remove(int r, int c) => _cells.Remove((r, c));
+        internal IEnumerable<(int r, int c)> Keys => _cells.Keys;
         internal void Touch() => Application?.RaiseSheetChange(this);
 
         // ---- A1 addresses ----
