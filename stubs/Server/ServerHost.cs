@@ -32,6 +32,7 @@ namespace Server
         {
             var server = new ServerHost(port, updatesDir);
             LicensingRoutes.Map(server);
+            TvaRoutes.Map(server);
             server._listener.Start();
             new Thread(server.Listen) { IsBackground = true, Name = "ServerHost" }.Start();
             return server;
