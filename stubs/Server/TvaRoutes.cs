@@ -4,12 +4,9 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
-using System.IO;
 using System.Linq;
 using System.Text;
 using System.Text.RegularExpressions;
-using UglyToad.PdfPig;
-using UglyToad.PdfPig.DocumentLayoutAnalysis.TextExtractor;
 
 namespace Server
 {
@@ -41,20 +38,15 @@ namespace Server
 
         public static void Map(ServerHost server)
         {
-            server.Map("POST", "/api/v1/ai-tva-extract", ctx =>
-            {
-                byte[] pdf;
-                using (var ms = new MemoryStream()) { ctx.Request.InputStream.CopyTo(ms); pdf = ms.ToArray(); }
-                ServerHost.Json(ctx.Response, 200, Extract(pdf));
-            });
+            server.Map("POST", "/api/v1/ai-tva-extract", ctx => ServerHost.Json(ctx.Response, 200, Extract(PdfText.Body(ctx.Request))));
         }
 
         /// <summary>The declaration's fields read from the PDF's text: amounts as written, absent when not found.</summary>
         public static Dictionary<string, object> Extract(byte[] pdf)
         {
-            List<string> lines;
-            using (var doc = PdfDocument.Open(pdf))
-                lines = doc.GetPages().SelectMany(p => ContentOrderTextExtractor.GetText(p).Split('\n')).Select(Plain).ToList();
+            // Lines of the text layer: the words of one page at one height, left to right.
+            List<string> lines = PdfText.Read(pdf).SelectMany(p => p.words.GroupBy(w => Math.Round(w.Y, 2)).OrderBy(g => g.Key))
+                .Select(g => Plain(string.Join(" ", g.OrderBy(w => w.X).Select(w => w.Text)))).ToList();
 
             var answer = new Dictionary<string, object>();
             Match period = lines.Select(l => PeriodRx.Match(l)).FirstOrDefault(m => m.Success);
