@@ -44,9 +44,17 @@ namespace Server
         /// <summary>The declaration's fields read from the PDF's text: amounts as written, absent when not found.</summary>
         public static Dictionary<string, object> Extract(byte[] pdf)
         {
-            // Lines of the text layer: the words of one page at one height, left to right.
-            List<string> lines = PdfText.Read(pdf).SelectMany(p => p.words.GroupBy(w => Math.Round(w.Y, 2)).OrderBy(g => g.Key))
-                .Select(g => Plain(string.Join(" ", g.OrderBy(w => w.X).Select(w => w.Text)))).ToList();
+            // Lines of the text layer: from top to bottom, a word less than half its height below the line's
+            // first word belongs to that line; words left to right.
+            var words = new List<List<PdfWord>>();
+            foreach (var page in PdfText.Read(pdf))
+                foreach (PdfWord w in page.words.OrderBy(w => w.Y))
+                {
+                    List<PdfWord> last = words.LastOrDefault();
+                    if (last != null && last[0].Page == w.Page && w.Y - last[0].Y < w.H / 2) last.Add(w);
+                    else words.Add(new List<PdfWord> { w });
+                }
+            List<string> lines = words.Select(l => Plain(string.Join(" ", l.OrderBy(w => w.X).Select(w => w.Text)))).ToList();
 
             var answer = new Dictionary<string, object>();
             Match period = lines.Select(l => PeriodRx.Match(l)).FirstOrDefault(m => m.Success);
