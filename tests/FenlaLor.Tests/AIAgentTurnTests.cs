@@ -13,12 +13,6 @@ namespace FenlaLor.Tests
     /// <summary>A turn of the assistant sent from its pane, against the model stand-in of the server.</summary>
     public class AIAgentTurnTests
     {
-        private static void Run(Task t)
-        {
-            while (!t.IsCompleted) System.Windows.Forms.Application.DoEvents();
-            t.GetAwaiter().GetResult();
-        }
-
         [Fact]
         public void ATurnRunsTheReadToolsItAsksForAndEndsWithTheirResults()
         {
@@ -28,7 +22,7 @@ namespace FenlaLor.Tests
             SessionState.Set(new SessionData { Token = "jeton", ExpiresAt = DateTime.UtcNow.AddHours(1) });
             try
             {
-                Run(pane.SendAsync("Lis ceci\nread_range {\"sheet\":\"" + ws.Name + "\",\"range\":\"A1:B2\"}\nsearch_workbook {\"query\":\"assurance\"}"));
+                TestHost.Pump(() => pane.SendAsync("Lis ceci\nread_range {\"sheet\":\"" + ws.Name + "\",\"range\":\"A1:B2\"}\nsearch_workbook {\"query\":\"assurance\"}"));
             }
             finally { SessionState.Clear(); }
 
@@ -47,7 +41,7 @@ namespace FenlaLor.Tests
             TestHost.Start();
             AIAssistantTaskPaneHost pane = Globals.ThisAddIn.ShowAIAssistant();
             SessionState.Clear();
-            Run(pane.SendAsync("Bonjour"));
+            TestHost.Pump(() => pane.SendAsync("Bonjour"));
             Assert.EndsWith(Tr.Get("Pane.AI.loginRequired") + "\n", pane.Transcript.Replace("\r", ""));
         }
 
@@ -65,7 +59,7 @@ namespace FenlaLor.Tests
             SessionState.Set(new SessionData { Token = "jeton", ExpiresAt = DateTime.UtcNow.AddHours(1) });
             try
             {
-                Assert.Null(service.RunTurnAsync("Bonjour", default).GetAwaiter().GetResult());
+                Assert.Null(TestHost.Pump(() => service.RunTurnAsync("Bonjour", default)));
             }
             finally
             {

@@ -32,9 +32,7 @@ namespace FenlaLor.Tests
                 Assert.Contains(d.Shown, s => s.StartsWith(Tr.Get("Dlg.Login.title")));
             }
             var form = new LoginForm { Code = code };
-            Task<bool> login = form.SubmitAsync();
-            while (!login.IsCompleted) Application.DoEvents(); // its end runs on the form's thread
-            Assert.False(login.Result);
+            Assert.False(TestHost.Pump(form.SubmitAsync)); // its end runs on the form's thread
             Assert.Contains(message, form.Error);
             Assert.False(SessionState.IsLoggedIn);
             Assert.True((bool)Call("GetVisible", "BtnLogin"));

@@ -28,7 +28,7 @@ namespace FenlaLor.Tests
             var vm = NewBook();
             string path = TestPdf.File("facture.pdf", new[] { "Facture 42", "Total 1250,50" });
 
-            ImportResult r = vm.ImporterFichiersAsync(new[] { path }, null, CancellationToken.None).GetAwaiter().GetResult();
+            ImportResult r = TestHost.Pump(() => vm.ImporterFichiersAsync(new[] { path }, null, CancellationToken.None));
 
             Assert.Equal(1, r.Ok);
             Assert.Equal(1, r.OcrOk);
@@ -52,11 +52,11 @@ namespace FenlaLor.Tests
             Dossier racine = vm.Dossiers.Single();
             Dossier dossier = racine.SousDossiers.Single();
             vm.SelectionnerDossier(dossier);
-            vm.ImporterFichiersAsync(new[] { a }, null, CancellationToken.None).GetAwaiter().GetResult();
+            TestHost.Pump(() => vm.ImporterFichiersAsync(new[] { a }, null, CancellationToken.None));
             Assert.Equal("a.pdf", vm.Fichiers.Single().Nom);
 
             vm.SelectionnerDossier(vm.Dossiers.Single());
-            vm.ImporterFichiersAsync(new[] { b }, null, CancellationToken.None).GetAwaiter().GetResult();
+            TestHost.Pump(() => vm.ImporterFichiersAsync(new[] { b }, null, CancellationToken.None));
             Assert.Equal(2, vm.Fichiers.Count);            // the root lists every file
             vm.Filtrer("b.");
             FichierLie fb = vm.Fichiers.Single();
@@ -118,7 +118,7 @@ namespace FenlaLor.Tests
             string path = TestPdf.File("scan.pdf", new[] { "Releve 2026" }, new string[0]);
             SessionState.Set(new SessionData { Token = "jeton", ExpiresAt = DateTime.UtcNow.AddHours(1) });
             ImportResult r;
-            try { r = vm.ImporterFichiersAsync(new[] { path }, null, CancellationToken.None).GetAwaiter().GetResult(); }
+            try { r = TestHost.Pump(() => vm.ImporterFichiersAsync(new[] { path }, null, CancellationToken.None)); }
             finally { SessionState.Clear(); }
 
             Assert.Equal(1, r.OcrOk);
@@ -129,7 +129,7 @@ namespace FenlaLor.Tests
             Assert.Empty(pages[1].Words);
 
             // Without a session the import keeps the file and reports the OCR failure.
-            r = vm.ImporterFichiersAsync(new[] { TestPdf.File("scan2.pdf", new[] { "Autre" }, new string[0]) }, null, CancellationToken.None).GetAwaiter().GetResult();
+            r = TestHost.Pump(() => vm.ImporterFichiersAsync(new[] { TestPdf.File("scan2.pdf", new[] { "Autre" }, new string[0]) }, null, CancellationToken.None));
             Assert.Equal(new[] { 1, 0, 1 }, new[] { r.Ok, r.OcrOk, r.OcrFailed });
             Assert.Contains("Session non authentifiée.", r.Errors);
         }

@@ -32,7 +32,7 @@ namespace FenlaLor.Tests
             TestHost.Excel.Workbooks.Add();
             var vm = new FichiersLiesViewModel();
             vm.Charger();
-            vm.ImporterFichiersAsync(new[] { TestPdf.File("apercu.pdf", lines) }, null, CancellationToken.None).GetAwaiter().GetResult();
+            TestHost.Pump(() => vm.ImporterFichiersAsync(new[] { TestPdf.File("apercu.pdf", lines) }, null, CancellationToken.None));
             Click("BtnPdfPreview");
             return (Excel.Worksheet)TestHost.Excel.ActiveSheet;
         }
@@ -76,7 +76,7 @@ namespace FenlaLor.Tests
             Book("Facture 42");
             var vm = new FichiersLiesViewModel();
             vm.Charger();
-            vm.ImporterFichiersAsync(new[] { TestPdf.File("autre.pdf", new[] { "Avoir 7" }) }, null, CancellationToken.None).GetAwaiter().GetResult();
+            TestHost.Pump(() => vm.ImporterFichiersAsync(new[] { TestPdf.File("autre.pdf", new[] { "Avoir 7" }) }, null, CancellationToken.None));
             Host.ReloadList();
             string pdfId = new PdfEmbedService().ListPdfs().Single(p => p.FileName == "autre.pdf").Id;
             Host.ShowPdf(pdfId);                 // the second of the list

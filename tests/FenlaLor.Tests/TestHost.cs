@@ -1,5 +1,7 @@
 using System;
 using System.IO;
+using System.Threading;
+using System.Threading.Tasks;
 using System.Net;
 using System.Net.Sockets;
 using System.Runtime.CompilerServices;
@@ -68,6 +70,40 @@ namespace FenlaLor.Tests
         }
 
         public static Excel.Application Excel => Start().Excel;
+
+        /// <summary>
+        /// Runs an async call of the add-in's UI code to its end on this thread, as the UI thread would: its
+        /// continuations are queued and run here between WinForms message pumps (a minute at most, so a lost one
+        /// fails the test instead of hanging the run).
+        /// </summary>
+        public static T Pump<T>(Func<Task<T>> start)
+        {
+            var previous = SynchronizationContext.Current;
+            var context = new QueueContext();
+            SynchronizationContext.SetSynchronizationContext(context);
+            try
+            {
+                Task<T> t = start();
+                var deadline = DateTime.UtcNow.AddMinutes(1);
+                while (!t.IsCompleted)
+                {
+                    if (DateTime.UtcNow > deadline) throw new TimeoutException("La tâche ne s'est pas terminée.");
+                    while (context.Queue.TryDequeue(out var work)) work.Item1(work.Item2);
+                    System.Windows.Forms.Application.DoEvents();
+                    Thread.Sleep(1);
+                }
+                return t.GetAwaiter().GetResult();
+            }
+            finally { SynchronizationContext.SetSynchronizationContext(previous); }
+        }
+
+        private sealed class QueueContext : SynchronizationContext
+        {
+            public readonly System.Collections.Concurrent.ConcurrentQueue<(SendOrPostCallback, object)> Queue = new System.Collections.Concurrent.ConcurrentQueue<(SendOrPostCallback, object)>();
+            public override void Post(SendOrPostCallback d, object state) => Queue.Enqueue((d, state));
+        }
+
+        public static void Pump(Func<Task> start) => Pump(async () => { await start(); return true; });
 
         /// <summary>A fresh sheet holding the given rows (strings starting with "=" are formulas), made active.</summary>
         public static Excel.Worksheet NewSheet(params object[][] rows)
