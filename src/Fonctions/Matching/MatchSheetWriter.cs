@@ -262,7 +262,10 @@ namespace FenlaLor.Fonctions.Matching
                     if (kv.Value.Count == 0) continue;
                     try
                     {
-                        pdfService.SaveClips(kv.Key, kv.Value);
+                        // Les clips déjà enregistrés pour ce PDF (extraction, découpes) sont gardés.
+                        var existing = pdfService.GetClips(kv.Key);
+                        existing.AddRange(kv.Value);
+                        pdfService.SaveClips(kv.Key, existing);
                         result.LinkCount += kv.Value.Count;
                     }
                     catch (Exception ex)

@@ -39,6 +39,8 @@ namespace Microsoft.Office.Interop.Excel
         public dynamic CutCopyMode { get; set; } = 0;
         public dynamic StatusBar { get; set; } = false;
         public string UserName { get; set; } = Environment.UserName;
+        /// <summary>Nothing is calculated in the stand-in.</summary>
+        public void CalculateFull() { }
         public string DecimalSeparator => System.Globalization.CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator;
 
         /// <summary>Set by the host while a cell is being edited: Excel then refuses writes to most properties.</summary>

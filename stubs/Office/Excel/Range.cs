@@ -210,6 +210,8 @@ namespace Microsoft.Office.Interop.Excel
         internal IEnumerable<Cell> TouchCells() => Positions().Select(p => Sheet.At(p.r, p.c)).ToList();
         internal Cell FirstCell => Sheet.Peek(First.R1, First.C1) ?? Cell.Blank;
 
+        /// <summary>No column widths or row heights are kept: nothing to fit.</summary>
+        public object AutoFit() => true;
         public object Select() { Sheet.Application.SetSelection(this); return true; }
         public object Activate() { Sheet.Application.SetSelection(this); return true; }
 
