@@ -3,6 +3,7 @@ using System.Drawing;
 using System.IO;
 using System.Reflection;
 using System.Runtime.InteropServices;
+using FenlaLor.Fonctions.Invoice;
 using FenlaLor.Fonctions.MainTools;
 using FenlaLor.Interfaces;
 using FenlaLor.Services;
@@ -69,6 +70,9 @@ namespace FenlaLor
                 case "BtnSumUp": new ExcelFunctions().RunSumUp(); break;
                 case "BtnAudit": new ExcelFunctions().AuditFormule(); break;
                 case "BtnMagicNumbers": new ExcelFunctions().DetectMagicNumbers(); break;
+                // Factures : choix des fichiers, puis extraction ou rapprochement de la sélection.
+                case "BtnInvoiceExtract": InvoiceRunner.ExtractFromPicker(); break;
+                case "BtnInvoiceMatch": InvoiceRunner.MatchFromPicker(); break;
                 case "BtnFichiersLies": ShowFichiersLies(); break;
                 // Volets d'aide : leurs vues WPF sont créées par ThisAddIn, hors d'OnAction.
                 case "BtnHelp": Globals.ThisAddIn.ShowHelpPane(); break;
