@@ -1,5 +1,8 @@
 using System;
 using System.Linq;
+using System.Threading;
+using FenlaLor.Fonctions.Pdf;
+using FenlaLor.Models;
 using System.Windows.Forms;
 using FenlaLor.Fonctions.Invoice;
 using FenlaLor.Fonctions.Matching;
@@ -12,6 +15,101 @@ namespace FenlaLor.Tests
     /// <summary>Invoice extraction into a sheet and the matching of a ledger sample, as the two ribbon buttons run them once the files are picked.</summary>
     public class InvoiceTests
     {
+        /// <summary>A one-page invoice PDF with labelled fields, as the extraction stand-in reads them.</summary>
+        private static string Invoice(string file, string vendor, string number, string date, string total, params string[] more)
+            => TestPdf.File(file, new[] { "Fournisseur : " + vendor, "Facture No " + number, "Date : " + date }.Concat(more).Concat(new[] { "Total TTC : " + total }).ToArray());
+
+        /// <summary>A new workbook and a session set as a login would set it.</summary>
+        private static void SignedInBook()
+        {
+            TestHost.Start();
+            TestHost.Excel.Workbooks.Add();
+            SessionState.Set(new SessionData { Token = "jeton", ExpiresAt = DateTime.UtcNow.AddHours(1) });
+        }
+
+        [Fact]
+        public void ExtractionWritesOneRowPerInvoiceWithCellsLinkedToThePdf()
+        {
+            SignedInBook();
+            string a = Invoice("fa.pdf", "ACME SARL", "F-001", "14/03/2025", "1 200,00", "Total HT : 1 000,00", "TVA : 200,00");
+            string b = Invoice("fb.pdf", "Beta", "F-002", "20/03/2025", "450,50");
+            string none = TestPdf.File("lettre.pdf", new[] { "Bonjour" });
+            InvoiceWriteResult w;
+            using (var d = Dialogs.Answer(DialogResult.OK, DialogResult.OK))   // columns by default, then the summary
+            {
+                w = InvoiceRunner.Extract(new[] { a, b, none });
+                Assert.Contains(d.Shown, s => s.Contains(Tr.Get("Invoice.Run.summary", 2, "Factures", 1)));
+            }
+            SessionState.Clear();
+
+            Excel.Worksheet ws = TestHost.Excel.ActiveSheet;
+            Assert.Equal("Factures", ws.Name);
+            object[,] v = ws.Range["A1:I4"].Value2;
+            Assert.Equal(new object[] { "Fichier", "Nom du fournisseur", "N° TVA fournisseur", "N° de facture", "Date de facture", "Total HT", "Total TVA", "Total TTC", "Statut" },
+                Enumerable.Range(1, 9).Select(c => v[1, c]));
+            Assert.Equal(new object[] { "fa.pdf", "ACME SARL", null, "F-001", new DateTime(2025, 3, 14).ToOADate(), 1000d, 200d, 1200d, "OK" },
+                Enumerable.Range(1, 9).Select(c => v[2, c]));
+            Assert.Equal(new object[] { "lettre.pdf", Tr.Get("Invoice.Run.noInvoice") }, new[] { v[4, 1], v[4, 9] });
+
+            // Each value found on a PDF is a clip of its zone, anchored on its cell.
+            Assert.Equal(2, w.EmbeddedPdfCount);
+            Assert.Equal(10, w.ClipCount);
+            var service = new PdfEmbedService();
+            PdfClip total = service.ListPdfs().SelectMany(p => service.GetClips(p.Id)).Single(c => c.CellAddress == "$H$2");
+            Assert.Equal(1, total.PageIndex);
+            Assert.InRange(total.YIn, 2.2, 2.35);   // the 6th line, its top about 163 points under the top of the page
+            Assert.Equal(10, TestHost.Excel.ActiveWorkbook.Names.Count);
+        }
+
+        [Fact]
+        public void MatchingWritesStatusDocumentAndScoreAndCtrlZUndoesIt()
+        {
+            SignedInBook();
+            string[] files =
+            {
+                Invoice("ma.pdf", "ACME SARL", "F-001", "14/03/2025", "1 200,00"),
+                Invoice("mb.pdf", "Beta", "F-002", "20/03/2025", "450,50"),
+                Invoice("mc.pdf", "Beta", "F-003", "20/03/2025", "450,50"),
+                Invoice("md.pdf", "Delta", "F-004", "25/03/2025", "780,00"),
+            };
+            Excel.Worksheet ws = TestHost.NewSheet(
+                new object[] { "N° pièce", "Date", "Fournisseur", "Montant TTC" },
+                new object[] { "F-001", "14/03/2025", "ACME", "1 200,00" },   // exact
+                new object[] { null, "20/03/2025", "Beta", "450,50" },        // two invoices fit
+                new object[] { "F-999", "01/01/2025", "Zeta", "99" },         // missing
+                new object[] { null, "25/03/2025", null, "780" });            // by amount and date
+            ws.Range["A1:D5"].Select();
+
+            MatchWriteResult w;
+            using (Dialogs.Answer(DialogResult.OK))
+                w = InvoiceRunner.Match(files);
+            SessionState.Clear();
+
+            Assert.Null(w.Error);
+            object[,] v = ws.Range["E1:G5"].Value2;
+            Assert.Equal(new object[] { "Statut", "Apparié", "À vérifier", "Non trouvé", "Apparié" }, Enumerable.Range(1, 5).Select(r => v[r, 1]));
+            Assert.Equal(new object[] { "Document rapproché", "ma.pdf", "mb.pdf", null, "md.pdf" }, Enumerable.Range(1, 5).Select(r => v[r, 2]));
+            Assert.Equal(new object[] { "Score", 1d, 1d, null, 1d }, Enumerable.Range(1, 5).Select(r => v[r, 3]));
+            Assert.Equal(3, w.LinkCount);
+            Assert.Equal(3, TestHost.Excel.ActiveWorkbook.Names.Count);
+
+            Excel.Application excel = TestHost.Excel;
+            Assert.True((bool)excel.Run(excel.UndoProcedure));
+            Assert.All(ws.Range["E1:G5"].Cells.Cast<Excel.Range>(), c => Assert.Null(c.Value2));
+            Assert.Equal(0, excel.ActiveWorkbook.Names.Count);
+        }
+
+        [Theory]
+        [InlineData(0, "jeton", "empty")]
+        [InlineData(10, null, "no_session")]
+        [InlineData(10, "jeton", "http_400")]   // not a PDF: the stand-in cannot read it
+        public void ClientErrorPaths(int size, string token, string code)
+        {
+            var r = InvoiceExtractionClient.ExtractAsync(new byte[size], "application/pdf", "x.pdf", token, CancellationToken.None).GetAwaiter().GetResult();
+            Assert.False(r.Success);
+            Assert.Equal(code, r.ErrorCode);
+        }
+
         [Fact]
         public void AutoDetectAndBuildRowsReadFrenchHeadersAndAmounts()
         {
