@@ -54,6 +54,12 @@ namespace FenlaLor
         // qu'OnAction se compile sans charger WPF.
         private static void ShowFichiersLies() => new FichiersLiesWindow().ShowDialog();
 
+        /// <summary>Connexion sans session, Déconnexion avec une session en cours.</summary>
+        public bool GetVisible(Office.IRibbonControl control)
+        {
+            return (control.Id == "BtnLogout") == SessionState.IsLoggedIn;
+        }
+
         public void OnAction(Office.IRibbonControl control)
         {
             switch (control.Id)
@@ -77,6 +83,18 @@ namespace FenlaLor
                 // Volets d'aide : leurs vues WPF sont créées par ThisAddIn, hors d'OnAction.
                 case "BtnHelp": Globals.ThisAddIn.ShowHelpPane(); break;
                 case "BtnAideAudit": Globals.ThisAddIn.ShowAideAuditPane(); break;
+                case "BtnShortcutManager": new ShortcutManagerForm().Show(); break;
+                case "BtnShortcutIndex": new ShortcutIndexForm().Show(); break;
+                // Aperçu des PDF et clips : le volet est ouvert si besoin, le mode de clip armé dans son viewer.
+                case "BtnPdfPreview": Globals.ThisAddIn.ShowPdfPreview(); break;
+                case "BtnTextClip": Globals.ThisAddIn.ShowPdfPane().ActivateTextClipMode(); break;
+                case "BtnSumClip": Globals.ThisAddIn.ShowPdfPane().ActivateSumClipMode(); break;
+                case "BtnTableClip": Globals.ThisAddIn.ShowPdfPane().ActivateTableClipMode(); break;
+                case "BtnDeleteClip": Globals.ThisAddIn.DeleteActiveCellClip(); break;
+                case "BtnAIAssistant": Globals.ThisAddIn.ShowAIAssistant(); break;
+                case "BtnLogin": using (var f = new LoginForm()) f.ShowDialog(); break;
+                case "BtnLogout": SessionState.Clear(); SessionStore.Clear(); break;
+                case "BtnSettings": using (var f = new SettingsForm()) f.ShowDialog(); break;
                 default:
                     Logger.Warn("Ribbon.OnAction: bouton inconnu " + control.Id);
                     break;

@@ -1,5 +1,5 @@
 // Stand-in of Excel's Application: workbooks, selection, calculation flags, OnKey/OnUndo bindings,
-// macros (Run) and the sheet events. The host stand-in (stubs/ExcelHost) drives it; no COM.
+// macros (Run), the sheet events and the active window. The host stand-in (stubs/ExcelHost) drives it; no COM.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -57,6 +57,7 @@ namespace Microsoft.Office.Interop.Excel
         public Sheets Worksheets => ActiveWorkbookRef?.Sheets;
         public Sheets Sheets => ActiveWorkbookRef?.Sheets;
         public dynamic Selection => _selection;
+        public Window ActiveWindow => ActiveWorkbookRef == null ? null : new Window();
         public Range ActiveCell => _selection == null ? null : new Range(_selection.Sheet, _selection.Row, _selection.Column, _selection.Row, _selection.Column);
         public Range Cells => (ActiveWorkbookRef?.ActiveSheetRef)?.Cells;
         public Indexer<Range> Range => new Indexer<Range>(a => get_Range(a[0], a[1]));
@@ -125,6 +126,10 @@ namespace Microsoft.Office.Interop.Excel
             throw new InvalidOperationException("Impossible d'exécuter la macro '" + Macro + "'.");
         }
 
+        /// <summary>"Trust access to the VBA project object model" (off by default, as in Excel).</summary>
+        public bool VbaProjectAccessTrusted { get; set; }
+        public Microsoft.Vbe.Interop.VBE VBE => new Microsoft.Vbe.Interop.VBE(this);
+        public Microsoft.Office.Core.CommandBars CommandBars { get; } = new Microsoft.Office.Core.CommandBars();
         public Microsoft.Office.Core.COMAddIns COMAddIns { get; } = new Microsoft.Office.Core.COMAddIns();
 
         // ---- events ----
@@ -140,5 +145,11 @@ namespace Microsoft.Office.Interop.Excel
         public bool RaiseWorkbookBeforeClose(Workbook wb) { bool cancel = false; WorkbookBeforeClose?.Invoke(wb, ref cancel); return cancel; }
 
         public void Quit() { }
+    }
+
+    /// <summary>A workbook window: Activate gives it the keyboard, which holds no state in memory.</summary>
+    public class Window
+    {
+        public dynamic Activate() => true;
     }
 }
