@@ -59,7 +59,7 @@ namespace FenlaLor.Services
             // The 90-second timeout covers the whole exchange, including reading the reply body.
             return new HttpClient
             {
-                BaseAddress = new Uri("https://licensing-functions.example"),
+                BaseAddress = new Uri(Environment.GetEnvironmentVariable("FENLALOR_SERVER_URL") ?? "https://licensing-functions.example"),
                 Timeout = TimeSpan.FromSeconds(90)
             };
         }

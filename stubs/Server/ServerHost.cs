@@ -34,6 +34,7 @@ namespace Server
             LicensingRoutes.Map(server);
             OcrRoutes.Map(server);
             AgentRoutes.Map(server);
+            InvoiceRoutes.Map(server);
             server._listener.Start();
             new Thread(server.Listen) { IsBackground = true, Name = "ServerHost" }.Start();
             return server;
