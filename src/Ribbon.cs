@@ -3,6 +3,7 @@ using System.Drawing;
 using System.IO;
 using System.Reflection;
 using System.Runtime.InteropServices;
+using FenlaLor.Fonctions.Invoice;
 using FenlaLor.Fonctions.MainTools;
 using FenlaLor.Fonctions.Tva;
 using FenlaLor.Interfaces;
@@ -107,6 +108,9 @@ namespace FenlaLor
                 case "BtnSumUp": new ExcelFunctions().RunSumUp(); break;
                 case "BtnAudit": new ExcelFunctions().AuditFormule(); break;
                 case "BtnMagicNumbers": new ExcelFunctions().DetectMagicNumbers(); break;
+                // Factures : choix des fichiers, puis extraction ou rapprochement de la sélection.
+                case "BtnInvoiceExtract": InvoiceRunner.ExtractFromPicker(); break;
+                case "BtnInvoiceMatch": InvoiceRunner.MatchFromPicker(); break;
                 case "BtnFichiersLies": ShowFichiersLies(); break;
                 case "BtnTvaRecap": ShowTvaRecap(); break;
                 // Volets d'aide : leurs vues WPF sont créées par ThisAddIn, hors d'OnAction.

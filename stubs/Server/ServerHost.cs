@@ -35,6 +35,7 @@ namespace Server
             OcrRoutes.Map(server);
             AgentRoutes.Map(server);
             TvaRoutes.Map(server);
+            InvoiceRoutes.Map(server);
             server._listener.Start();
             new Thread(server.Listen) { IsBackground = true, Name = "ServerHost" }.Start();
             return server;
