@@ -4,17 +4,18 @@ using Xunit;
 
 namespace FenlaLor.Tests
 {
-    /// <summary>The help panes' ribbon buttons. WPF does not load under Mono: the click reaches the pane's host,
-    /// whose ElementHost fails to load, and the host reports the callback's exception.</summary>
+    /// <summary>The ribbon buttons of WPF windows and panes. WPF does not load under Mono: the click reaches the
+    /// window or the pane's host, which fails to load, and the host reports the callback's exception.</summary>
     public class HelpPaneTests
     {
         [Theory]
-        [InlineData("BtnHelp")]
-        [InlineData("BtnAideAudit")]
-        public void ButtonReachesItsPaneHost(string id)
+        [InlineData("BtnHelp", "WindowsFormsIntegration")]
+        [InlineData("BtnAideAudit", "WindowsFormsIntegration")]
+        [InlineData("BtnFichiersLies", "PresentationFramework")]
+        public void ButtonReachesItsWpfWindowOrPane(string id, string wpfAssembly)
         {
             var ex = Assert.ThrowsAny<Exception>(() => TestHost.Start().Call("OnAction", new HostRibbonControl(id, null, null)));
-            Assert.Contains("WindowsFormsIntegration", ex.Message);
+            Assert.Contains(wpfAssembly, ex.Message);
         }
     }
 }
