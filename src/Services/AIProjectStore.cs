@@ -7,14 +7,14 @@ namespace FenlaLor.Services
 {
     /// <summary>
     /// Mémoire des projets de l'assistant : un fichier texte par projet dans
-    /// %LOCALAPPDATA%\Lanbevan-ExcelAddIn\projects, écrit par l'outil update_project_memory et relu
+    /// %LOCALAPPDATA%\FenlaLor\projects, écrit par l'outil update_project_memory et relu
     /// à chaque tour (projectMemory).
     /// </summary>
     public static class AIProjectStore
     {
         private static string Dir => Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
-            "Lanbevan-ExcelAddIn", "projects");
+            "FenlaLor", "projects");
 
         // Un id de projet devient un nom de fichier sûr.
         private static string PathOf(string projectId)
