@@ -57,7 +57,7 @@ namespace Server
             var regions = new Dictionary<string, object>();
             var invoice = new Dictionary<string, object> { ["regions"] = regions };
             foreach (var p in pages)
-                foreach (List<PdfWord> line in p.words.GroupBy(w => Math.Round(w.Y, 1)).OrderBy(g => g.Key).Select(g => g.OrderBy(w => w.X).ToList()))
+                foreach (List<PdfWord> line in PdfText.Lines(p.words))
                 {
                     string text = string.Join(" ", line.Select(w => w.Text));
                     foreach (var (key, region, pattern, parse) in Labels)

@@ -21,9 +21,9 @@ namespace Server
                     unit = "inch",
                     angle = 0,
                     words = p.words.Select(w => new { text = w.Text, polygon = w.Polygon, confidence = 0.99 }),
-                    lines = p.words.GroupBy(w => System.Math.Round(w.Y, 1)).Select(g => new
+                    lines = PdfText.Lines(p.words).Select(g => new
                     {
-                        text = string.Join(" ", g.OrderBy(w => w.X).Select(w => w.Text)),
+                        text = string.Join(" ", g.Select(w => w.Text)),
                         polygon = new[] { g.Min(w => w.X), g.Min(w => w.Y), g.Max(w => w.X + w.W), g.Min(w => w.Y), g.Max(w => w.X + w.W), g.Max(w => w.Y + w.H), g.Min(w => w.X), g.Max(w => w.Y + w.H) },
                     }),
                 });

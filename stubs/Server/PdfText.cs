@@ -44,6 +44,22 @@ namespace Server
             return pages;
         }
 
+        /// <summary>
+        /// Lines of a page's words: from top to bottom, a word less than half its height below the line's first
+        /// word belongs to that line; words left to right.
+        /// </summary>
+        public static List<List<PdfWord>> Lines(IEnumerable<PdfWord> words)
+        {
+            var lines = new List<List<PdfWord>>();
+            foreach (PdfWord w in words.OrderBy(w => w.Y))
+            {
+                List<PdfWord> last = lines.LastOrDefault();
+                if (last != null && w.Y - last[0].Y < w.H / 2) last.Add(w);
+                else lines.Add(new List<PdfWord> { w });
+            }
+            return lines.Select(l => l.OrderBy(w => w.X).ToList()).ToList();
+        }
+
         /// <summary>The request body as bytes.</summary>
         public static byte[] Body(System.Net.HttpListenerRequest request)
         {

@@ -44,17 +44,8 @@ namespace Server
         /// <summary>The declaration's fields read from the PDF's text: amounts as written, absent when not found.</summary>
         public static Dictionary<string, object> Extract(byte[] pdf)
         {
-            // Lines of the text layer: from top to bottom, a word less than half its height below the line's
-            // first word belongs to that line; words left to right.
-            var words = new List<List<PdfWord>>();
-            foreach (var page in PdfText.Read(pdf))
-                foreach (PdfWord w in page.words.OrderBy(w => w.Y))
-                {
-                    List<PdfWord> last = words.LastOrDefault();
-                    if (last != null && last[0].Page == w.Page && w.Y - last[0].Y < w.H / 2) last.Add(w);
-                    else words.Add(new List<PdfWord> { w });
-                }
-            List<string> lines = words.Select(l => Plain(string.Join(" ", l.OrderBy(w => w.X).Select(w => w.Text)))).ToList();
+            List<string> lines = PdfText.Read(pdf).SelectMany(page => PdfText.Lines(page.words))
+                .Select(l => Plain(string.Join(" ", l.Select(w => w.Text)))).ToList();
 
             var answer = new Dictionary<string, object>();
             Match period = lines.Select(l => PeriodRx.Match(l)).FirstOrDefault(m => m.Success);
