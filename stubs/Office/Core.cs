@@ -10,9 +10,6 @@ namespace Microsoft.Office.Core
     public interface IRibbonUI { void Invalidate(); void InvalidateControl(string ControlID); }
     public interface IRibbonControl { string Id { get; } object Context { get; } string Tag { get; } }
 
-    public enum MsoTriState { msoFalse = 0, msoTrue = -1 }
-    public enum MsoCTPDockPosition { msoCTPDockPositionLeft = 0, msoCTPDockPositionTop = 1, msoCTPDockPositionRight = 2, msoCTPDockPositionBottom = 3, msoCTPDockPositionFloating = 4 }
-    public enum MsoCTPDockPositionRestrict { msoCTPDockPositionRestrictNone = 0, msoCTPDockPositionRestrictNoChange = 1, msoCTPDockPositionRestrictNoHorizontal = 2, msoCTPDockPositionRestrictNoVertical = 3 }
 
     /// <summary>The loaded COM add-ins; Object is what the add-in handed out as its automation service.</summary>
     public class COMAddIns : IEnumerable
@@ -64,9 +61,8 @@ namespace Microsoft.Office.Core
 
     public class CommandBars
     {
-        /// <summary>Commands run by their id (the host shows no Office dialog).</summary>
-        public List<string> Executed { get; } = new List<string>();
-        public void ExecuteMso(string idMso) => Executed.Add(idMso);
+        /// <summary>Runs an Office command by its id: the host has no Office dialog to show.</summary>
+        public void ExecuteMso(string idMso) { }
     }
 
     public class COMAddIn

@@ -51,7 +51,6 @@ namespace Microsoft.Office.Tools
             return p;
         }
         public bool Remove(CustomTaskPane pane) { bool ok = _list.Remove(pane); Changed?.Invoke(this, EventArgs.Empty); return ok; }
-        public void RemoveAt(int index) => Remove(_list[index]);
         public void Dispose() { }
         public IEnumerator<CustomTaskPane> GetEnumerator() => _list.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => _list.GetEnumerator();
@@ -63,9 +62,6 @@ namespace Microsoft.Office.Tools
         public UserControl Control { get; }
         public string Title { get; }
         public int Width { get; set; } = 320;
-        public int Height { get; set; } = 400;
-        public MsoCTPDockPosition DockPosition { get; set; } = MsoCTPDockPosition.msoCTPDockPositionRight;
-        public MsoCTPDockPositionRestrict DockPositionRestrict { get; set; }
         private bool _visible;
         public bool Visible
         {
@@ -73,7 +69,6 @@ namespace Microsoft.Office.Tools
             set { if (_visible == value) return; _visible = value; VisibleChanged?.Invoke(this, EventArgs.Empty); }
         }
         public event EventHandler VisibleChanged;
-        public event EventHandler DockPositionChanged;
         public void Dispose() { }
     }
 }

@@ -11,7 +11,7 @@ using Excel = Microsoft.Office.Interop.Excel;
 
 namespace Microsoft.Vbe.Interop
 {
-    public enum vbext_ComponentType { vbext_ct_StdModule = 1, vbext_ct_ClassModule = 2, vbext_ct_MSForm = 3, vbext_ct_ActiveXDesigner = 11, vbext_ct_Document = 100 }
+    public enum vbext_ComponentType { vbext_ct_StdModule = 1, vbext_ct_ClassModule = 2, vbext_ct_MSForm = 3, vbext_ct_Document = 100 }
     public enum vbext_ProcKind { vbext_pk_Proc = 0, vbext_pk_Let = 1, vbext_pk_Set = 2, vbext_pk_Get = 3 }
 
     public class VBE
@@ -88,10 +88,6 @@ namespace Microsoft.Vbe.Interop
         public VBComponent Parent { get; }
         public string Name => Parent.Name;
         public int CountOfLines => _lines.Count;
-        public int CountOfDeclarationLines
-        {
-            get { int i = _lines.FindIndex(l => ProcHeader.IsMatch(l)); return i < 0 ? _lines.Count : i; }
-        }
         public string get_Lines(int StartLine, int Count) => string.Join("\r\n", _lines.Skip(StartLine - 1).Take(Count));
         [System.Runtime.CompilerServices.IndexerName("_Default")]
         public string this[int StartLine, int Count] => get_Lines(StartLine, Count);
@@ -100,7 +96,6 @@ namespace Microsoft.Vbe.Interop
         public void InsertLines(int Line, string String)
             => _lines.InsertRange(Math.Min(Math.Max(0, Line - 1), _lines.Count), (String ?? "").Replace("\r\n", "\n").Split('\n'));
         public void DeleteLines(int StartLine, int Count = 1) => _lines.RemoveRange(StartLine - 1, Math.Min(Count, _lines.Count - StartLine + 1));
-        public void ReplaceLine(int Line, string String) => _lines[Line - 1] = String;
 
         private static readonly Regex ProcHeader = new Regex(@"^\s*(Public\s+|Private\s+|Friend\s+)?(Static\s+)?(Sub|Function|Property\s+(Get|Let|Set))\s+(\w+)", RegexOptions.IgnoreCase);
         private static readonly Regex ProcEnd = new Regex(@"^\s*End\s+(Sub|Function|Property)\b", RegexOptions.IgnoreCase);
@@ -119,17 +114,5 @@ namespace Microsoft.Vbe.Interop
         }
         public int get_ProcStartLine(string ProcName, vbext_ProcKind ProcKind) => (Find(ProcName) ?? throw new COMException("Procédure introuvable : " + ProcName)).start;
         public int get_ProcCountLines(string ProcName, vbext_ProcKind ProcKind) => (Find(ProcName) ?? throw new COMException("Procédure introuvable : " + ProcName)).count;
-        public int get_ProcBodyLine(string ProcName, vbext_ProcKind ProcKind) => get_ProcStartLine(ProcName, ProcKind);
-        public string get_ProcOfLine(int Line, out vbext_ProcKind ProcKind)
-        {
-            ProcKind = vbext_ProcKind.vbext_pk_Proc;
-            for (int i = Math.Min(Line, _lines.Count) - 1; i >= 0; i--)
-            {
-                var m = ProcHeader.Match(_lines[i]);
-                if (m.Success) return m.Groups[5].Value;
-                if (i < Line - 1 && ProcEnd.IsMatch(_lines[i])) return null;
-            }
-            return null;
-        }
     }
 }

@@ -8,9 +8,6 @@ namespace Microsoft.Office.Interop.Excel
 {
     public delegate void AppEvents_SheetSelectionChangeEventHandler(object Sh, Range Target);
     public delegate void AppEvents_SheetChangeEventHandler(object Sh, Range Target);
-    public delegate void AppEvents_WorkbookActivateEventHandler(Workbook Wb);
-    public delegate void AppEvents_SheetActivateEventHandler(object Sh);
-    public delegate void AppEvents_WorkbookBeforeCloseEventHandler(Workbook Wb, ref bool Cancel);
 
     public interface _Application
     {
@@ -29,19 +26,15 @@ namespace Microsoft.Office.Interop.Excel
 
         public string Name => "Microsoft Excel";
         public string Version => "16.0";
-        public int Hwnd => 0;
         public bool ScreenUpdating { get; set; } = true;
         public bool EnableEvents { get; set; } = true;
         public bool DisplayAlerts { get; set; } = true;
-        public bool Interactive { get; set; } = true;
         public bool Visible { get; set; } = true;
         public XlCalculation Calculation { get; set; } = XlCalculation.xlCalculationAutomatic;
         public dynamic CutCopyMode { get; set; } = 0;
-        public dynamic StatusBar { get; set; } = false;
         public string UserName { get; set; } = Environment.UserName;
         /// <summary>Nothing is calculated in the stand-in.</summary>
         public void CalculateFull() { }
-        public string DecimalSeparator => System.Globalization.CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator;
 
         /// <summary>Set by the host while a cell is being edited: Excel then refuses writes to most properties.</summary>
         public bool InEditMode { get; set; }
@@ -135,16 +128,9 @@ namespace Microsoft.Office.Interop.Excel
         // ---- events ----
         public event AppEvents_SheetSelectionChangeEventHandler SheetSelectionChange;
         public event AppEvents_SheetChangeEventHandler SheetChange;
-        public event AppEvents_WorkbookActivateEventHandler WorkbookActivate;
-        public event AppEvents_SheetActivateEventHandler SheetActivate;
-        public event AppEvents_WorkbookBeforeCloseEventHandler WorkbookBeforeClose;
 
         internal void RaiseSheetChange(Worksheet ws) { if (EnableEvents) SheetChange?.Invoke(ws, null); }
-        public void RaiseWorkbookActivate(Workbook wb) { if (EnableEvents) WorkbookActivate?.Invoke(wb); }
-        public void RaiseSheetActivate(Worksheet ws) { if (EnableEvents) SheetActivate?.Invoke(ws); }
-        public bool RaiseWorkbookBeforeClose(Workbook wb) { bool cancel = false; WorkbookBeforeClose?.Invoke(wb, ref cancel); return cancel; }
 
-        public void Quit() { }
     }
 
     /// <summary>A workbook window: Activate gives it the keyboard, which holds no state in memory.</summary>

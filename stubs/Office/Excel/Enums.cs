@@ -7,16 +7,10 @@ namespace Microsoft.Office.Interop.Excel
     public enum XlLineStyle { xlContinuous = 1, xlDash = -4115, xlDashDot = 4, xlDashDotDot = 5, xlDot = -4118, xlDouble = -4119, xlSlantDashDot = 13, xlLineStyleNone = -4142 }
     public enum XlBorderWeight { xlHairline = 1, xlThin = 2, xlMedium = -4138, xlThick = 4 }
     public enum XlColorIndex { xlColorIndexAutomatic = -4105, xlColorIndexNone = -4142 }
-    public enum XlCellType { xlCellTypeConstants = 2, xlCellTypeFormulas = -4123, xlCellTypeBlanks = 4, xlCellTypeLastCell = 11, xlCellTypeVisible = 12 }
     public enum XlSheetVisibility { xlSheetVisible = -1, xlSheetHidden = 0, xlSheetVeryHidden = 2 }
     public enum XlHAlign { xlHAlignGeneral = 1, xlHAlignLeft = -4131, xlHAlignCenter = -4108, xlHAlignRight = -4152, xlHAlignFill = 5, xlHAlignJustify = -4130 }
     public enum XlVAlign { xlVAlignTop = -4160, xlVAlignCenter = -4108, xlVAlignBottom = -4107 }
-    public enum XlDirection { xlDown = -4121, xlToLeft = -4159, xlToRight = -4161, xlUp = -4162 }
-    public enum XlPattern { xlPatternNone = -4142, xlPatternSolid = 1, xlPatternAutomatic = -4105 }
-    public enum XlUnderlineStyle { xlUnderlineStyleNone = -4142, xlUnderlineStyleSingle = 2 }
     public enum XlSheetType { xlWorksheet = -4167 }
-    public enum XlWindowState { xlMaximized = -4137, xlMinimized = -4140, xlNormal = -4143 }
-    public enum XlCutCopyMode { xlCopy = 1, xlCut = 2 }
 }
 
 namespace Microsoft.Office.Interop.Excel
@@ -43,5 +37,4 @@ namespace Microsoft.Office.Interop.Excel
     public enum XlSortOrientation { xlSortRows = 2, xlSortColumns = 1 }
     public enum XlSortDataOption { xlSortNormal = 0, xlSortTextAsNumbers = 1 }
     public enum XlSortMethod { xlPinYin = 1, xlStroke = 2 }
-    public enum XlSortOn { xlSortOnValues = 0 }
 }

@@ -145,11 +145,9 @@ namespace Microsoft.Office.Interop.Excel
         public dynamic Value2 { get => Read(c => c?.Value); set => Write((object)value, (c, v) => c.SetInput(v)); }
         public object Value { get => Value2; set => Value2 = value; }
         public dynamic get_Value(object type = null) => Value2;
-        public void set_Value(object type, object value) => Value2 = value;
         public dynamic Formula { get => Read(c => c == null ? "" : c.FormulaText); set => Write((object)value, (c, v) => c.SetInput(v)); }
         public dynamic FormulaLocal { get => Formula; set => Formula = value; }
         public dynamic NumberFormat { get => Read(c => c == null ? "General" : c.NumberFormat); set => Write((object)value, (c, v) => c.NumberFormat = Convert.ToString(v, CultureInfo.InvariantCulture)); }
-        public dynamic NumberFormatLocal { get => NumberFormat; set => NumberFormat = value; }
         public dynamic Text => Read(c => c?.Text ?? "", scalarOnly: true);
         public dynamic HasFormula
         {
@@ -460,11 +458,6 @@ namespace Microsoft.Office.Interop.Excel
         {
             get => _r.FirstCell.InteriorColor == null ? -4142 : 1;
             set { if (Convert.ToInt32(value) == -4142 || Convert.ToInt32(value) == 0) foreach (var c in _r.TouchCells()) c.InteriorColor = null; }
-        }
-        public dynamic Pattern
-        {
-            get => _r.FirstCell.InteriorColor == null ? -4142 : 1;
-            set { if (Convert.ToInt32(value) == -4142) ColorIndex = -4142; }
         }
     }
 

@@ -39,7 +39,7 @@ namespace Microsoft.Office.Interop.Excel
 
         internal Workbook(Application app, string name)
         {
-            Application = app; Name = name; FullName = name;
+            Application = app; Name = name;
             Sheets = new Sheets(this);
             Names = new Names(this);
             VBProject = new Microsoft.Vbe.Interop.VBProject(this);
@@ -48,7 +48,6 @@ namespace Microsoft.Office.Interop.Excel
         public Application Application { get; }
         public dynamic Parent => Application;
         public string Name { get; set; }
-        public string FullName { get; set; }
         public string Path { get; set; } = "";
         public bool Saved { get; set; } = true;
         public Sheets Sheets { get; }
