@@ -176,13 +176,13 @@ namespace FenlaLor.Interfaces
             Charger();
         }
 
-        /// <summary>Faux si un dossier frère porte déjà ce nom.</summary>
+        /// <summary>Faux si un dossier frère porte déjà ce nom (le dossier lui-même, en d'autres casses, ne compte pas).</summary>
         public bool RenommerDossier(Dossier d, string nouveauNom)
         {
             var manifest = _service.GetManifest();
             int i = d.Chemin.LastIndexOf(FichiersLiesManifest.Separator);
             string cible = (i < 0 ? string.Empty : d.Chemin.Substring(0, i + 1)) + nouveauNom.Replace(FichiersLiesManifest.Separator, ' ').Trim();
-            if (manifest.FolderExists(cible)) return false;
+            if (!string.Equals(cible, d.Chemin, StringComparison.OrdinalIgnoreCase) && manifest.FolderExists(cible)) return false;
             string nouveau = manifest.RenameFolder(d.Chemin, nouveauNom);
             _service.SaveManifest(manifest);
             if (_dossierCourant == d) d.Chemin = nouveau;

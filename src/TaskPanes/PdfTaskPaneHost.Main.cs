@@ -291,9 +291,22 @@ namespace FenlaLor.TaskPanes
                 clips[idx] = clip;
                 _service.SaveClips(pdfId, clips);
                 if (IsTableClip(clip)) RewriteLinkedTable(pdfId, clip);
-                else RewriteLinkedCell(clip, ComputeClipValue(pdfId, clip));
+                else RewriteLinkedCell(clip, ComputeClipValue(pdfId, clip), () => RestoreClip(pdfId, stored));
             }
             catch (Exception ex) { Logger.Error("OnClipUpdate échec", ex); }
+        }
+
+        // Ctrl+Z d'une mise à jour : le clip tel qu'il était revient au store, puis au viewer (window.restoreClip).
+        private void RestoreClip(string pdfId, PdfClip stored)
+        {
+            var clips = _service.GetClips(pdfId);
+            int idx = clips.FindIndex(c => c.Id == stored.Id);
+            if (idx < 0) return;
+            clips[idx] = stored;
+            _service.SaveClips(pdfId, clips);
+            if (!_webReady || !string.Equals(_shownPdfId, pdfId, StringComparison.Ordinal)) return;
+            try { _webView.CoreWebView2.ExecuteScriptAsync("window.restoreClip&&window.restoreClip(" + JsonConvert.SerializeObject(stored) + ")"); }
+            catch (Exception ex) { Logger.Warn("RestoreClip : " + ex.Message); }
         }
 
         // Croix ou touche Suppr dans le viewer : le clip quitte le store et son ancre ; la cellule garde sa valeur.

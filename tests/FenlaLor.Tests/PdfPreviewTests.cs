@@ -108,7 +108,7 @@ namespace FenlaLor.Tests
         }
 
         [Fact]
-        public void SumClipWritesAFormulaAndAnUpdateRewritesIt()
+        public void SumClipWritesAFormulaAndAnUpdateRewritesItUntilCtrlZ()
         {
             var ws = Book("12,50", "3", "7");
             ws.Range["C1"].Select();
@@ -122,6 +122,12 @@ namespace FenlaLor.Tests
             Post("clipupdate:" + Json(grown));
             Assert.Equal("=12.5+3+7", ws.Range["C1"].Formula);
             Assert.Single(StoredClips()[0].ExtraRects);
+
+            // Ctrl+Z gives back the cell and the clip as it was stored.
+            Excel.Application excel = TestHost.Excel;
+            Assert.True((bool)excel.Run(excel.UndoProcedure));
+            Assert.Equal("=12.5+3", ws.Range["C1"].Formula);
+            Assert.Null(StoredClips().Single().ExtraRects);
         }
 
         [Fact]
