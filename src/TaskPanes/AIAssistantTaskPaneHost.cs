@@ -51,7 +51,7 @@ namespace FenlaLor.TaskPanes
             _float.Text = Tr.Get("Pane.Pdf.float");
             _undo.Text = Tr.Get("Pane.AI.undoTurn");
 
-            var top = new FlowLayoutPanel { Dock = DockStyle.Top, Height = 32, WrapContents = false };
+            var top = new FlowLayoutPanel { Dock = DockStyle.Top, AutoSize = true };
             top.Controls.AddRange(new Control[] { _mode, _project, _undo, _float, _onTop });
             var input = new Panel { Dock = DockStyle.Bottom, Height = 64 };
             input.Controls.Add(_prompt);

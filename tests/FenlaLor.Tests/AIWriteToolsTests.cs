@@ -210,6 +210,13 @@ namespace FenlaLor.Tests
             Assert.DoesNotContain("Brouillon", Components());
             delete.Undo();
             Assert.Equal("Sub B()\r\nEnd Sub", (string)delete.Run("vba_read_component", new { name = "Brouillon" })["code"]);
+
+            // A module rewritten through a name that needs sanitising is restored, not removed.
+            new Turn().Run("vba_upsert_module", new { name = "Outils_compta", code = "Sub A()\r\nEnd Sub" });
+            var rewrite = new Turn();
+            rewrite.Run("vba_upsert_module", new { name = "Outils compta", code = "Sub Z()\r\nEnd Sub" });
+            rewrite.Undo();
+            Assert.Equal("Sub A()\r\nEnd Sub", (string)rewrite.Run("vba_read_component", new { name = "Outils_compta" })["code"]);
         }
 
         [Fact]

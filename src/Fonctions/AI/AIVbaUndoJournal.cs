@@ -111,7 +111,7 @@ namespace FenlaLor.Fonctions.AI
 
                 // A null result is not an error: it records that the tool is about to create the
                 // component, so undo must remove it instead of restoring code.
-                comp = VbaProjectAccess.FindComponent(proj, compName);
+                comp = VbaProjectAccess.FindComponent(proj, VbaProjectAccess.SanitizeName(compName));
                 var entry = new Entry
                 {
                     TurnId = turnId,
