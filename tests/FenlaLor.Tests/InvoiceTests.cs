@@ -73,11 +73,11 @@ namespace FenlaLor.Tests
                 Invoice("md.pdf", "Delta", "F-004", "25/03/2025", "780,00"),
             };
             Excel.Worksheet ws = TestHost.NewSheet(
-                new object[] { "N° pièce", "Date", "Fournisseur", "Montant TTC" },
-                new object[] { "F-001", "14/03/2025", "ACME", "1 200,00" },   // exact
-                new object[] { null, "20/03/2025", "Beta", "450,50" },        // two invoices fit
-                new object[] { "F-999", "01/01/2025", "Zeta", "99" },         // missing
-                new object[] { null, "25/03/2025", null, "780" });            // by amount and date
+                new object[] { "Date facture", "N° facture", "Fournisseur", "Montant TTC" },   // "N° facture" is the number, not "Date facture"
+                new object[] { "14/03/2025", "F-001", "ACME", "1 200,00" },   // exact
+                new object[] { "20/03/2025", null, "Beta", "450,50" },        // two invoices fit
+                new object[] { "01/01/2025", "F-999", "Zeta", "99" },         // missing
+                new object[] { "25/03/2025", null, null, "780" });            // by amount and date
             ws.Range["A1:D5"].Select();
 
             MatchWriteResult w;
