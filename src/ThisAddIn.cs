@@ -152,8 +152,6 @@ namespace FenlaLor
             return _automation ?? (_automation = new UndoAutomationService());
         }
 
-        // Volets d'aide : créés au premier clic, puis seulement réaffichés. Leurs hôtes portent des vues
-        // WPF : chacun est créé dans sa propre méthode pour qu'OnAction se compile sans charger WPF.
         internal AIAssistantTaskPaneHost ShowAIAssistant()
         {
             if (_aiHost == null)
@@ -189,6 +187,8 @@ namespace FenlaLor
             if (!window.SuppressRedock) ShowAIAssistant();
         }
 
+        // Volets d'aide : créés au premier clic, puis seulement réaffichés. Leurs hôtes portent des vues
+        // WPF : chacun est créé dans sa propre méthode pour qu'OnAction se compile sans charger WPF.
         internal void ShowHelpPane()
         {
             if (_helpPane == null) _helpPane = CustomTaskPanes.Add(new HelpTaskPaneHost(), Tr.Get("Pane.Help.title"));
