@@ -113,7 +113,7 @@ namespace ExcelHost
         private Button MakeButton(XElement ctl)
         {
             var control = Control(ctl);
-            var b = new Button { Text = Label(ctl), Width = 78, Height = 66, TextImageRelation = TextImageRelation.ImageAboveText, Name = control.Id };
+            var b = new Button { Text = Label(ctl), Width = 78, Height = 66, TextImageRelation = TextImageRelation.ImageAboveText, Name = control.Id, UseMnemonic = false };
             string getImage = (string)ctl.Attribute("getImage");
             if (getImage != null) Guard(() => b.Image = _loader.Call(getImage, control) as Image);
             string getEnabled = (string)ctl.Attribute("getEnabled");
