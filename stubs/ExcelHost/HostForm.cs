@@ -24,6 +24,7 @@ namespace ExcelHost
         private readonly Label _status = new Label { Dock = DockStyle.Bottom, Height = 22, TextAlign = ContentAlignment.MiddleLeft };
         private readonly Panel _panes = new Panel { Dock = DockStyle.Right, Width = 340, Visible = false };
         private bool _syncing;
+        private bool _keyRan;
 
         public HostForm(AddInLoader loader)
         {
@@ -52,7 +53,7 @@ namespace ExcelHost
             _grid.CellValuePushed += (s, e) => Guard(() => { Sheet.Cells[e.RowIndex + 1, e.ColumnIndex + 1].Formula = Convert.ToString(e.Value); });
             _grid.CellFormatting += Grid_CellFormatting;
             _grid.CellBeginEdit += (s, e) => _excel.InEditMode = true;
-            _grid.CellEndEdit += (s, e) => { _excel.InEditMode = false; RefreshSheet(); };
+            _grid.CellEndEdit += (s, e) => EndEdit();
             _grid.SelectionChanged += (s, e) => PushSelection();
 
             Controls.Add(_grid);
@@ -182,6 +183,12 @@ namespace ExcelHost
             }
         }
 
+        private void EndEdit()
+        {
+            _excel.InEditMode = false;
+            RefreshSheet();
+        }
+
         private void WriteActive(string text)
         {
             Guard(() => { _excel.ActiveCell.Formula = text; });
@@ -230,19 +237,35 @@ namespace ExcelHost
         // ---------- keys ----------
         protected override bool ProcessCmdKey(ref Message msg, Keys keyData)
         {
-            if (_grid.IsCurrentCellInEditMode) return base.ProcessCmdKey(ref msg, keyData);
+            _keyRan = false;
+            if (_grid.IsCurrentCellInEditMode)
+            {
+                // Mono's grid leaves an edit on Esc without CellEndEdit, and drops the keyboard: both are done here.
+                if (keyData != Keys.Escape) return base.ProcessCmdKey(ref msg, keyData);
+                _grid.CancelEdit();
+                _grid.Focus();
+                EndEdit();
+                return true;
+            }
             string key = ExcelKey(keyData);
             if (key == "^z" && _excel.UndoProcedure != null)
             {
                 Guard(() => _excel.Run(_excel.UndoProcedure));
-                return true;
+                return _keyRan = true;
             }
             if (key != null && _excel.KeyBindings.TryGetValue(key, out string proc))
             {
                 Guard(() => _loader.RunKeyProcedure(proc));
-                return true;
+                return _keyRan = true;
             }
             return base.ProcessCmdKey(ref msg, keyData);
+        }
+
+        /// <summary>The char and key up of a key the host ran stop here: Mono's grid begins an edit on any message of a letter.</summary>
+        protected override bool ProcessKeyPreview(ref Message m)
+        {
+            const int WM_KEYUP = 0x101, WM_CHAR = 0x102;
+            return _keyRan && (m.Msg == WM_KEYUP || m.Msg == WM_CHAR) || base.ProcessKeyPreview(ref m);
         }
 
         /// <summary>Keys in OnKey's notation: ^ Ctrl, + Shift, % Alt, then the letter or {KEY}.</summary>
