@@ -42,7 +42,7 @@ namespace ExcelHost
             Type type = types.First(t => typeof(AddInBase).IsAssignableFrom(t) && !t.IsAbstract);
             AddIn = (AddInBase)Activator.CreateInstance(type, Factory, (IServiceProvider)this);
             AddIn.HostLoad();
-            Excel.COMAddIns.Add(asm.GetName().Name, asm.GetName().Name, AddIn.HostGetAutomationObject());
+            Excel.COMAddIns.Add(AddIn.HostGetAutomationObject());
             IRibbonExtensibility ribbon = AddIn.HostGetRibbon();
             RibbonObject = ribbon;
             if (ribbon == null) return;
@@ -102,7 +102,6 @@ namespace ExcelHost
     {
         public event Action Invalidated;
         public void Invalidate() => Invalidated?.Invoke();
-        public void InvalidateControl(string ControlID) => Invalidated?.Invoke();
     }
 
     /// <summary>The control passed to a ribbon callback.</summary>

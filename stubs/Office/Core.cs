@@ -1,5 +1,4 @@
 // Stand-in of Microsoft.Office.Core (Office's shared object model): the ribbon interfaces, COM add-ins, task pane docking.
-using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
@@ -7,7 +6,7 @@ using System.Linq;
 namespace Microsoft.Office.Core
 {
     public interface IRibbonExtensibility { string GetCustomUI(string RibbonID); }
-    public interface IRibbonUI { void Invalidate(); void InvalidateControl(string ControlID); }
+    public interface IRibbonUI { void Invalidate(); }
     public interface IRibbonControl { string Id { get; } object Context { get; } string Tag { get; } }
 
 
@@ -15,13 +14,9 @@ namespace Microsoft.Office.Core
     public class COMAddIns : IEnumerable
     {
         private readonly List<COMAddIn> _list = new List<COMAddIn>();
-        public int Count => _list.Count;
-        public COMAddIn Item(object Index) => Index is string s
-            ? _list.FirstOrDefault(a => string.Equals(a.ProgId, s, StringComparison.OrdinalIgnoreCase)) ?? throw new ArgumentException("Complément introuvable : " + s)
-            : _list[Convert.ToInt32(Index) - 1];
-        public COMAddIn Add(string progId, string description, object automationObject)
+        public COMAddIn Add(object automationObject)
         {
-            var a = new COMAddIn { ProgId = progId, Description = description, Object = automationObject, Connect = true };
+            var a = new COMAddIn { Object = automationObject, Connect = true };
             _list.Add(a);
             return a;
         }
@@ -34,8 +29,6 @@ namespace Microsoft.Office.Core
         private readonly List<CustomXMLPart> _list;
         public CustomXMLParts() : this(new List<CustomXMLPart>()) { }
         private CustomXMLParts(List<CustomXMLPart> list) { _list = list; }
-        public int Count => _list.Count;
-        public CustomXMLPart this[object Index] => _list[Convert.ToInt32(Index) - 1];
         public CustomXMLPart Add(string XML = "", object SchemaCollection = null)
         {
             var part = new CustomXMLPart(this, XML);
@@ -52,8 +45,7 @@ namespace Microsoft.Office.Core
     public class CustomXMLPart
     {
         internal readonly CustomXMLParts Owner;
-        internal CustomXMLPart(CustomXMLParts owner, string xml) { Owner = owner; XML = xml; Id = "{" + Guid.NewGuid().ToString().ToUpperInvariant() + "}"; }
-        public string Id { get; }
+        internal CustomXMLPart(CustomXMLParts owner, string xml) { Owner = owner; XML = xml; }
         public string XML { get; private set; }
         public string NamespaceURI => System.Xml.Linq.XElement.Parse(XML).Name.NamespaceName;
         public void Delete() => Owner.Remove(this);
@@ -67,8 +59,6 @@ namespace Microsoft.Office.Core
 
     public class COMAddIn
     {
-        public string ProgId { get; set; }
-        public string Description { get; set; }
         public bool Connect { get; set; }
         public dynamic Object { get; set; }
     }

@@ -40,11 +40,9 @@ namespace Microsoft.Office.Tools
         private readonly List<CustomTaskPane> _list = new List<CustomTaskPane>();
         /// <summary>Raised on Add and Remove, so the host can dock or undock the pane.</summary>
         public event EventHandler Changed;
-        public int Count => _list.Count;
-        public CustomTaskPane this[int index] => _list[index];
         public CustomTaskPane Add(UserControl control, string title)
         {
-            var p = new CustomTaskPane(control, title);
+            var p = new CustomTaskPane(control);
             _list.Add(p);
             p.VisibleChanged += (s, e) => Changed?.Invoke(this, EventArgs.Empty);
             Changed?.Invoke(this, EventArgs.Empty);
@@ -58,9 +56,8 @@ namespace Microsoft.Office.Tools
 
     public class CustomTaskPane : IDisposable
     {
-        internal CustomTaskPane(UserControl control, string title) { Control = control; Title = title; }
+        internal CustomTaskPane(UserControl control) { Control = control; }
         public UserControl Control { get; }
-        public string Title { get; }
         public int Width { get; set; } = 320;
         private bool _visible;
         public bool Visible
