@@ -26,7 +26,7 @@ namespace Microsoft.Vbe.Interop
     {
         private readonly Excel.Workbook _wb;
         private readonly VBComponents _components;
-        public VBProject(Excel.Workbook wb) { _wb = wb; _components = new VBComponents(this); }
+        public VBProject(Excel.Workbook wb) { _wb = wb; _components = new VBComponents(); }
         public string Name { get; set; } = "VBAProject";
         internal void Check()
         {
@@ -38,15 +38,10 @@ namespace Microsoft.Vbe.Interop
 
     public class VBComponents : IEnumerable
     {
-        private readonly VBProject _project;
         private readonly List<VBComponent> _list = new List<VBComponent>();
         /// <summary>A new project holds the workbook's document module, as Excel's do.</summary>
-        internal VBComponents(VBProject project) { _project = project; _list.Add(new VBComponent(this, vbext_ComponentType.vbext_ct_Document) { Name = "ThisWorkbook" }); }
+        internal VBComponents() { _list.Add(new VBComponent(this, vbext_ComponentType.vbext_ct_Document) { Name = "ThisWorkbook" }); }
         public int Count => _list.Count;
-        public VBProject Parent => _project;
-        public VBComponent Item(object index) => index is string s
-            ? _list.FirstOrDefault(c => string.Equals(c.Name, s, StringComparison.OrdinalIgnoreCase)) ?? throw new COMException("Composant introuvable : " + s)
-            : _list[Convert.ToInt32(index) - 1];
         public VBComponent Add(vbext_ComponentType ComponentType)
         {
             string prefix = ComponentType == vbext_ComponentType.vbext_ct_ClassModule ? "Classe" : ComponentType == vbext_ComponentType.vbext_ct_MSForm ? "UserForm" : "Module";
@@ -69,7 +64,7 @@ namespace Microsoft.Vbe.Interop
     {
         private readonly VBComponents _owner;
         private string _name;
-        internal VBComponent(VBComponents owner, vbext_ComponentType type) { _owner = owner; Type = type; CodeModule = new CodeModule(this); }
+        internal VBComponent(VBComponents owner, vbext_ComponentType type) { _owner = owner; Type = type; CodeModule = new CodeModule(); }
         public vbext_ComponentType Type { get; }
         public string Name
         {
@@ -77,21 +72,15 @@ namespace Microsoft.Vbe.Interop
             set { if (_owner.NameTaken(value, this)) throw new COMException("Nom déjà utilisé : " + value); _name = value; }
         }
         public CodeModule CodeModule { get; }
-        public VBComponents Collection => _owner;
     }
 
     /// <summary>The module's code as lines (1-based), with procedures found by their Sub/Function/Property lines.</summary>
     public class CodeModule
     {
         private readonly List<string> _lines = new List<string>();
-        internal CodeModule(VBComponent parent) { Parent = parent; }
-        public VBComponent Parent { get; }
-        public string Name => Parent.Name;
         public int CountOfLines => _lines.Count;
-        public string get_Lines(int StartLine, int Count) => string.Join("\r\n", _lines.Skip(StartLine - 1).Take(Count));
         [System.Runtime.CompilerServices.IndexerName("_Default")]
-        public string this[int StartLine, int Count] => get_Lines(StartLine, Count);
-        public Excel.Indexer<string> Lines => new Excel.Indexer<string>(a => get_Lines(Convert.ToInt32(a[0]), Convert.ToInt32(a[1])));
+        public string this[int StartLine, int Count] => string.Join("\r\n", _lines.Skip(StartLine - 1).Take(Count));
         public void AddFromString(string String) => InsertLines(_lines.Count + 1, String);
         public void InsertLines(int Line, string String)
             => _lines.InsertRange(Math.Min(Math.Max(0, Line - 1), _lines.Count), (String ?? "").Replace("\r\n", "\n").Split('\n'));
