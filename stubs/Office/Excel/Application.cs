@@ -1,5 +1,5 @@
 // Stand-in of Excel's Application: workbooks, selection, calculation flags, OnKey/OnUndo bindings,
-// macros (Run), the sheet events and the active window. The host stand-in (stubs/ExcelHost) drives it; no COM.
+// macros (Run), the selection event and the active window. The host stand-in (stubs/ExcelHost) drives it; no COM.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -7,7 +7,6 @@ using System.Linq;
 namespace Microsoft.Office.Interop.Excel
 {
     public delegate void AppEvents_SheetSelectionChangeEventHandler(object Sh, Range Target);
-    public delegate void AppEvents_SheetChangeEventHandler(object Sh, Range Target);
 
     public interface _Application
     {
@@ -24,15 +23,11 @@ namespace Microsoft.Office.Interop.Excel
         internal Workbook ActiveWorkbookRef;
         private Range _selection;
 
-        public string Name => "Microsoft Excel";
-        public string Version => "16.0";
         public bool ScreenUpdating { get; set; } = true;
         public bool EnableEvents { get; set; } = true;
         public bool DisplayAlerts { get; set; } = true;
-        public bool Visible { get; set; } = true;
         public XlCalculation Calculation { get; set; } = XlCalculation.xlCalculationAutomatic;
         public dynamic CutCopyMode { get; set; } = 0;
-        public string UserName { get; set; } = Environment.UserName;
         /// <summary>Nothing is calculated in the stand-in.</summary>
         public void CalculateFull() { }
 
@@ -47,14 +42,9 @@ namespace Microsoft.Office.Interop.Excel
 
         public Workbook ActiveWorkbook => ActiveWorkbookRef;
         public dynamic ActiveSheet => ActiveWorkbookRef?.ActiveSheetRef;
-        public Sheets Worksheets => ActiveWorkbookRef?.Sheets;
-        public Sheets Sheets => ActiveWorkbookRef?.Sheets;
         public dynamic Selection => _selection;
         public Window ActiveWindow => ActiveWorkbookRef == null ? null : new Window();
         public Range ActiveCell => _selection == null ? null : new Range(_selection.Sheet, _selection.Row, _selection.Column, _selection.Row, _selection.Column);
-        public Range Cells => (ActiveWorkbookRef?.ActiveSheetRef)?.Cells;
-        public Indexer<Range> Range => new Indexer<Range>(a => get_Range(a[0], a[1]));
-        public Range get_Range(object Cell1, object Cell2 = null) => ActiveWorkbookRef.ActiveSheetRef.get_Range(Cell1, Cell2);
 
         /// <summary>Selects a range (as a click in the grid does) and raises SheetSelectionChange.</summary>
         public void SetSelection(Range r)
@@ -94,7 +84,6 @@ namespace Microsoft.Office.Interop.Excel
         // ---- keys, undo and macros ----
         /// <summary>Key bindings made with OnKey (key in Excel's notation → procedure), run by the host.</summary>
         public Dictionary<string, string> KeyBindings { get; } = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-        public string UndoText { get; private set; }
         public string UndoProcedure { get; private set; }
         /// <summary>Macros that Run can call, by name (the host registers its stand-ins of VBA macros here).</summary>
         public Dictionary<string, Func<object[], object>> Macros { get; } = new Dictionary<string, Func<object[], object>>(StringComparer.OrdinalIgnoreCase);
@@ -105,7 +94,7 @@ namespace Microsoft.Office.Interop.Excel
             else KeyBindings[Key] = Convert.ToString(Procedure);
         }
 
-        public void OnUndo(string Text, string Procedure) { UndoText = Text; UndoProcedure = Procedure; }
+        public void OnUndo(string Text, string Procedure) => UndoProcedure = Procedure;
 
         /// <summary>Runs a macro by name; "'book.xlam'!Module.Macro" is looked up by its "Module.Macro" part, then by the macro alone.</summary>
         public dynamic Run(object Macro, params object[] args)
@@ -127,10 +116,6 @@ namespace Microsoft.Office.Interop.Excel
 
         // ---- events ----
         public event AppEvents_SheetSelectionChangeEventHandler SheetSelectionChange;
-        public event AppEvents_SheetChangeEventHandler SheetChange;
-
-        internal void RaiseSheetChange(Worksheet ws) { if (EnableEvents) SheetChange?.Invoke(ws, null); }
-
     }
 
     /// <summary>A workbook window: Activate gives it the keyboard, which holds no state in memory.</summary>

@@ -181,7 +181,6 @@ namespace Microsoft.Office.Interop.Excel
                             bool inside = r < arr.GetLength(0) && c < arr.GetLength(1);
                             set(Sheet.At(a.R1 + r, a.C1 + c), inside ? arr.GetValue(lr + r, lc + c) : "#N/A");
                         }
-                Sheet.Touch();
                 return;
             }
             if (value is Array row1 && row1.Rank == 1)
@@ -190,15 +189,13 @@ namespace Microsoft.Office.Interop.Excel
                     for (int r = 0; r < a.Rows; r++)
                         for (int c = 0; c < a.Cols; c++)
                             set(Sheet.At(a.R1 + r, a.C1 + c), c < row1.Length ? row1.GetValue(row1.GetLowerBound(0) + c) : "#N/A");
-                Sheet.Touch();
                 return;
             }
             foreach (var p in Positions()) set(Sheet.At(p.r, p.c), value);
-            Sheet.Touch();
         }
 
-        public object Clear() { foreach (var p in Sheet.Keys.Where(k => AreaList.Any(a => k.r >= a.R1 && k.r <= a.R2 && k.c >= a.C1 && k.c <= a.C2)).ToList()) Sheet.Remove(p.r, p.c); Sheet.Touch(); return true; }
-        public object ClearContents() { foreach (var p in Positions()) { var c = Sheet.Peek(p.r, p.c); if (c != null) { c.Value = null; c.Formula = null; } } Sheet.Touch(); return true; }
+        public object Clear() { foreach (var p in Sheet.Keys.Where(k => AreaList.Any(a => k.r >= a.R1 && k.r <= a.R2 && k.c >= a.C1 && k.c <= a.C2)).ToList()) Sheet.Remove(p.r, p.c); return true; }
+        public object ClearContents() { foreach (var p in Positions()) { var c = Sheet.Peek(p.r, p.c); if (c != null) { c.Value = null; c.Formula = null; } } return true; }
         public object ClearFormats() { foreach (var p in Positions()) Sheet.Peek(p.r, p.c)?.ResetFormats(); return true; }
 
         // ---- formats ----
@@ -253,7 +250,6 @@ namespace Microsoft.Office.Interop.Excel
             bool down = IsWhole(a, rows: true) || (!IsWhole(a, rows: false) && (IsMissing(Shift) || Convert.ToInt32(Shift) == (int)XlInsertShiftDirection.xlShiftDown));
             if (down) Sheet.Shift((r, c) => r >= a.R1 && c >= a.C1 && c <= a.C2, a.Rows, 0);
             else Sheet.Shift((r, c) => c >= a.C1 && r >= a.R1 && r <= a.R2, 0, a.Cols);
-            Sheet.Touch();
             return true;
         }
 
@@ -265,7 +261,6 @@ namespace Microsoft.Office.Interop.Excel
             foreach (var p in Positions().ToList()) Sheet.Remove(p.r, p.c);
             if (up) Sheet.Shift((r, c) => r > a.R2 && c >= a.C1 && c <= a.C2, -a.Rows, 0);
             else Sheet.Shift((r, c) => c > a.C2 && r >= a.R1 && r <= a.R2, 0, -a.Cols);
-            Sheet.Touch();
             return true;
         }
 
@@ -282,7 +277,6 @@ namespace Microsoft.Office.Interop.Excel
                     var cell = Sheet.At(r, c);
                     cell.SetInput(from.Formula != null ? Refs.Shift(from.Formula, r - src.R1, 0) : from.Value);
                 }
-            Sheet.Touch();
             return true;
         }
 
@@ -308,7 +302,6 @@ namespace Microsoft.Office.Interop.Excel
             var result = (sorted ?? rows.OrderBy(r => 0)).ToList();
             for (int i = 0; i < result.Count; i++)
                 for (int c = 0; c < a.Cols; c++) Sheet.Put(top + i, a.C1 + c, result[i][c]);
-            Sheet.Touch();
             return true;
         }
 
@@ -328,7 +321,6 @@ namespace Microsoft.Office.Interop.Excel
             }
             for (int r = top; r <= a.R2; r++)
                 for (int c = 0; c < a.Cols; c++) Sheet.Put(r, a.C1 + c, r - top < keep.Count ? keep[r - top][c] : null);
-            Sheet.Touch();
         }
 
         // ---------- find, precedents, dependents ----------

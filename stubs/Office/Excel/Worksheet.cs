@@ -93,7 +93,6 @@ namespace Microsoft.Office.Interop.Excel
             foreach (var k in moving) _cells[(k.Key.Item1 + dr, k.Key.Item2 + dc)] = k.Value;
         }
         internal void Put(int r, int c, Cell cell) { if (cell == null) _cells.Remove((r, c)); else _cells[(r, c)] = cell; }
-        internal void Touch() => Application?.RaiseSheetChange(this);
 
         // ---- A1 addresses ----
         private static readonly Regex Part = new Regex(@"^\$?([A-Za-z]{1,3})?\$?(\d+)?$");
