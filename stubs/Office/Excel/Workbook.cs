@@ -6,20 +6,11 @@ using System.Linq;
 
 namespace Microsoft.Office.Interop.Excel
 {
-    public interface _Workbook { string Name { get; } }
-
     public class Workbooks : IEnumerable
     {
         internal readonly List<Workbook> List = new List<Workbook>();
         private readonly Application _app;
         internal Workbooks(Application app) { _app = app; }
-        public int Count => List.Count;
-        [System.Runtime.CompilerServices.IndexerName("_Default")]
-        public Workbook this[object index] => index is string s
-            ? List.FirstOrDefault(w => string.Equals(w.Name, s, StringComparison.OrdinalIgnoreCase)) ?? throw new ArgumentException("Classeur introuvable : " + s)
-            : List[Convert.ToInt32(index) - 1];
-        public Workbook Item(object index) => this[index];
-
         /// <summary>A new workbook with one empty sheet, made active.</summary>
         public Workbook Add(object Template = null)
         {
@@ -32,7 +23,7 @@ namespace Microsoft.Office.Interop.Excel
         public IEnumerator GetEnumerator() => List.ToList().GetEnumerator();
     }
 
-    public class Workbook : _Workbook
+    public class Workbook
     {
         internal readonly List<Worksheet> SheetList = new List<Worksheet>();
         internal Worksheet ActiveSheetRef;
@@ -46,14 +37,11 @@ namespace Microsoft.Office.Interop.Excel
         }
 
         public Application Application { get; }
-        public dynamic Parent => Application;
         public string Name { get; set; }
-        public string Path { get; set; } = "";
         public bool Saved { get; set; } = true;
         public Sheets Sheets { get; }
         public Sheets Worksheets => Sheets;
         public Names Names { get; }
-        public dynamic ActiveSheet => ActiveSheetRef;
         /// <summary>51 = .xlsx (no macros), 52 = .xlsm.</summary>
         public dynamic FileFormat { get; set; } = 51;
         public PivotCaches PivotCaches() => new PivotCaches(this);
@@ -61,8 +49,6 @@ namespace Microsoft.Office.Interop.Excel
         public Microsoft.Office.Core.CustomXMLParts CustomXMLParts { get; } = new Microsoft.Office.Core.CustomXMLParts();
 
         public void Activate() { Application.ActiveWorkbookRef = this; if (ActiveSheetRef != null) ActiveSheetRef.Activate(); }
-        public void Save() { Saved = true; }
-        public void Close(object SaveChanges = null) { Application.Workbooks.List.Remove(this); if (Application.ActiveWorkbookRef == this) Application.ActiveWorkbookRef = Application.Workbooks.List.FirstOrDefault(); }
     }
 
     public class Sheets : IEnumerable
@@ -74,8 +60,6 @@ namespace Microsoft.Office.Interop.Excel
         public dynamic this[object index] => index is string s
             ? _wb.SheetList.FirstOrDefault(w => string.Equals(w.Name, s, StringComparison.OrdinalIgnoreCase)) ?? throw new ArgumentException("Feuille introuvable : " + s)
             : _wb.SheetList[Convert.ToInt32(index) - 1];
-        public dynamic Item(object index) => this[index];
-        public dynamic get_Item(object index) => this[index];
 
         /// <summary>Adds a sheet before/after the given one (default: before the active sheet) and activates it.</summary>
         public dynamic Add(object Before = null, object After = null, object Count = null, object Type = null)
@@ -124,11 +108,9 @@ namespace Microsoft.Office.Interop.Excel
     public interface Name
     {
         string Name { get; set; }
-        string NameLocal { get; }
         string RefersToLocal { get; set; }
         string RefersTo { get; set; }
         bool Visible { get; set; }
-        dynamic Parent { get; }
         Range RefersToRange { get; }
         void Delete();
     }
@@ -139,11 +121,9 @@ namespace Microsoft.Office.Interop.Excel
         private readonly Workbook _wb;
         internal NameItem(Names owner, Workbook wb) { _owner = owner; _wb = wb; }
         public string Name { get; set; }
-        public string NameLocal => Name;
         public string RefersToLocal { get => RefersTo; set => RefersTo = value; }
         public string RefersTo { get; set; }
         public bool Visible { get; set; } = true;
-        public dynamic Parent => _wb;
         public Range RefersToRange
         {
             get
