@@ -56,7 +56,6 @@ namespace Microsoft.Office.Interop.Excel
 
         public Application Application => Sheet.Application;
         public Worksheet Worksheet => Sheet;
-        public dynamic Parent => Sheet;
         public int Row => First.R1;
         public int Column => First.C1;
         public int Count => Kind == Mode.Rows ? AreaList.Sum(a => a.Rows) : Kind == Mode.Columns ? AreaList.Sum(a => a.Cols) : (int)Math.Min(int.MaxValue, CountLarge);
@@ -492,7 +491,6 @@ namespace Microsoft.Office.Interop.Excel
         internal Borders(Range r) { _r = r; }
         [System.Runtime.CompilerServices.IndexerName("_Default")]
         public Border this[XlBordersIndex index] => new Border(_r, index);
-        public Border get_Item(XlBordersIndex index) => this[index];
         public dynamic LineStyle
         {
             get => this[XlBordersIndex.xlEdgeTop].LineStyle;
