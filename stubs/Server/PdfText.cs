@@ -10,10 +10,8 @@ namespace Server
 {
     public sealed class PdfWord
     {
-        public int Page;
         public string Text;
         public float X, Y, W, H;         // inches, top-left origin
-        public float PageWidth, PageHeight;
         public float[] Polygon => new[] { X, Y, X + W, Y, X + W, Y + H, X, Y + H };
     }
 
@@ -29,14 +27,11 @@ namespace Server
                     float w = (float)page.Width / 72f, h = (float)page.Height / 72f;
                     var words = page.GetWords().Where(x => !string.IsNullOrWhiteSpace(x.Text)).Select(x => new PdfWord
                     {
-                        Page = page.Number,
                         Text = x.Text,
                         X = (float)x.BoundingBox.Left / 72f,
                         Y = h - (float)x.BoundingBox.Top / 72f,
                         W = (float)x.BoundingBox.Width / 72f,
                         H = (float)x.BoundingBox.Height / 72f,
-                        PageWidth = w,
-                        PageHeight = h,
                     }).ToList();
                     pages.Add((page.Number, w, h, words));
                 }

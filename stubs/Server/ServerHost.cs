@@ -41,8 +41,6 @@ namespace Server
             return server;
         }
 
-        public void Stop() => _listener.Close();
-
         /// <summary>Maps (or replaces) the handler of "METHOD /path".</summary>
         public void Map(string method, string path, Action<HttpListenerContext> handler) => _routes[method + " " + path] = handler;
 
@@ -52,7 +50,7 @@ namespace Server
             {
                 HttpListenerContext ctx;
                 try { ctx = _listener.GetContext(); }
-                catch (Exception) { return; } // Stop
+                catch (Exception) { return; }
                 ThreadPool.QueueUserWorkItem(_ => Handle(ctx));
             }
         }
