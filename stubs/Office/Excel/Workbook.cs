@@ -86,8 +86,6 @@ namespace Microsoft.Office.Interop.Excel
         public int Count => _list.Count;
         public Name Item(object Index = null, object IndexLocal = null, object RefersTo = null)
             => Index is string s ? Find(s) ?? throw new ArgumentException("Nom introuvable : " + s) : _list[Convert.ToInt32(Index) - 1];
-        [System.Runtime.CompilerServices.IndexerName("_Default")]
-        public Name this[object index] => Item(index);
         internal Name Find(string name) => _list.FirstOrDefault(n => string.Equals(n.Name, name, StringComparison.OrdinalIgnoreCase));
 
         /// <summary>Adds or replaces a name; RefersTo is "=Sheet!$A$1" style.</summary>

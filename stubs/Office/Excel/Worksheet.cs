@@ -22,7 +22,7 @@ namespace Microsoft.Office.Interop.Excel
         private readonly Dictionary<(int, int), Cell> _cells = new Dictionary<(int, int), Cell>();
         internal Workbook Workbook;
 
-        internal Worksheet(Workbook wb, string name) { Workbook = wb; Name = name; Names = new Names(wb); ListObjects = new ListObjects(this); ChartObjectList = new ChartObjects(this); }
+        internal Worksheet(Workbook wb, string name) { Workbook = wb; Name = name; ListObjects = new ListObjects(this); ChartObjectList = new ChartObjects(this); }
 
         public string Name { get; set; }
         public Application Application => Workbook.Application;
@@ -36,7 +36,6 @@ namespace Microsoft.Office.Interop.Excel
         public dynamic ChartObjects(object Index = null) => Index == null || Index is System.Reflection.Missing ? (object)ChartObjectList : ChartObjectList.Item(Index);
         public dynamic PivotTables(object Index = null) => Index == null || Index is System.Reflection.Missing ? (object)new PivotTables(PivotTableList) : new PivotTables(PivotTableList).Item(Index);
         public XlSheetVisibility Visible { get; set; } = XlSheetVisibility.xlSheetVisible;
-        public Names Names { get; }
 
         public void Protect(object Password = null) { ProtectContents = true; }
         public void Unprotect(object Password = null) { ProtectContents = false; }
