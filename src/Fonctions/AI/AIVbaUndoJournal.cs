@@ -109,9 +109,11 @@ namespace FenlaLor.Fonctions.AI
                 proj = wb.VBProject;
                 if (proj == null) return -1;
 
+                // Noms tels que les writers les donnent (SanitizeName), sinon l'undo ne retrouve rien.
+                string sanName = VbaProjectAccess.SanitizeName(compName);
                 // A null result is not an error: it records that the tool is about to create the
                 // component, so undo must remove it instead of restoring code.
-                comp = VbaProjectAccess.FindComponent(proj, VbaProjectAccess.SanitizeName(compName));
+                comp = VbaProjectAccess.FindComponent(proj, sanName);
                 var entry = new Entry
                 {
                     TurnId = turnId,
@@ -119,8 +121,7 @@ namespace FenlaLor.Fonctions.AI
                     Label = label,
                     Operation = call.Tool,
                     WorkbookName = wb.Name,
-                    // Noms tels que les writers les donnent (SanitizeName), sinon l'undo ne retrouve rien.
-                    ComponentName = VbaProjectAccess.SanitizeName(compName),
+                    ComponentName = sanName,
                     NewName = args["newName"] == null ? null : VbaProjectAccess.SanitizeName((string)args["newName"]),
                     Existed = comp != null
                 };
