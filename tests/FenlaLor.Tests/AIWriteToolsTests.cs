@@ -213,9 +213,13 @@ namespace FenlaLor.Tests
 
             // A module rewritten through a name that needs sanitising is restored, not removed.
             new Turn().Run("vba_upsert_module", new { name = "Outils_compta", code = "Sub A()\r\nEnd Sub" });
+            int count = Components().Length;
             var rewrite = new Turn();
-            rewrite.Run("vba_upsert_module", new { name = "Outils compta", code = "Sub Z()\r\nEnd Sub" });
+            Assert.Equal("Outils_compta", (string)rewrite.Run("vba_upsert_module", new { name = "Outils compta", code = "Sub Z()\r\nEnd Sub" })["name"]);
+            Assert.Equal("Sub Z()\r\nEnd Sub", (string)rewrite.Run("vba_read_component", new { name = "Outils_compta" })["code"]);
+            Assert.Equal(count, Components().Length);
             rewrite.Undo();
+            Assert.Equal(count, Components().Length);
             Assert.Equal("Sub A()\r\nEnd Sub", (string)rewrite.Run("vba_read_component", new { name = "Outils_compta" })["code"]);
         }
 

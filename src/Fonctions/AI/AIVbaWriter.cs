@@ -37,14 +37,14 @@ namespace FenlaLor.Fonctions.AI
             try
             {
                 project = VbaProjectAccess.RequireProject(app);
-                comp = VbaProjectAccess.FindComponent(project, name);
+                var sanName = VbaProjectAccess.SanitizeName(name);
+                comp = VbaProjectAccess.FindComponent(project, sanName);
                 var created = comp == null;
                 if (created)
                 {
                     // The component is created before its name is set; if renaming fails, the new
                     // component keeps its default name and the upsert goes on with it.
                     comp = project.VBComponents.Add(VbaProjectAccess.MapKind(kind));
-                    var sanName = VbaProjectAccess.SanitizeName(name);
                     // The name given may differ from the one requested because of SanitizeName;
                     // the reply returns comp.Name, the name actually used.
                     try { comp.Name = sanName; }
