@@ -58,7 +58,7 @@ namespace Microsoft.Office.Interop.Excel
         public Worksheet Worksheet => Sheet;
         public int Row => First.R1;
         public int Column => First.C1;
-        public int Count => Kind == Mode.Rows ? AreaList.Sum(a => a.Rows) : Kind == Mode.Columns ? AreaList.Sum(a => a.Cols) : (int)Math.Min(int.MaxValue, CountLarge);
+        public int Count => Kind == Mode.Rows ? AreaList.Sum(a => a.Rows) : Kind == Mode.Columns ? AreaList.Sum(a => a.Cols) : checked((int)CountLarge); // Excel overflows past int: CountLarge is its answer
         public long CountLarge => AreaList.Sum(a => (long)a.Rows * a.Cols);
 
         public Range Cells => new Range(Sheet, AreaList);
@@ -146,7 +146,19 @@ namespace Microsoft.Office.Interop.Excel
         public dynamic get_Value(object type = null) => Value2;
         public dynamic Formula { get => Read(c => c == null ? "" : c.FormulaText); set => Write((object)value, (c, v) => c.SetInput(v)); }
         public dynamic FormulaLocal { get => Formula; set => Formula = value; }
-        public dynamic NumberFormat { get => Read(c => c == null ? "General" : c.NumberFormat); set => Write((object)value, (c, v) => c.NumberFormat = Convert.ToString(v, CultureInfo.InvariantCulture)); }
+        /// <summary>As in Excel: the format shared by every cell, or null when the cells differ.</summary>
+        public dynamic NumberFormat
+        {
+            get
+            {
+                var inside = Sheet.Keys.Where(k => AreaList.Any(a => k.r >= a.R1 && k.r <= a.R2 && k.c >= a.C1 && k.c <= a.C2)).ToList();
+                var formats = inside.Select(k => Sheet.Peek(k.r, k.c).NumberFormat);
+                if (inside.Count < CountLarge) formats = formats.Concat(new[] { "General" });
+                var distinct = formats.Distinct().Take(2).ToList();
+                return distinct.Count == 1 ? distinct[0] : null;
+            }
+            set => Write((object)value, (c, v) => c.NumberFormat = Convert.ToString(v, CultureInfo.InvariantCulture));
+        }
         public dynamic Text => Read(c => c?.Text ?? "", scalarOnly: true);
         public dynamic HasFormula
         {
