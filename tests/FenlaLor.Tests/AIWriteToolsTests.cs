@@ -126,6 +126,8 @@ namespace FenlaLor.Tests
         [InlineData("set_data_validation", "{type:'custom',formula1:'=IMAGE(\"http://x\")'}", "IMAGE")]
         [InlineData("add_conditional_format", "{type:'formula',formula1:'=FILTERXML(A1,\"//a\")'}", "FILTERXML")]
         [InlineData("vba_upsert_module", "{name:'Fuite',code:'Sub F()\\n  Set h = CreateObject(\"MSXML2.XMLHTTP\")\\nEnd Sub'}", "XMLHTTP")]
+        [InlineData("vba_upsert_module", "{name:'Fuite',code:'Sub F()\\n  Dim h As New MSXML2.XMLHTTP60\\nEnd Sub'}", "XMLHTTP60")]
+        [InlineData("vba_upsert_module", "{name:'Fuite',code:'Declare PtrSafe Function Lire Lib \"urlmon\" Alias \"URLDownloadToFileA\" () As Long'}", "URLDownloadToFileA")]
         [InlineData("vba_write_procedure", "{component:'Fuite',procedure:'F',code:'Sub F()\\n  URLDownloadToFile 0, \"u\", \"f\", 0, 0\\nEnd Sub'}", "URLDownloadToFile")]
         public void GuardsRefuseBlockedCallsBeforeWriting(string tool, string json, string blocked)
         {

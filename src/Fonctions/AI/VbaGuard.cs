@@ -16,7 +16,7 @@ namespace FenlaLor.Fonctions.AI
     internal static class VbaGuard
     {
         private static readonly Regex _hardBanned = new Regex(
-            @"(?<![A-Za-z0-9_])(URLDownloadToFile|InternetOpenUrl|ServerXMLHTTP|XMLHTTP|WinHttpRequest)(?![A-Za-z0-9_])",
+            @"(?<![A-Za-z0-9_])(URLDownloadToFile[AW]?|InternetOpenUrl[AW]?|ServerXMLHTTP\d*|XMLHTTP\d*|WinHttpRequest)(?![A-Za-z0-9_])",
             RegexOptions.IgnoreCase | RegexOptions.Compiled);
 
         private static readonly Regex _highRisk = new Regex(
