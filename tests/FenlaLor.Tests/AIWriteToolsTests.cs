@@ -124,6 +124,7 @@ namespace FenlaLor.Tests
         [Theory]
         [InlineData("set_values", "{values:'=WEBSERVICE(\"http://x\")'}", "WEBSERVICE")]
         [InlineData("set_data_validation", "{type:'custom',formula1:'=IMAGE(\"http://x\")'}", "IMAGE")]
+        [InlineData("set_data_validation", "{type:'list',sourceRange:'=WEBSERVICE(\"http://x\")'}", "WEBSERVICE")]
         [InlineData("add_conditional_format", "{type:'formula',formula1:'=FILTERXML(A1,\"//a\")'}", "FILTERXML")]
         [InlineData("vba_upsert_module", "{name:'Fuite',code:'Sub F()\\n  Set h = CreateObject(\"MSXML2.XMLHTTP\")\\nEnd Sub'}", "XMLHTTP")]
         [InlineData("vba_upsert_module", "{name:'Fuite',code:'Sub F()\\n  Dim h As New MSXML2.XMLHTTP60\\nEnd Sub'}", "XMLHTTP60")]

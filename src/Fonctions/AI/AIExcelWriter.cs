@@ -680,9 +680,11 @@ namespace FenlaLor.Fonctions.AI
             string a1 = (string)args["range"];
             string type = ((string)args["type"] ?? "list").ToLowerInvariant();
             RequireSheetRange(sheet, a1);
-            // formula1/2 passent le guard anti-injection.
+            // formula1/2 passent le guard anti-injection, et sourceRange aussi : elle devient la
+            // formule de la liste (un "=" de plus devant un "=" ne change rien au contrôle).
             FormulaGuard.Validate((string)args["formula1"]);
             FormulaGuard.Validate((string)args["formula2"]);
+            FormulaGuard.Validate("=" + (string)args["sourceRange"]);
 
             return Frozen(app, delegate (Workbook wb)
             {
