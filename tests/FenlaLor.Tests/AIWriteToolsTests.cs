@@ -60,7 +60,9 @@ namespace FenlaLor.Tests
         {
             TestHost.Start();
             Excel.Worksheet ws = TestHost.NewSheet(new object[] { "Loyer", "100" }, new object[] { "Eau", "20" });
+            ws.Range["B1:B2"].NumberFormat = "0.00";   // formats differ across A1:B2: Excel reads them as null
             var turn = new Turn();
+            turn.Run("set_format", new { sheet = ws.Name, range = "A1:B2", numberFormat = "0%" });
             Assert.Equal(4, (int)turn.Run("set_values", new { sheet = ws.Name, range = "A1:B2", values = new object[][] { new object[] { "Loyer", 120 }, new object[] { "Total", "=B1*2" } }, asFormula = true })["cellsWritten"]);
             Assert.Equal("=B1*2", ws.Range["B2"].Formula);
             turn.Run("clear_range", new { sheet = ws.Name, range = "A1:A2" });
@@ -69,6 +71,7 @@ namespace FenlaLor.Tests
 
             turn.Undo();
             Assert.Equal(new object[] { "Loyer", 100.0, "Eau", 20.0 }, new[] { V(ws, "A1"), V(ws, "B1"), V(ws, "A2"), V(ws, "B2") });
+            Assert.Equal(new object[] { "General", "0.00" }, new object[] { ws.Range["A2"].NumberFormat, ws.Range["B2"].NumberFormat });
         }
 
         [Fact]

@@ -26,7 +26,7 @@ namespace FenlaLor.Fonctions.AI
     ///
     /// RevertAction(app, turnId, seq) : restaure formules, format et (pour les plages
     ///   ≤ <see cref="PerCellStateCap"/> cellules) l'état des cellules (couleurs,
-    ///   gras/italique, taille). Échoue si le classeur n'est plus ouvert ou si la feuille n'existe plus.
+    ///   gras/italique, taille, format de nombre). Échoue si le classeur n'est plus ouvert ou si la feuille n'existe plus.
     /// RevertTurn(app, turnId) : restaure toutes les actions d'un tour dans l'ordre inverse.
     /// Budget de tour borné à <see cref="MaxCellsPerTurn"/> cellules cumulées ; au-delà,
     /// les captures du tour sont sautées (action non annulable).
@@ -64,6 +64,7 @@ namespace FenlaLor.Fonctions.AI
             public bool Bold;
             public bool Italic;
             public double FontSize;
+            public object NumberFormat;
         }
 
         private readonly object _lock = new object();
@@ -176,11 +177,13 @@ namespace FenlaLor.Fonctions.AI
                     Address = range.Address[true, true, Excel.XlReferenceStyle.xlA1, Type.Missing, Type.Missing],
                     CellCount = cellCount,
                     Formula = AsMatrix(range.Formula),
-                    NumberFormat = AsMatrix(range.NumberFormat)
+                    // Excel gives the format shared by every cell, or null when they differ: then
+                    // there is no shared format to write back, only the per-cell ones below.
+                    NumberFormat = range.NumberFormat is object shared ? AsMatrix(shared) : null
                 };
                 // Per-cell styling is read one COM call per property per cell, so it is only
-                // captured for ranges of at most 1000 cells. Larger ranges get formulas and number
-                // formats back on undo, but not colours or fonts.
+                // captured for ranges of at most 1000 cells. Larger ranges get formulas and a
+                // shared number format back on undo, but not colours, fonts or differing formats.
                 if (cellCount <= PerCellStateCap)
                 {
                     entry.Cells = CaptureCellStates(range);
@@ -250,7 +253,8 @@ namespace FenlaLor.Fonctions.AI
                         FontColorIndex = Convert.ToInt32(font.ColorIndex),
                         Bold = font.Bold is bool b && b,
                         Italic = font.Italic is bool i && i,
-                        FontSize = font.Size is double s ? s : 11
+                        FontSize = font.Size is double s ? s : 11,
+                        NumberFormat = cell.NumberFormat
                     });
                 }
                 catch
@@ -400,8 +404,8 @@ namespace FenlaLor.Fonctions.AI
                 }
 
                 range = ws.get_Range(entry.Address, Type.Missing);
-                // Number formats are written before formulas, so that values entered as formulas
-                // are interpreted with the original format already in place.
+                // A shared number format is written before formulas, so that values entered as
+                // formulas are interpreted with the original format already in place.
                 if (entry.NumberFormat != null)
                 {
                     range.NumberFormat = UnwrapIfScalar(entry.NumberFormat);
@@ -490,6 +494,7 @@ namespace FenlaLor.Fonctions.AI
                     font.Bold = s.Bold;
                     font.Italic = s.Italic;
                     font.Size = s.FontSize;
+                    cell.NumberFormat = s.NumberFormat;
                 }
                 catch
                 {
