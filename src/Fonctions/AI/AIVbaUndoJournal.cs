@@ -276,8 +276,10 @@ namespace FenlaLor.Fonctions.AI
 
                     case "vba_delete_component":
                         // Suppression de module : le composant n'existe plus → le recréer avec son code.
+                        // Absent à la capture, il n'a pas été supprimé : rien à recréer.
+                        if (!entry.Existed) return true;
                         comp = EnsureComponent(proj, entry.ComponentName, entry.Type);
-                        SetSource(comp.CodeModule, entry.Source);
+                        SetSource(cm = comp.CodeModule, entry.Source);
                         return true;
 
                     default: // vba_upsert_module, vba_write_procedure
@@ -294,7 +296,7 @@ namespace FenlaLor.Fonctions.AI
                         else
                         {
                             comp = EnsureComponent(proj, entry.ComponentName, entry.Type);
-                            SetSource(comp.CodeModule, entry.Source);
+                            SetSource(cm = comp.CodeModule, entry.Source);
                         }
                         return true;
                 }
