@@ -82,7 +82,7 @@ namespace FenlaLor.Fonctions.AI
             }
         }
 
-        /// <summary>Formats de fichier qui CONSERVENT les macros VBA (refus d'écrire si le classeur est xlsx/xltx).</summary>
+        /// <summary>Formats de fichier qui CONSERVENT les macros VBA (refus d'écrire si le classeur est xlsx/xltx, csv ou texte).</summary>
         private static bool IsMacroFormat(int fileFormat)
         {
             // This is a deny list: any format not listed, including legacy .xls and binary
@@ -92,6 +92,8 @@ namespace FenlaLor.Fonctions.AI
                 case 51: // xlOpenXMLWorkbook (.xlsx)
                 case 54: // xlOpenXMLTemplate (.xltx)
                 case 61: // xlOpenXMLStrictWorkbook (.xlsx strict)
+                case 6: case 22: case 23: case 24: case 62: // xlCSV, xlCSVMac, xlCSVWindows, xlCSVMSDOS, xlCSVUTF8
+                case -4158: case 19: case 20: case 21: case 36: case 42: // texte (xlCurrentPlatformText, Mac, Windows, MSDOS, Printer, Unicode)
                     return false;
                 default:
                     return true;
@@ -127,7 +129,7 @@ namespace FenlaLor.Fonctions.AI
                 if (wb == null) throw new InvalidOperationException("Aucun classeur actif.");
                 if (!IsMacroFormat((int)wb.FileFormat))
                     throw new InvalidOperationException(
-                        "Le classeur est dans un format sans macros (.xlsx/.xltx) : le code VBA serait " +
+                        "Le classeur est dans un format sans macros (.xlsx/.xltx/.csv/.txt) : le code VBA serait " +
                         "perdu à l'enregistrement. Enregistrez-le d'abord en .xlsm (prise en charge des macros).");
             }
             finally { Rel(wb); }
