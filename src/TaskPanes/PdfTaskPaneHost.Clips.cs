@@ -461,9 +461,9 @@ namespace FenlaLor.TaskPanes
         {
             if (clip == null || string.IsNullOrEmpty(clip.SheetName) || string.IsNullOrEmpty(clip.CellAddress)) return;
             var table = ExtractClipTable(pdfId, clip);
-            // A null table leaves the existing block untouched; an empty one is passed on and
-            // WriteTableUndoable returns without writing.
-            if (table == null) return;
+            // A null or empty table leaves the existing block and its stored dimensions untouched,
+            // so a later rewrite still clears the whole old block.
+            if (table == null || table.Rows == 0 || table.Cols == 0) return;
 
             var app = Globals.ThisAddIn.Application;
             Workbook wb = null;

@@ -131,7 +131,7 @@ namespace FenlaLor.Tests
         }
 
         [Fact]
-        public void TableClipWritesTheGrid()
+        public void TableClipWritesTheGridAndAnUpdateRewritesIt()
         {
             var ws = Book("Date      Montant", "01/02      12,50", "02/02      3");
             ws.Range["A5"].Select();
@@ -143,6 +143,11 @@ namespace FenlaLor.Tests
             PdfClip clip = StoredClips().Single();
             Assert.Equal(new[] { 3, 2 }, new[] { clip.TableRows, clip.TableCols });
             Assert.Equal("$A$8", TestHost.Excel.ActiveCell.get_Address());
+
+            // Moved onto blank paper the block stays; moved back onto one line, the old rows are cleared.
+            Post("clipupdate:" + Json(Rect("g1", "table", 5, 6, 0.5f)));
+            Post("clipupdate:" + Json(Rect("g1", "table", 0, 0, 0.5f)));
+            Assert.Equal(new object[] { "Date", "Montant", null, null, null, null }, ((object[,])ws.Range["A5:B7"].Value2).Cast<object>());
         }
 
         [Fact]
