@@ -831,6 +831,7 @@ namespace FenlaLor.TaskPanes
     // liés (principal + zones additionnelles d'un Somme Clip multi-zones, potentiellement sur d'autres
     // pages) et le sort de la liste, SANS reposter de message (le store add-in est déjà à jour côté C#).
     window.removeClip=function(id){
+      if(selectedClip&&selectedClip.id===id) selectClip(null,null); // ni pied de page ni touche Suppr sur un clip retiré
       var els=viewer.querySelectorAll('.cliprect[data-clip-id=""'+id+'""]');
       for(var k=0;k<els.length;k++){ if(els[k].parentNode) els[k].parentNode.removeChild(els[k]); }
       for(var i=clips.length-1;i>=0;i--){ if(clips[i].id===id) clips.splice(i,1); }
@@ -1133,6 +1134,7 @@ namespace FenlaLor.TaskPanes
       pageRotation[num]=((((pageRotation[num]||0)+delta)%360)+360)%360;
       try{ window.chrome.webview.postMessage('cliprot:'+num+':'+pageRotation[num]); }catch(_){} // persiste le redressement (permanent) — AVANT les clipupdate (OCR orienté à la ré-extraction)
       var touched=migrateClipsForRotation(num,d); // pivote les clips existants dans le nouveau repère
+      for(var s=0;s<searchHits.length;s++){ if(searchHits[s].pageIndex===num) rotRect(searchHits[s],d); } // …et les résultats de recherche de la page
       if(!pdfDoc) return;
       var old=viewer.querySelector('.pageframe[data-page=""'+num+'""]');
       var sc=viewer.scrollTop;
@@ -1145,7 +1147,9 @@ namespace FenlaLor.TaskPanes
       });
     }
     function renderPage(num){
+      var gen=renderGen;
       return pdfDoc.getPage(num).then(function(page){
+        if(gen!==renderGen) return;                           // rendu dépassé (zoom, resize) : le viewer a été vidé
         var dpr=window.devicePixelRatio||1;
         var R=(((pageRotation[num]||0)%360)+360)%360;
         // Repère de RÉFÉRENCE = page telle qu'affichée PAR DÉFAUT, rotation INTRINSÈQUE /Rotate du PDF
@@ -1199,14 +1203,14 @@ namespace FenlaLor.TaskPanes
       clearTimeout(zoomBadgeTimer);
       zoomBadgeTimer=setTimeout(function(){ zoomBadge.style.opacity='0'; },1200);
     }
+    var zoomScrollPct=null; // position de lecture d'avant le zoom, rétablie quand toutes les pages sont redessinées
     function applyZoom(newZ){
       newZ=Math.max(zoomMin,Math.min(zoomMax,newZ));
       if(Math.abs(newZ-userZoom)<0.001) return;
-      var scrollPct=viewer.scrollHeight>0?viewer.scrollTop/viewer.scrollHeight:0;
+      if(zoomScrollPct===null) zoomScrollPct=viewer.scrollHeight>0?viewer.scrollTop/viewer.scrollHeight:0; // pas de rendu zoomé en cours
       userZoom=newZ;
       showZoomBadge();
       renderAll();
-      requestAnimationFrame(function(){ viewer.scrollTop=scrollPct*viewer.scrollHeight; });
     }
     viewer.addEventListener('wheel', function(e){
       if(!e.ctrlKey) return;
@@ -1221,15 +1225,18 @@ namespace FenlaLor.TaskPanes
     });
     window.resetZoom=function(){ applyZoom(1); };
 
+    var renderGen=0; // génération du rendu : chaque renderAll en ouvre une, les chaînes plus anciennes s'arrêtent
     function renderAll(){
       if(!pdfDoc) return; clearViewer();
-      var seq=Promise.resolve();
-      for(var i=1;i<=pdfDoc.numPages;i++){ (function(p){ seq=seq.then(function(){return renderPage(p);}); })(i); }
+      var gen=++renderGen, seq=Promise.resolve();
+      for(var i=1;i<=pdfDoc.numPages;i++){ (function(p){ seq=seq.then(function(){return gen===renderGen&&renderPage(p);}); })(i); }
       // Signale la fin du rendu (sert au lancement de la recherche pré-remplie côté add-in). Une fois
       // toutes les pages dessinées, on flashe le clip demandé via focusId (arrivée depuis la cellule
       // liée) — différé ici car un Somme Clip multi-zones peut couvrir plusieurs pages : on attend que
       // toutes ses zones soient au DOM pour qu'elles clignotent ENSEMBLE.
       seq.then(function(){
+        if(gen!==renderGen) return;
+        if(zoomScrollPct!==null){ viewer.scrollTop=zoomScrollPct*viewer.scrollHeight; zoomScrollPct=null; }
         try{ window.chrome.webview.postMessage('rendered'); }catch(_){}
         if(focusId){ var id=focusId; focusId=null; window.focusClip(id); }
       });
