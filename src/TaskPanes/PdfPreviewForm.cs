@@ -25,9 +25,9 @@ namespace FenlaLor.TaskPanes
             Controls.Add(host);
             host.SetFloatingChrome(true);
 
-            // Lambda is never unsubscribed, so the host keeps a reference to this form after it
-            // closes.
-            host.AlwaysOnTopToggled += (s, on) =>
+            // Unsubscribed once the form is closed, so the host keeps no reference to the closed
+            // form.
+            EventHandler<bool> onTop = (s, on) =>
             {
                 try
                 {
@@ -35,6 +35,8 @@ namespace FenlaLor.TaskPanes
                 }
                 catch { /* Ignora. */ }
             };
+            host.AlwaysOnTopToggled += onTop;
+            FormClosed += (s, e) => host.AlwaysOnTopToggled -= onTop;
 
             FormClosing += PdfPreviewForm_FormClosing;
 

@@ -334,6 +334,7 @@ namespace FenlaLor.TaskPanes
             Worksheet ws = null;
             Range sumHead = null;
             Range curCell = null;
+            Worksheet curSheet = null;
             Range after = null;
             try
             {
@@ -348,7 +349,7 @@ namespace FenlaLor.TaskPanes
                 curCell = ResolveFirstCell(app);
                 if (curCell == null) return;
 
-                var curSheet = curCell.Worksheet;
+                curSheet = curCell.Worksheet;
                 bool onSumHead = curSheet != null
                     && string.Equals(curSheet.Name, pending.SheetName, StringComparison.Ordinal)
                     && curCell.Row == sumHead.Row && curCell.Column == sumHead.Column;
@@ -360,7 +361,7 @@ namespace FenlaLor.TaskPanes
                 after.Select();
             }
             catch (Exception ex) { Logger.Warn($"FinalizePendingSumIfAny : {ex.Message}"); }
-            finally { ReleaseCom(after); ReleaseCom(curCell); ReleaseCom(sumHead); ReleaseCom(ws); ReleaseCom(wb); }
+            finally { ReleaseCom(after); ReleaseCom(curSheet); ReleaseCom(curCell); ReleaseCom(sumHead); ReleaseCom(ws); ReleaseCom(wb); }
         }
 
         // Avance visuelle de la sélection sous la cellule qui vient d'être écrite
