@@ -292,6 +292,9 @@ namespace FenlaLor.Interfaces
             AcceptButton = btnOk;
             CancelButton = btnNo;
             ClientSize   = new Size(formWidth, formHeight);
+
+            // Controls do not dispose a font they are given, so the four fonts go with the form.
+            Disposed += (s, e) => { fTitle.Dispose(); fMsg.Dispose(); btnNo.Font.Dispose(); btnOk.Font.Dispose(); };
         }
 
         // ── OnPaint ───────────────────────────────────────────────────────

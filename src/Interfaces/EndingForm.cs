@@ -457,6 +457,8 @@ namespace FenlaLor.Interfaces
 
             var regular = new Font(msgFont, FontStyle.Regular);
             var bold = new Font(msgFont, FontStyle.Bold);
+            // The selection fonts are only read by the box, so they go with the form.
+            Disposed += (s, e) => { regular.Dispose(); bold.Dispose(); };
             foreach (var seg in segments)
             {
                 // No break is added while the box is still empty, so NewLine on leading segments
