@@ -334,6 +334,7 @@ namespace FenlaLor.TaskPanes
             Worksheet ws = null;
             Range sumHead = null;
             Range curCell = null;
+            Worksheet curSheet = null;
             Range after = null;
             try
             {
@@ -348,7 +349,7 @@ namespace FenlaLor.TaskPanes
                 curCell = ResolveFirstCell(app);
                 if (curCell == null) return;
 
-                var curSheet = curCell.Worksheet;
+                curSheet = curCell.Worksheet;
                 bool onSumHead = curSheet != null
                     && string.Equals(curSheet.Name, pending.SheetName, StringComparison.Ordinal)
                     && curCell.Row == sumHead.Row && curCell.Column == sumHead.Column;
@@ -360,7 +361,7 @@ namespace FenlaLor.TaskPanes
                 after.Select();
             }
             catch (Exception ex) { Logger.Warn($"FinalizePendingSumIfAny : {ex.Message}"); }
-            finally { ReleaseCom(after); ReleaseCom(curCell); ReleaseCom(sumHead); ReleaseCom(ws); ReleaseCom(wb); }
+            finally { ReleaseCom(after); ReleaseCom(curSheet); ReleaseCom(curCell); ReleaseCom(sumHead); ReleaseCom(ws); ReleaseCom(wb); }
         }
 
         // Avance visuelle de la sélection sous la cellule qui vient d'être écrite
@@ -461,9 +462,9 @@ namespace FenlaLor.TaskPanes
         {
             if (clip == null || string.IsNullOrEmpty(clip.SheetName) || string.IsNullOrEmpty(clip.CellAddress)) return;
             var table = ExtractClipTable(pdfId, clip);
-            // A null table leaves the existing block untouched; an empty one is passed on and
-            // WriteTableUndoable returns without writing.
-            if (table == null) return;
+            // A null or empty table leaves the existing block and its stored dimensions untouched,
+            // so a later rewrite still clears the whole old block.
+            if (table == null || table.Rows == 0 || table.Cols == 0) return;
 
             var app = Globals.ThisAddIn.Application;
             Workbook wb = null;
