@@ -99,6 +99,24 @@ namespace FenlaLor.Tests
             Assert.Equal(0, excel.ActiveWorkbook.Names.Count);
         }
 
+        [Fact]
+        public void AFileNameOrFieldBeginningWithAFormulaSignIsWrittenAsText()
+        {
+            SignedInBook();
+            string[] files = { Invoice("=Dupont avril.pdf", "+Simple", "F-010", "02/04/2025", "90,00") };
+            using (Dialogs.Answer(DialogResult.OK, DialogResult.OK))
+                InvoiceRunner.Extract(files);
+            Excel.Worksheet ws = TestHost.Excel.ActiveSheet;
+            Assert.Equal(new object[] { "=Dupont avril.pdf", "+Simple" }, new[] { ws.Range["A2"].Value2, ws.Range["B2"].Value2 });
+
+            ws = TestHost.NewSheet(new object[] { "N° facture", "Montant TTC" }, new object[] { "F-010", "90" });
+            ws.Range["A1:B2"].Select();
+            using (Dialogs.Answer(DialogResult.OK))
+                InvoiceRunner.Match(files);
+            SessionState.Clear();
+            Assert.Equal("=Dupont avril.pdf", ws.Range["D2"].Value2);
+        }
+
         [Theory]
         [InlineData(0, "jeton", "empty")]
         [InlineData(10, null, "no_session")]

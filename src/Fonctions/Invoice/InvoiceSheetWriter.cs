@@ -381,7 +381,11 @@ namespace FenlaLor.Fonctions.Invoice
         private static object SanitizeCellValue(object val)
         {
             if (val is string s)
-                return s.Replace("\r\n", " ").Replace('\n', ' ').Replace('\r', ' ');
+            {
+                s = s.Replace("\r\n", " ").Replace('\n', ' ').Replace('\r', ' ');
+                // Un texte qui commence par = + - @ serait lu comme une formule : l'apostrophe le garde en texte.
+                return s.Length > 0 && "=+-@".IndexOf(s[0]) >= 0 ? "'" + s : s;
+            }
             return val;
         }
 

@@ -410,7 +410,12 @@ namespace FenlaLor.Fonctions.Matching
         private static object SanitizeText(object val)
         {
             // "\r\n" is replaced first, so a Windows line break becomes one space, not two.
-            if (val is string s) return s.Replace("\r\n", " ").Replace('\n', ' ').Replace('\r', ' ');
+            if (val is string s)
+            {
+                s = s.Replace("\r\n", " ").Replace('\n', ' ').Replace('\r', ' ');
+                // Un nom qui commence par = + - @ serait lu comme une formule : l'apostrophe le garde en texte.
+                return s.Length > 0 && "=+-@".IndexOf(s[0]) >= 0 ? "'" + s : s;
+            }
             return val;
         }
 

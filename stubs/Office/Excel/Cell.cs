@@ -21,12 +21,13 @@ namespace Microsoft.Office.Interop.Excel
         public bool Wrap;
         public Dictionary<XlBordersIndex, BorderState> Borders = new Dictionary<XlBordersIndex, BorderState>();
 
-        /// <summary>As a typed entry: "=..." is a formula, a number string under a non-text format becomes a number.</summary>
+        /// <summary>As a typed entry: "=..." is a formula, a number string under a non-text format becomes a number, a leading apostrophe keeps the rest as text.</summary>
         public void SetInput(object v)
         {
             Formula = null;
             if (v is string s)
             {
+                if (s.Length > 0 && s[0] == '\'') { Value = s.Substring(1); return; }
                 if (s.Length > 1 && s[0] == '=') { Formula = s; Value = null; return; }
                 if (s.Length == 0) { Value = null; return; }
                 if (NumberFormat != "@" && double.TryParse(s, NumberStyles.Float, CultureInfo.InvariantCulture, out double d)) { Value = d; return; }
