@@ -117,6 +117,23 @@ namespace FenlaLor.Tests
             Assert.Equal("=Dupont avril.pdf", ws.Range["D2"].Value2);
         }
 
+        [Fact]
+        public void MatchingReportsTheSampleSheetGoneAndWritesOnNoOtherSheet()
+        {
+            TestHost.Start();
+            Excel.Worksheet ws = TestHost.NewSheet(new object[] { "N° facture", "Montant TTC" }, new object[] { "F-001", "10" });
+            ws.Range["A1:B2"].Select();
+            SampleReadResult read = SampleReader.ReadSelection();
+            var rows = SampleReader.BuildRows(read.Range, SampleReader.AutoDetect(read.Range));
+            ws.Name = "Renommée";   // while the invoices are read, the sheet is renamed and another one opened
+            Excel.Worksheet other = TestHost.NewSheet();
+            other.Name = "Autre";
+
+            MatchWriteResult w = MatchSheetWriter.Write(read.Range, InvoiceMatcher.Match(rows, new InvoiceDocument[0]));
+            Assert.Equal("Feuille « " + read.Range.SheetName + " » introuvable.", w.Error);
+            Assert.Null(other.Range["C1"].Value2);
+        }
+
         [Theory]
         [InlineData(0, "jeton", "empty")]
         [InlineData(10, null, "no_session")]

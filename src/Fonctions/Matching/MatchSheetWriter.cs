@@ -440,9 +440,9 @@ namespace FenlaLor.Fonctions.Matching
                         ReleaseCom(s);
                     }
                 }
-                // If no sheet name matches, this falls back to the active sheet. The caller can
-                // then write to a sheet other than the one named.
-                return app.ActiveSheet as Excel.Worksheet;
+                // If no sheet of the active workbook has that name (renamed, deleted), null is
+                // returned and the caller reports the sheet as not found.
+                return null;
             }
             catch
             {
