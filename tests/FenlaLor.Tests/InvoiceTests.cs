@@ -167,6 +167,12 @@ namespace FenlaLor.Tests
             Assert.Equal(new DateTime(2025, 3, 14), rows[0].Date);
             Assert.Equal("L2 · F-001 · 1200,50 · 14/03/2025 · ACME", rows[0].Label);
             Assert.Equal("$A$4", rows[1].RowAddress);
+
+            // A number header without "facture" after a "Date facture" column: the date stays the date.
+            ws = TestHost.NewSheet(new object[] { "Date facture", "N° pièce", "Fournisseur", "Montant TTC" }, new object[] { "14/03/2025", "F-001", "ACME", "10" });
+            ws.Range["A1:D2"].Select();
+            map = SampleReader.AutoDetect(SampleReader.ReadSelection().Range);
+            Assert.Equal(new int?[] { 1, 3, 0, 2 }, new[] { map.InvoiceNumberOffset, map.AmountOffset, map.DateOffset, map.VendorOffset });
         }
 
         [Theory]

@@ -218,6 +218,9 @@ namespace FenlaLor.Fonctions.Matching
                     if (usedOffsets.Contains(col.Offset)) continue; // deja pris
                     string h = Norm(col.Header);
                     if (h.Length == 0) continue;
+                    // Une colonne « Date facture » / « Date piece » est la date : le numero ne la
+                    // prend pas par son mot generique (FACTURE, PIECE).
+                    if (keywords == KwNumber && h.StartsWith("DATE", StringComparison.Ordinal)) continue;
                     // This is a substring test on the normalised header, so "MONTANT TTC HT"
                     // matches "TTC". The earlier, more specific keywords in each list therefore
                     // take priority.
