@@ -76,7 +76,7 @@ namespace FenlaLor.Services
                         }
                     }
                 }
-                catch (OperationCanceledException) { throw; }
+                catch (OperationCanceledException) when (ct.IsCancellationRequested) { throw; }
                 catch (Exception ex) { lastError = ex; }
 
                 if (attempt < MaxAttempts)

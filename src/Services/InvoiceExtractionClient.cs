@@ -177,7 +177,7 @@ namespace FenlaLor.Services
                         }
                     }
                 }
-                catch (OperationCanceledException) { throw; }
+                catch (OperationCanceledException) when (ct.IsCancellationRequested) { throw; }
                 catch (Exception ex) { lastError = ex; }
 
                 // No delay after the last attempt; with two attempts the single wait is 1000 × 1 =

@@ -50,8 +50,9 @@ namespace FenlaLor.Services
 
             Exception lastError = null;
             int lastStatus = 0;
-            // Two attempts at most; only a 5xx reply or a thrown non-cancellation exception
-            // reaches the delay and loops, every other outcome returns inside the first pass.
+            // Two attempts at most; only a 5xx reply or a thrown exception other than the
+            // caller's cancellation (the client timeout included) reaches the delay and loops,
+            // every other outcome returns inside the first pass.
             for (int attempt = 1; attempt <= MaxAttempts; attempt++)
             {
                 try
@@ -127,7 +128,7 @@ namespace FenlaLor.Services
                         }
                     }
                 }
-                catch (OperationCanceledException) { throw; }
+                catch (OperationCanceledException) when (ct.IsCancellationRequested) { throw; }
                 catch (Exception ex) { lastError = ex; }
 
                 // Backoff grows with the attempt number (1000 ms after attempt 1); no delay
