@@ -28,8 +28,9 @@ namespace FenlaLor.Services
             // French entries.
             var lang = System.Globalization.CultureInfo.CurrentUICulture?.TwoLetterISOLanguageName ?? "fr";
             // An empty English string counts as missing and falls through to French.
-            if (lang == "en" && _en.TryGetValue(key, out var en) && !string.IsNullOrEmpty(en)) return en;
-            if (_fr.TryGetValue(key, out var fr) && !string.IsNullOrEmpty(fr)) return fr;
+            // A Reload on another thread may have just cleared the dictionaries: the key is returned.
+            if (lang == "en" && _en?.TryGetValue(key, out var en) == true && !string.IsNullOrEmpty(en)) return en;
+            if (_fr?.TryGetValue(key, out var fr) == true && !string.IsNullOrEmpty(fr)) return fr;
             return key; // dernier recours : cle brute pour traquer les cles manquantes au debug
         }
 
@@ -90,9 +91,10 @@ namespace FenlaLor.Services
                     Logger.Error("Tr.EnsureLoaded", ex);
                 }
                 // Assigned even when loading failed: whatever was read, possibly nothing, is kept.
-                // Get then returns raw keys, and no retry happens until Reload.
-                _fr = fr;
+                // Get then returns raw keys, and no retry happens until Reload. _fr, which the
+                // check outside the lock reads, is set last, once _en is there.
                 _en = en;
+                _fr = fr;
             }
         }
     }
