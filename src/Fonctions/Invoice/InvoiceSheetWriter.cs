@@ -290,6 +290,8 @@ namespace FenlaLor.Fonctions.Invoice
                 catch (Exception ex)
                 {
                     Logger.Error("Invoice SaveClips échoué (pdfId=" + kvp.Key + ")", ex);
+                    // Clips non enregistrés : pas d'ancre vers eux.
+                    anchors.RemoveAll(a => kvp.Value.Exists(c => c.Id == a.ClipId));
                 }
             }
 

@@ -271,11 +271,13 @@ namespace FenlaLor.Fonctions.Matching
                     catch (Exception ex)
                     {
                         Logger.Error($"Match SaveClips (pdfId={kv.Key})", ex);
+                        // Clips non enregistrés : pas d'ancre vers eux.
+                        anchorsToCommit.RemoveAll(a => kv.Value.Exists(c => c.Id == a.ClipId));
                     }
                 }
 
-                // Anchors are set after all clip batches have been saved. Each failure is only
-                // logged, so one bad cell does not stop the others.
+                // Anchors are set after all clip batches have been saved, for the saved clips only.
+                // Each failure is only logged, so one bad cell does not stop the others.
                 foreach (var a in anchorsToCommit)
                 {
                     try { pdfService.SetClipAnchor(sample.SheetName, a.CellAddress, a.ClipId); }
