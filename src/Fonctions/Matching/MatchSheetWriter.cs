@@ -358,13 +358,13 @@ namespace FenlaLor.Fonctions.Matching
         /// <summary>Sélectionne la meilleure région du doc OCR pour l'anchor (InvoiceId puis InvoiceTotal puis VendorName).</summary>
         private static InvoiceFieldRegion PickRegion(InvoiceDocument d)
         {
-            // The preference order is invoice number, then total, then vendor name. Only the
-            // fallback loop checks page size here; the caller checks the first pick.
+            // The preference order is invoice number, then total, then vendor name. A region
+            // without a page size is passed over, in both loops.
             var candidates = new[] { "InvoiceId", "InvoiceTotal", "VendorName" };
             foreach (var key in candidates)
             {
                 var r = d.RegionFor(key);
-                if (r != null) return r;
+                if (r != null && r.PageWidth > 0f && r.PageHeight > 0f) return r;
             }
             if (d.Regions != null)
             {
