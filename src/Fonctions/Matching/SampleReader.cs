@@ -334,8 +334,9 @@ namespace FenlaLor.Fonctions.Matching
                 if (double.TryParse(s, NumberStyles.Any, CultureInfo.GetCultureInfo("fr-FR"), out double fr))
                     return fr;
                 // The fallback strips every space and turns commas into dots, so "1234,56" is
-                // parsed as 1234.56 under the invariant culture.
-                if (double.TryParse(s.Replace(" ", "").Replace("\u00A0", "").Replace("\u202F", "").Replace(",", "."),
+                // parsed as 1234.56 under the invariant culture; commas before the last dot are
+                // thousands separators and are dropped, so "1,234.56" gives 1234.56.
+                if (double.TryParse(s.Replace(" ", "").Replace("\u00A0", "").Replace("\u202F", "").Replace(",", s.LastIndexOf('.') > s.LastIndexOf(',') ? "" : "."),
                     NumberStyles.Any, CultureInfo.InvariantCulture, out double iv))
                     return iv;
             }
