@@ -99,6 +99,41 @@ namespace FenlaLor.Tests
             Assert.Equal(0, excel.ActiveWorkbook.Names.Count);
         }
 
+        [Fact]
+        public void AFileNameOrFieldBeginningWithAFormulaSignIsWrittenAsText()
+        {
+            SignedInBook();
+            string[] files = { Invoice("=Dupont avril.pdf", "+Simple", "F-010", "02/04/2025", "90,00") };
+            using (Dialogs.Answer(DialogResult.OK, DialogResult.OK))
+                InvoiceRunner.Extract(files);
+            Excel.Worksheet ws = TestHost.Excel.ActiveSheet;
+            Assert.Equal(new object[] { "=Dupont avril.pdf", "+Simple" }, new[] { ws.Range["A2"].Value2, ws.Range["B2"].Value2 });
+
+            ws = TestHost.NewSheet(new object[] { "N° facture", "Montant TTC" }, new object[] { "F-010", "90" });
+            ws.Range["A1:B2"].Select();
+            using (Dialogs.Answer(DialogResult.OK))
+                InvoiceRunner.Match(files);
+            SessionState.Clear();
+            Assert.Equal("=Dupont avril.pdf", ws.Range["D2"].Value2);
+        }
+
+        [Fact]
+        public void MatchingReportsTheSampleSheetGoneAndWritesOnNoOtherSheet()
+        {
+            TestHost.Start();
+            Excel.Worksheet ws = TestHost.NewSheet(new object[] { "N° facture", "Montant TTC" }, new object[] { "F-001", "10" });
+            ws.Range["A1:B2"].Select();
+            SampleReadResult read = SampleReader.ReadSelection();
+            var rows = SampleReader.BuildRows(read.Range, SampleReader.AutoDetect(read.Range));
+            ws.Name = "Renommée";   // while the invoices are read, the sheet is renamed and another one opened
+            Excel.Worksheet other = TestHost.NewSheet();
+            other.Name = "Autre";
+
+            MatchWriteResult w = MatchSheetWriter.Write(read.Range, InvoiceMatcher.Match(rows, new InvoiceDocument[0]));
+            Assert.Equal("Feuille « " + read.Range.SheetName + " » introuvable.", w.Error);
+            Assert.Null(other.Range["C1"].Value2);
+        }
+
         [Theory]
         [InlineData(0, "jeton", "empty")]
         [InlineData(10, null, "no_session")]
@@ -132,6 +167,12 @@ namespace FenlaLor.Tests
             Assert.Equal(new DateTime(2025, 3, 14), rows[0].Date);
             Assert.Equal("L2 · F-001 · 1200,50 · 14/03/2025 · ACME", rows[0].Label);
             Assert.Equal("$A$4", rows[1].RowAddress);
+
+            // A number header without "facture" after a "Date facture" column: the date stays the date.
+            ws = TestHost.NewSheet(new object[] { "Date facture", "N° pièce", "Fournisseur", "Montant TTC" }, new object[] { "14/03/2025", "F-001", "ACME", "10" });
+            ws.Range["A1:D2"].Select();
+            map = SampleReader.AutoDetect(SampleReader.ReadSelection().Range);
+            Assert.Equal(new int?[] { 1, 3, 0, 2 }, new[] { map.InvoiceNumberOffset, map.AmountOffset, map.DateOffset, map.VendorOffset });
         }
 
         [Theory]

@@ -271,11 +271,13 @@ namespace FenlaLor.Fonctions.Matching
                     catch (Exception ex)
                     {
                         Logger.Error($"Match SaveClips (pdfId={kv.Key})", ex);
+                        // Clips non enregistrés : pas d'ancre vers eux.
+                        anchorsToCommit.RemoveAll(a => kv.Value.Exists(c => c.Id == a.ClipId));
                     }
                 }
 
-                // Anchors are set after all clip batches have been saved. Each failure is only
-                // logged, so one bad cell does not stop the others.
+                // Anchors are set after all clip batches have been saved, for the saved clips only.
+                // Each failure is only logged, so one bad cell does not stop the others.
                 foreach (var a in anchorsToCommit)
                 {
                     try { pdfService.SetClipAnchor(sample.SheetName, a.CellAddress, a.ClipId); }
@@ -356,13 +358,13 @@ namespace FenlaLor.Fonctions.Matching
         /// <summary>Sélectionne la meilleure région du doc OCR pour l'anchor (InvoiceId puis InvoiceTotal puis VendorName).</summary>
         private static InvoiceFieldRegion PickRegion(InvoiceDocument d)
         {
-            // The preference order is invoice number, then total, then vendor name. Only the
-            // fallback loop checks page size here; the caller checks the first pick.
+            // The preference order is invoice number, then total, then vendor name. A region
+            // without a page size is passed over, in both loops.
             var candidates = new[] { "InvoiceId", "InvoiceTotal", "VendorName" };
             foreach (var key in candidates)
             {
                 var r = d.RegionFor(key);
-                if (r != null) return r;
+                if (r != null && r.PageWidth > 0f && r.PageHeight > 0f) return r;
             }
             if (d.Regions != null)
             {
@@ -410,7 +412,12 @@ namespace FenlaLor.Fonctions.Matching
         private static object SanitizeText(object val)
         {
             // "\r\n" is replaced first, so a Windows line break becomes one space, not two.
-            if (val is string s) return s.Replace("\r\n", " ").Replace('\n', ' ').Replace('\r', ' ');
+            if (val is string s)
+            {
+                s = s.Replace("\r\n", " ").Replace('\n', ' ').Replace('\r', ' ');
+                // Un nom qui commence par = + - @ serait lu comme une formule : l'apostrophe le garde en texte.
+                return s.Length > 0 && "=+-@".IndexOf(s[0]) >= 0 ? "'" + s : s;
+            }
             return val;
         }
 
@@ -435,9 +442,9 @@ namespace FenlaLor.Fonctions.Matching
                         ReleaseCom(s);
                     }
                 }
-                // If no sheet name matches, this falls back to the active sheet. The caller can
-                // then write to a sheet other than the one named.
-                return app.ActiveSheet as Excel.Worksheet;
+                // If no sheet of the active workbook has that name (renamed, deleted), null is
+                // returned and the caller reports the sheet as not found.
+                return null;
             }
             catch
             {

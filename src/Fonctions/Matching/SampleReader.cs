@@ -218,6 +218,9 @@ namespace FenlaLor.Fonctions.Matching
                     if (usedOffsets.Contains(col.Offset)) continue; // deja pris
                     string h = Norm(col.Header);
                     if (h.Length == 0) continue;
+                    // Une colonne « Date facture » / « Date piece » est la date : le numero ne la
+                    // prend pas par son mot generique (FACTURE, PIECE).
+                    if (keywords == KwNumber && h.StartsWith("DATE", StringComparison.Ordinal)) continue;
                     // This is a substring test on the normalised header, so "MONTANT TTC HT"
                     // matches "TTC". The earlier, more specific keywords in each list therefore
                     // take priority.
@@ -331,8 +334,9 @@ namespace FenlaLor.Fonctions.Matching
                 if (double.TryParse(s, NumberStyles.Any, CultureInfo.GetCultureInfo("fr-FR"), out double fr))
                     return fr;
                 // The fallback strips every space and turns commas into dots, so "1234,56" is
-                // parsed as 1234.56 under the invariant culture.
-                if (double.TryParse(s.Replace(" ", "").Replace("\u00A0", "").Replace("\u202F", "").Replace(",", "."),
+                // parsed as 1234.56 under the invariant culture; commas before the last dot are
+                // thousands separators and are dropped, so "1,234.56" gives 1234.56.
+                if (double.TryParse(s.Replace(" ", "").Replace("\u00A0", "").Replace("\u202F", "").Replace(",", s.LastIndexOf('.') > s.LastIndexOf(',') ? "" : "."),
                     NumberStyles.Any, CultureInfo.InvariantCulture, out double iv))
                     return iv;
             }
