@@ -134,6 +134,14 @@ namespace FenlaLor.Tests
             Assert.True((bool)excel.Run(excel.UndoProcedure));
             Assert.Equal(new object[] { "500", "=B1/C1" }, Column(ws, "A1:A2"));
             Assert.Equal(500d, ws.Range["A1"].Value2);
+
+            // A selection in two areas: each gets its own cells back.
+            ws = Sheet("A1:A2,C1:C2", new object[] { "1", null, "30" }, new object[] { "2", null, "40" });
+            Click("BtnChangeSign");
+            Assert.Equal(new object[] { "-30", "-40" }, Column(ws, "C1:C2"));
+            Assert.True((bool)excel.Run(excel.UndoProcedure));
+            Assert.Equal(new object[] { "1", "2" }, Column(ws, "A1:A2"));
+            Assert.Equal(new object[] { "30", "40" }, Column(ws, "C1:C2"));
         }
 
         [Fact]

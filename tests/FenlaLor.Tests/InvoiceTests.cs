@@ -79,6 +79,7 @@ namespace FenlaLor.Tests
                 new object[] { "01/01/2025", "F-999", "Zeta", "99" },         // missing
                 new object[] { "25/03/2025", null, null, "780" });            // by amount and date
             ws.Range["A1:D5"].Select();
+            ws.Range["G2"].NumberFormat = "0.00";
 
             MatchWriteResult w;
             using (Dialogs.Answer(DialogResult.OK))
@@ -96,6 +97,7 @@ namespace FenlaLor.Tests
             Excel.Application excel = TestHost.Excel;
             Assert.True((bool)excel.Run(excel.UndoProcedure));
             Assert.All(ws.Range["E1:G5"].Cells.Cast<Excel.Range>(), c => Assert.Null(c.Value2));
+            Assert.Equal(new object[] { "General", "0.00", "General" }, new[] { "E2", "G2", "G3" }.Select(a => ws.Range[a].NumberFormat));
             Assert.Equal(0, excel.ActiveWorkbook.Names.Count);
         }
 

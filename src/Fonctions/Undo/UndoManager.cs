@@ -80,13 +80,15 @@ namespace FenlaLor.Fonctions.Undo
                 };
 
                 if ((scope & SnapshotScope.Formula) != 0)
-                    snap.Formula = AsMatrix(zone.Formula);
+                    snap.Formula = PerArea(zone, a => a.Formula);
 
+                // NumberFormat vaut null quand les cellules d'une Area n'ont pas le même format :
+                // on les lit alors une à une.
                 if ((scope & SnapshotScope.NumberFormat) != 0)
-                    snap.NumberFormat = AsMatrix(zone.NumberFormat);
+                    snap.NumberFormat = PerArea(zone, a => a.NumberFormat ?? FormatsPerCell(a));
 
                 if ((scope & SnapshotScope.Value) != 0)
-                    snap.Value2 = AsMatrix(zone.Value2);
+                    snap.Value2 = PerArea(zone, a => a.Value2);
 
                 if ((scope & (SnapshotScope.InteriorColor | SnapshotScope.FontColor | SnapshotScope.Border)) != 0)
                     snap.Colors = CaptureColorsPerCell(zone, scope);
@@ -112,6 +114,33 @@ namespace FenlaLor.Fonctions.Undo
             object[,] m = raw as object[,];
             if (m != null) return m;
             return new object[,] { { raw } };
+        }
+
+        /// <summary>
+        /// Range.Formula (ou Value2, NumberFormat) d'une zone multi-Areas ne renvoie que la
+        /// première Area : une matrice par Area, dans l'ordre de zone.Areas.
+        /// </summary>
+        private static List<object[,]> PerArea(Excel.Range zone, Func<Excel.Range, object> read)
+        {
+            List<object[,]> list = new List<object[,]>();
+            foreach (Excel.Range area in zone.Areas)
+                list.Add(AsMatrix(read(area)));
+            return list;
+        }
+
+        /// <summary>Les formats d'une Area lus cellule par cellule, à la forme de l'Area.</summary>
+        private static object[,] FormatsPerCell(Excel.Range area)
+        {
+            int rows = area.Rows.Count, cols = area.Columns.Count;
+            object[,] m = new object[rows, cols];
+            for (int r = 1; r <= rows; r++)
+                for (int c = 1; c <= cols; c++)
+                {
+                    Excel.Range cell = (Excel.Range)area.Cells[r, c];
+                    m[r - 1, c - 1] = cell.NumberFormat;
+                    ReleaseCom(cell);
+                }
+            return m;
         }
 
         /// <summary>
@@ -363,16 +392,16 @@ namespace FenlaLor.Fonctions.Undo
                 // ou textuelle. Sans cet ordre, on pourrait garder un format plus
                 // restrictif qui transforme la valeur (ex. "0,00" arrondit).
                 if ((snap.Scope & SnapshotScope.NumberFormat) != 0 && snap.NumberFormat != null)
-                    zone.NumberFormat = UnwrapIfScalar(snap.NumberFormat);
+                    WritePerArea(zone, snap.NumberFormat, (a, v) => a.NumberFormat = v);
 
                 if ((snap.Scope & SnapshotScope.Formula) != 0 && snap.Formula != null)
-                    zone.Formula = UnwrapIfScalar(snap.Formula);
+                    WritePerArea(zone, snap.Formula, (a, v) => a.Formula = v);
 
                 // Value2 is written only when Formula is not in the scope. Writing formulas
                 // already restores constant values, and writing Value2 afterwards would replace
                 // those formulas with their cached results.
                 if ((snap.Scope & SnapshotScope.Value) != 0 && snap.Value2 != null && (snap.Scope & SnapshotScope.Formula) == 0)
-                    zone.Value2 = UnwrapIfScalar(snap.Value2);
+                    WritePerArea(zone, snap.Value2, (a, v) => a.Value2 = v);
 
                 // Restaurer les couleurs (fond / police / bordures) cellule par cellule
                 if ((snap.Scope & (SnapshotScope.InteriorColor | SnapshotScope.FontColor | SnapshotScope.Border)) != 0
@@ -465,6 +494,17 @@ namespace FenlaLor.Fonctions.Undo
                 catch { /* cellule protégée ou inaccessible — on ignore */ }
                 finally { ReleaseCom(cell); }
             }
+        }
+
+        /// <summary>
+        /// Écrit chaque matrice capturée dans son Area : une matrice écrite sur une zone
+        /// multi-Areas serait recopiée dans chacune.
+        /// </summary>
+        private static void WritePerArea(Excel.Range zone, List<object[,]> matrices, Action<Excel.Range, object> write)
+        {
+            int i = 0;
+            foreach (Excel.Range area in zone.Areas)
+                write(area, UnwrapIfScalar(matrices[i++]));
         }
 
         /// <summary>

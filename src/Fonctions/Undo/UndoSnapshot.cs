@@ -5,7 +5,7 @@ namespace FenlaLor.Fonctions.Undo
 {
     /// <summary>
     /// Captures one range's formulas, number formats, values and colours so an undo can put them
-    /// back; the arrays keep the range's shape.
+    /// back; one array per area of the range, each keeping its area's shape.
     /// </summary>
     public sealed class UndoSnapshot
     {
@@ -15,9 +15,9 @@ namespace FenlaLor.Fonctions.Undo
         public string   SheetName    { get; set; }
         public string   Address      { get; set; }
         public SnapshotScope Scope   { get; set; }
-        public object[,] Formula     { get; set; }
-        public object[,] NumberFormat{ get; set; }
-        public object[,] Value2      { get; set; }
+        public List<object[,]> Formula     { get; set; }
+        public List<object[,]> NumberFormat{ get; set; }
+        public List<object[,]> Value2      { get; set; }
         /// <summary>
         /// One entry per cell; the three border arrays hold one slot per border edge, in the same
         /// order.
