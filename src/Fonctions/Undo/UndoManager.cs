@@ -339,6 +339,7 @@ namespace FenlaLor.Fonctions.Undo
             Excel.Workbook wb = null;
             Excel.Worksheet ws = null;
             Excel.Range zone = null;
+            bool unprotected = false;
             // Calculation mode, events and screen updating are read before anything changes, so
             // the finally block can restore exactly these values.
             Excel.XlCalculation prevCalc = app.Calculation;
@@ -369,7 +370,8 @@ namespace FenlaLor.Fonctions.Undo
 
                 // Unprotect is called without a password. On a sheet protected with a password, it
                 // throws, and the catch below returns false with the exception message.
-                if (ws.ProtectContents)
+                unprotected = ws.ProtectContents;
+                if (unprotected)
                     ws.Unprotect(Type.Missing);
 
                 // Activer le classeur et la feuille pour que les restaurations
@@ -424,6 +426,10 @@ namespace FenlaLor.Fonctions.Undo
             catch (Exception ex)
             {
                 error = ex.Message;
+                // A write that fails after the sheet was unprotected above must not leave it
+                // unprotected.
+                if (unprotected && !ws.ProtectContents)
+                    try { ws.Protect(); } catch { }
                 return false;
             }
             finally
