@@ -63,9 +63,9 @@ namespace FenlaLor.Tests
         [Fact]
         public void IfErrorWrapsWithZeroOrEmpty()
         {
-            var ws = Sheet("A1:A2", new object[] { "=B1/C1" }, new object[] { "=B2/C2" });
+            var ws = Sheet("A1:A3", new object[] { "=B1/C1" }, new object[] { "=B2/C2" }, new object[] { "Total HT" });
             Click("BtnIfError0");
-            Assert.Equal(new object[] { "=IFERROR(B1/C1,0)", "=IFERROR(B2/C2,0)" }, Column(ws, "A1:A2"));
+            Assert.Equal(new object[] { "=IFERROR(B1/C1,0)", "=IFERROR(B2/C2,0)", "Total HT" }, Column(ws, "A1:A3"));
 
             ws = Sheet("A1", new object[] { "=B1/C1" });
             Click("BtnIfErrorEmpty");

@@ -835,8 +835,13 @@ namespace FenlaLor.Fonctions.MainTools
                             continue;
                         }
 
-                        // Non-formula entries are wrapped as they stand. Example with ",0)": 42
-                        // becomes "=IFERROR(42,0)".
+                        // Numeric entries are wrapped as they stand. Example with ",0)": 42
+                        // becomes "=IFERROR(42,0)". Text is left alone: wrapped, it would read as
+                        // a name.
+                        if (!double.TryParse(formula, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out _))
+                        {
+                            continue;
+                        }
                         formulas[r, c] = prefix + formula + suffix;
                         count++;
                         areaChanged = true;
@@ -872,7 +877,10 @@ namespace FenlaLor.Fonctions.MainTools
                 return;
             }
 
-            cell.Formula = prefix + formula + suffix;
+            if (double.TryParse(formula, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out _))
+            {
+                cell.Formula = prefix + formula + suffix;
+            }
         }
 
         // Removes a =IFERROR(...) wrapper added by RunIfError1/2
