@@ -55,9 +55,9 @@ namespace FenlaLor.Tests
         [Fact]
         public void CancelRoundDropsTheWrapperAndItsLastArgument()
         {
-            var ws = Sheet("A1:A3", new object[] { "=ROUND(A5*2,0)" }, new object[] { "=ROUND(SUM(B1,B2),2)" }, new object[] { "=SUM(B1,B2)" });
+            var ws = Sheet("A1:A4", new object[] { "=ROUND(A5*2,0)" }, new object[] { "=ROUND(SUM(B1,B2),2)" }, new object[] { "=SUM(B1,B2)" }, new object[] { "=ROUND(B1,0)+ROUND(B2,0)" });
             Click("BtnCancelRound");
-            Assert.Equal(new object[] { "=A5*2", "=SUM(B1,B2)", "=SUM(B1,B2)" }, Column(ws, "A1:A3"));
+            Assert.Equal(new object[] { "=A5*2", "=SUM(B1,B2)", "=SUM(B1,B2)", "=ROUND(B1,0)+ROUND(B2,0)" }, Column(ws, "A1:A4"));
         }
 
         [Fact]

@@ -262,7 +262,13 @@ namespace FenlaLor.Fonctions.MainTools
 
                         // Strip the wrapper and its last argument from the formula.
                         string inner = formula.Substring(prefixLen, formula.Length - prefixLen - 1);
-                        int lastComma = inner.LastIndexOf(',');
+                        int lastComma = LastTopLevelComma(inner);
+                        // A wrapper closed before the end, as in =ROUND(A1,0)+ROUND(B1,0), is not
+                        // one wrapper around the whole formula: the cell is left alone.
+                        if (lastComma == -2)
+                        {
+                            continue;
+                        }
                         // Only the text after the last comma is dropped. With no comma, the inner
                         // expression is kept whole. A comma at index 0 is also left in place.
                         if (lastComma > 0)
@@ -304,12 +310,47 @@ namespace FenlaLor.Fonctions.MainTools
             }
 
             string inner = formula.Substring(prefixLen, formula.Length - prefixLen - 1);
-            int lastComma = inner.LastIndexOf(',');
+            int lastComma = LastTopLevelComma(inner);
+            if (lastComma == -2)
+            {
+                return;
+            }
             if (lastComma > 0)
             {
                 inner = inner.Substring(0, lastComma);
             }
             cell.Formula = "=" + inner;
+        }
+
+        // Index in the wrapper's inner text of its last argument separator: the last comma outside
+        // strings and nested parentheses, -1 if there is none. -2 when the wrapper's parenthesis
+        // closes before the end of the formula.
+        private static int LastTopLevelComma(string inner)
+        {
+            int depth = 0;
+            int lastComma = -1;
+            bool inString = false;
+            for (int i = 0; i < inner.Length; i++)
+            {
+                char ch = inner[i];
+                if (ch == '"')
+                {
+                    inString = !inString;
+                }
+                else if (!inString && ch == '(')
+                {
+                    depth++;
+                }
+                else if (!inString && ch == ')' && --depth < 0)
+                {
+                    return -2;
+                }
+                else if (!inString && ch == ',' && depth == 0)
+                {
+                    lastComma = i;
+                }
+            }
+            return lastComma;
         }
 
         // Opens the range picker and, once confirmed, writes into the active cell a formula adding up the picked numeric values
