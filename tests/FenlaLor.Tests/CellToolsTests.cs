@@ -145,6 +145,20 @@ namespace FenlaLor.Tests
         }
 
         [Fact]
+        public void WholeSheetSelectionIsAccepted()
+        {
+            var ws = Sheet("A1", new object[] { "500" }, new object[] { "texte" });
+            ws.Cells.Select();
+            using (var d = Dialogs.Answer(DialogResult.OK, DialogResult.OK))
+            {
+                Click("BtnChangeSign");
+                Click("BtnMajMin");
+                Assert.Empty(d.Shown);
+            }
+            Assert.Equal(new object[] { "-500", "Texte" }, Column(ws, "A1:A2"));
+        }
+
+        [Fact]
         public void EditModeIsRefusedWithItsMessage()
         {
             var ws = Sheet("A1", new object[] { "500" });

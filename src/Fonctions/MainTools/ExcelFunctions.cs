@@ -62,7 +62,8 @@ namespace FenlaLor.Fonctions.MainTools
             {
                 // Any of these members can throw on a non-cell selection such as a chart or a
                 // shape. The catch below reports that case.
-                if (sel == null || sel.Cells == null || sel.Cells.Count == 0 || sel.Areas == null || sel.Areas.Count == 0)
+                // CountLarge: Count overflows past int, as on a whole-sheet selection.
+                if (sel == null || sel.Cells == null || sel.Cells.CountLarge == 0 || sel.Areas == null || sel.Areas.Count == 0)
                 {
                     using (EndingForm form = new EndingForm(Tr.Get("Msg.NoSelection.title"), Tr.Get("Msg.NoSelection.body"), EndingKind.Info))
                     {
@@ -447,8 +448,9 @@ namespace FenlaLor.Fonctions.MainTools
             }
 
             // Only the first cell containing a letter decides the mode. The other cells follow
-            // that mode whatever their own case.
-            Microsoft.Office.Interop.Excel.Range source = selection.Cells.Cast<Microsoft.Office.Interop.Excel.Range>()
+            // that mode whatever their own case. The search keeps to the used range, so a
+            // whole-sheet selection does not walk every empty cell.
+            Microsoft.Office.Interop.Excel.Range source = ResolveSelectionUsedZone()?.Cells.Cast<Microsoft.Office.Interop.Excel.Range>()
                 .FirstOrDefault(c =>
                 {
                     string v = c.Value2?.ToString() ?? "";
@@ -1033,7 +1035,7 @@ namespace FenlaLor.Fonctions.MainTools
             {
                 // With a single cell selected, the user is asked whether to scan the whole sheet.
                 // Answering No scans nothing.
-                if (selection.Count == 1)
+                if (selection.CountLarge == 1)
                 {
                     //Ask whether to scan the whole sheet
                     DialogResult result;
@@ -1235,7 +1237,7 @@ namespace FenlaLor.Fonctions.MainTools
 
             try
             {
-                if (selection.Count == 1)
+                if (selection.CountLarge == 1)
                 {
                     // Single-cell selection: ask whether to scan the whole sheet or just the selected cell
                     DialogResult result;
