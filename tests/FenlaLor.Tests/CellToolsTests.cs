@@ -121,6 +121,13 @@ namespace FenlaLor.Tests
             picker.Address = "A1:A5";
             picker.Confirm();
             Assert.Equal("=10-3+5", ws.Range["B1"].Formula);
+
+            // No numeric cell picked: the sum in B1 stays.
+            Click("BtnSumUp");
+            picker = Application.OpenForms.OfType<AutoSumForm>().Single();
+            picker.Address = "A5";
+            picker.Confirm();
+            Assert.Equal("=10-3+5", ws.Range["B1"].Formula);
         }
 
         [Fact]

@@ -419,6 +419,12 @@ namespace FenlaLor.Fonctions.MainTools
                     }
                 }
 
+                // No numeric cell leaves a bare "=", which Excel refuses: nothing is written.
+                if (count == 0)
+                {
+                    return;
+                }
+
                 // Written through FormulaLocal, so Excel reads the text with the user's locale
                 // conventions.
                 destination.FormulaLocal = formula;
