@@ -87,7 +87,7 @@ namespace FenlaLor.Fonctions.MainTools
         // takes an undo snapshot of the zone (asking whether to go on without undo if none could be taken), runs the action,
         // reports telemetry and restores the application settings.
         //   · action -> performs the modification and returns the number of cells touched. If it throws, the snapshot is
-        //     restored right away so the cells are never left half-modified.
+        //     restored right away so the cells are never left half-modified, and the user is told the tool failed.
         //   · If nothing was changed, the empty step is dropped; otherwise Ctrl+Z is armed for it.
         private void RunUndoable(string label, SnapshotScope scope, Func<Microsoft.Office.Interop.Excel.Range> resolveZone, Func<int> action, string telemetry)
         {
@@ -135,7 +135,7 @@ namespace FenlaLor.Fonctions.MainTools
                 done = true;
                 ApplicationInsights.ApplicationInsight(telemetry, touched, done);
             }
-            catch
+            catch (Exception ex)
             {
                 ApplicationInsights.ApplicationInsight("Failed_" + telemetry, 1, false);
                 // Rolls back any cells written before the exception. frameOpened is then cleared
@@ -145,6 +145,10 @@ namespace FenlaLor.Fonctions.MainTools
                     UndoManager.PopAndRestore(out _);
                 }
                 frameOpened = false;
+                using (EndingForm form = new EndingForm(Tr.Get("Msg.ToolFailed.title"), Tr.Get("Msg.ToolFailed.body", label, ex.Message), EndingKind.Error))
+                {
+                    form.ShowDialog();
+                }
             }
             finally
             {
