@@ -55,17 +55,17 @@ namespace FenlaLor.Tests
         [Fact]
         public void CancelRoundDropsTheWrapperAndItsLastArgument()
         {
-            var ws = Sheet("A1:A3", new object[] { "=ROUND(A5*2,0)" }, new object[] { "=ROUND(SUM(B1,B2),2)" }, new object[] { "=SUM(B1,B2)" });
+            var ws = Sheet("A1:A4", new object[] { "=ROUND(A5*2,0)" }, new object[] { "=ROUND(SUM(B1,B2),2)" }, new object[] { "=SUM(B1,B2)" }, new object[] { "=ROUND(B1,0)+ROUND(B2,0)" });
             Click("BtnCancelRound");
-            Assert.Equal(new object[] { "=A5*2", "=SUM(B1,B2)", "=SUM(B1,B2)" }, Column(ws, "A1:A3"));
+            Assert.Equal(new object[] { "=A5*2", "=SUM(B1,B2)", "=SUM(B1,B2)", "=ROUND(B1,0)+ROUND(B2,0)" }, Column(ws, "A1:A4"));
         }
 
         [Fact]
         public void IfErrorWrapsWithZeroOrEmpty()
         {
-            var ws = Sheet("A1:A2", new object[] { "=B1/C1" }, new object[] { "=B2/C2" });
+            var ws = Sheet("A1:A3", new object[] { "=B1/C1" }, new object[] { "=B2/C2" }, new object[] { "Total HT" });
             Click("BtnIfError0");
-            Assert.Equal(new object[] { "=IFERROR(B1/C1,0)", "=IFERROR(B2/C2,0)" }, Column(ws, "A1:A2"));
+            Assert.Equal(new object[] { "=IFERROR(B1/C1,0)", "=IFERROR(B2/C2,0)", "Total HT" }, Column(ws, "A1:A3"));
 
             ws = Sheet("A1", new object[] { "=B1/C1" });
             Click("BtnIfErrorEmpty");
@@ -121,6 +121,13 @@ namespace FenlaLor.Tests
             picker.Address = "A1:A5";
             picker.Confirm();
             Assert.Equal("=10-3+5", ws.Range["B1"].Formula);
+
+            // No numeric cell picked: the sum in B1 stays.
+            Click("BtnSumUp");
+            picker = Application.OpenForms.OfType<AutoSumForm>().Single();
+            picker.Address = "A5";
+            picker.Confirm();
+            Assert.Equal("=10-3+5", ws.Range["B1"].Formula);
         }
 
         [Fact]
@@ -134,6 +141,28 @@ namespace FenlaLor.Tests
             Assert.True((bool)excel.Run(excel.UndoProcedure));
             Assert.Equal(new object[] { "500", "=B1/C1" }, Column(ws, "A1:A2"));
             Assert.Equal(500d, ws.Range["A1"].Value2);
+
+            // A selection in two areas: each gets its own cells back.
+            ws = Sheet("A1:A2,C1:C2", new object[] { "1", null, "30" }, new object[] { "2", null, "40" });
+            Click("BtnChangeSign");
+            Assert.Equal(new object[] { "-30", "-40" }, Column(ws, "C1:C2"));
+            Assert.True((bool)excel.Run(excel.UndoProcedure));
+            Assert.Equal(new object[] { "1", "2" }, Column(ws, "A1:A2"));
+            Assert.Equal(new object[] { "30", "40" }, Column(ws, "C1:C2"));
+        }
+
+        [Fact]
+        public void WholeSheetSelectionIsAccepted()
+        {
+            var ws = Sheet("A1", new object[] { "500" }, new object[] { "texte" });
+            ws.Cells.Select();
+            using (var d = Dialogs.Answer(DialogResult.OK, DialogResult.OK))
+            {
+                Click("BtnChangeSign");
+                Click("BtnMajMin");
+                Assert.Empty(d.Shown);
+            }
+            Assert.Equal(new object[] { "-500", "Texte" }, Column(ws, "A1:A2"));
         }
 
         [Fact]

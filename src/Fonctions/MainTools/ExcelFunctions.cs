@@ -62,7 +62,8 @@ namespace FenlaLor.Fonctions.MainTools
             {
                 // Any of these members can throw on a non-cell selection such as a chart or a
                 // shape. The catch below reports that case.
-                if (sel == null || sel.Cells == null || sel.Cells.Count == 0 || sel.Areas == null || sel.Areas.Count == 0)
+                // CountLarge: Count overflows past int, as on a whole-sheet selection.
+                if (sel == null || sel.Cells == null || sel.Cells.CountLarge == 0 || sel.Areas == null || sel.Areas.Count == 0)
                 {
                     using (EndingForm form = new EndingForm(Tr.Get("Msg.NoSelection.title"), Tr.Get("Msg.NoSelection.body"), EndingKind.Info))
                     {
@@ -86,7 +87,7 @@ namespace FenlaLor.Fonctions.MainTools
         // takes an undo snapshot of the zone (asking whether to go on without undo if none could be taken), runs the action,
         // reports telemetry and restores the application settings.
         //   · action -> performs the modification and returns the number of cells touched. If it throws, the snapshot is
-        //     restored right away so the cells are never left half-modified.
+        //     restored right away so the cells are never left half-modified, and the user is told the tool failed.
         //   · If nothing was changed, the empty step is dropped; otherwise Ctrl+Z is armed for it.
         private void RunUndoable(string label, SnapshotScope scope, Func<Microsoft.Office.Interop.Excel.Range> resolveZone, Func<int> action, string telemetry)
         {
@@ -134,7 +135,7 @@ namespace FenlaLor.Fonctions.MainTools
                 done = true;
                 ApplicationInsights.ApplicationInsight(telemetry, touched, done);
             }
-            catch
+            catch (Exception ex)
             {
                 ApplicationInsights.ApplicationInsight("Failed_" + telemetry, 1, false);
                 // Rolls back any cells written before the exception. frameOpened is then cleared
@@ -144,6 +145,10 @@ namespace FenlaLor.Fonctions.MainTools
                     UndoManager.PopAndRestore(out _);
                 }
                 frameOpened = false;
+                using (EndingForm form = new EndingForm(Tr.Get("Msg.ToolFailed.title"), Tr.Get("Msg.ToolFailed.body", label, ex.Message), EndingKind.Error))
+                {
+                    form.ShowDialog();
+                }
             }
             finally
             {
@@ -262,7 +267,13 @@ namespace FenlaLor.Fonctions.MainTools
 
                         // Strip the wrapper and its last argument from the formula.
                         string inner = formula.Substring(prefixLen, formula.Length - prefixLen - 1);
-                        int lastComma = inner.LastIndexOf(',');
+                        int lastComma = LastTopLevelComma(inner);
+                        // A wrapper closed before the end, as in =ROUND(A1,0)+ROUND(B1,0), is not
+                        // one wrapper around the whole formula: the cell is left alone.
+                        if (lastComma == -2)
+                        {
+                            continue;
+                        }
                         // Only the text after the last comma is dropped. With no comma, the inner
                         // expression is kept whole. A comma at index 0 is also left in place.
                         if (lastComma > 0)
@@ -304,12 +315,47 @@ namespace FenlaLor.Fonctions.MainTools
             }
 
             string inner = formula.Substring(prefixLen, formula.Length - prefixLen - 1);
-            int lastComma = inner.LastIndexOf(',');
+            int lastComma = LastTopLevelComma(inner);
+            if (lastComma == -2)
+            {
+                return;
+            }
             if (lastComma > 0)
             {
                 inner = inner.Substring(0, lastComma);
             }
             cell.Formula = "=" + inner;
+        }
+
+        // Index in the wrapper's inner text of its last argument separator: the last comma outside
+        // strings and nested parentheses, -1 if there is none. -2 when the wrapper's parenthesis
+        // closes before the end of the formula.
+        private static int LastTopLevelComma(string inner)
+        {
+            int depth = 0;
+            int lastComma = -1;
+            bool inString = false;
+            for (int i = 0; i < inner.Length; i++)
+            {
+                char ch = inner[i];
+                if (ch == '"')
+                {
+                    inString = !inString;
+                }
+                else if (!inString && ch == '(')
+                {
+                    depth++;
+                }
+                else if (!inString && ch == ')' && --depth < 0)
+                {
+                    return -2;
+                }
+                else if (!inString && ch == ',' && depth == 0)
+                {
+                    lastComma = i;
+                }
+            }
+            return lastComma;
         }
 
         // Opens the range picker and, once confirmed, writes into the active cell a formula adding up the picked numeric values
@@ -377,6 +423,12 @@ namespace FenlaLor.Fonctions.MainTools
                     }
                 }
 
+                // No numeric cell leaves a bare "=", which Excel refuses: nothing is written.
+                if (count == 0)
+                {
+                    return;
+                }
+
                 // Written through FormulaLocal, so Excel reads the text with the user's locale
                 // conventions.
                 destination.FormulaLocal = formula;
@@ -406,8 +458,9 @@ namespace FenlaLor.Fonctions.MainTools
             }
 
             // Only the first cell containing a letter decides the mode. The other cells follow
-            // that mode whatever their own case.
-            Microsoft.Office.Interop.Excel.Range source = selection.Cells.Cast<Microsoft.Office.Interop.Excel.Range>()
+            // that mode whatever their own case. The search keeps to the used range, so a
+            // whole-sheet selection does not walk every empty cell.
+            Microsoft.Office.Interop.Excel.Range source = ResolveSelectionUsedZone()?.Cells.Cast<Microsoft.Office.Interop.Excel.Range>()
                 .FirstOrDefault(c =>
                 {
                     string v = c.Value2?.ToString() ?? "";
@@ -835,8 +888,13 @@ namespace FenlaLor.Fonctions.MainTools
                             continue;
                         }
 
-                        // Non-formula entries are wrapped as they stand. Example with ",0)": 42
-                        // becomes "=IFERROR(42,0)".
+                        // Numeric entries are wrapped as they stand. Example with ",0)": 42
+                        // becomes "=IFERROR(42,0)". Text is left alone: wrapped, it would read as
+                        // a name.
+                        if (!double.TryParse(formula, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out _))
+                        {
+                            continue;
+                        }
                         formulas[r, c] = prefix + formula + suffix;
                         count++;
                         areaChanged = true;
@@ -872,7 +930,10 @@ namespace FenlaLor.Fonctions.MainTools
                 return;
             }
 
-            cell.Formula = prefix + formula + suffix;
+            if (double.TryParse(formula, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out _))
+            {
+                cell.Formula = prefix + formula + suffix;
+            }
         }
 
         // Removes a =IFERROR(...) wrapper added by RunIfError1/2
@@ -984,7 +1045,7 @@ namespace FenlaLor.Fonctions.MainTools
             {
                 // With a single cell selected, the user is asked whether to scan the whole sheet.
                 // Answering No scans nothing.
-                if (selection.Count == 1)
+                if (selection.CountLarge == 1)
                 {
                     //Ask whether to scan the whole sheet
                     DialogResult result;
@@ -1186,7 +1247,7 @@ namespace FenlaLor.Fonctions.MainTools
 
             try
             {
-                if (selection.Count == 1)
+                if (selection.CountLarge == 1)
                 {
                     // Single-cell selection: ask whether to scan the whole sheet or just the selected cell
                     DialogResult result;
