@@ -240,7 +240,7 @@ namespace FenlaLor.Fonctions.Undo
                     // A captured edge with LineStyle none, or one that could not be read, is
                     // cleared. Weight and colour are only applied to edges that actually had a
                     // line.
-                    if (state.BorderLineStyle[i] == -4142) // xlLineStyleNone
+                    if (state.BorderLineStyle[i] == XlLineStyleNone)
                         b.LineStyle = Excel.XlLineStyle.xlLineStyleNone;
                     else
                     {
@@ -467,9 +467,9 @@ namespace FenlaLor.Fonctions.Undo
                         // An index of xlColorIndexNone (-4142) means there was no fill. Setting
                         // that index clears the fill; writing the RGB colour back would paint a
                         // solid fill.
-                        if (st.InteriorColorIndex == -4142) // xlColorIndexNone
+                        if (st.InteriorColorIndex == XlColorIndexNone)
                         {
-                            cell.Interior.ColorIndex = -4142;
+                            cell.Interior.ColorIndex = XlColorIndexNone;
                         }
                         else
                         {
