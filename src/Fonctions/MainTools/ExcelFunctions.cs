@@ -1110,7 +1110,7 @@ namespace FenlaLor.Fonctions.MainTools
                                 {
                                     // The addresses carry no sheet name, so they are resolved on
                                     // the active sheet.
-                                    Microsoft.Office.Interop.Excel.Range cell = (Microsoft.Office.Interop.Excel.Range)ws.Range[address];
+                                    Microsoft.Office.Interop.Excel.Range cell = ws.Range[address];
                                     highlightRange = highlightRange == null ? cell : app.Union(highlightRange, cell);
                                 }
                                 catch
@@ -1304,7 +1304,7 @@ namespace FenlaLor.Fonctions.MainTools
                         {
                             try
                             {
-                                Microsoft.Office.Interop.Excel.Range cell = (Microsoft.Office.Interop.Excel.Range)activeSheet.Range[address];
+                                Microsoft.Office.Interop.Excel.Range cell = activeSheet.Range[address];
                                 highlightRange = highlightRange == null ? cell : app.Union(highlightRange, cell);
                             }
                             catch

@@ -1,6 +1,5 @@
 using System;
 using System.Runtime.InteropServices;
-using Excel = Microsoft.Office.Interop.Excel;
 using FenlaLor.Fonctions.JSON;
 
 namespace FenlaLor.Fonctions.Shortcuts
@@ -31,7 +30,7 @@ namespace FenlaLor.Fonctions.Shortcuts
 
                 try
                 {
-                    ((Excel._Application)app).OnKey(sc.Keys.ToLowerInvariant(), procName);
+                    app.OnKey(sc.Keys.ToLowerInvariant(), procName);
                 }
                 catch (Exception ex)
                 {
@@ -51,15 +50,15 @@ namespace FenlaLor.Fonctions.Shortcuts
         {
             var app = Globals.ThisAddIn.Application;
             // Libère les lettres seules + Ctrl-lettres + Ctrl-Maj-lettres + Ctrl-Alt-lettres.
-            for (int c = (int)'A'; c <= (int)'Z'; c++)
+            for (int c = 'A'; c <= 'Z'; c++)
             {
                 string l = ((char)c).ToString().ToLowerInvariant();
                 try
                 {
-                    ((Excel._Application)app).OnKey(l, Type.Missing);
-                    ((Excel._Application)app).OnKey("^" + l, Type.Missing);
-                    ((Excel._Application)app).OnKey("^+" + l, Type.Missing);
-                    ((Excel._Application)app).OnKey("^%" + l, Type.Missing);
+                    app.OnKey(l, Type.Missing);
+                    app.OnKey("^" + l, Type.Missing);
+                    app.OnKey("^+" + l, Type.Missing);
+                    app.OnKey("^%" + l, Type.Missing);
                 }
                 catch (Exception ex) { Services.Logger.Warn("ScReset: échec libération '" + l + "' (" + ex.Message + ")"); }
             }
