@@ -99,10 +99,10 @@ namespace FenlaLor
                 // Outils de cellule : un ExcelFunctions par clic, il capture la sélection à sa construction.
                 case "BtnMajMin": new ExcelFunctions().Maj_Min(); break;
                 case "BtnChangeSign": new ExcelFunctions().ChangeSign(); break;
-                case "BtnRound": new ExcelFunctions().RunRoundUp(); break;
+                case "BtnRound": new ExcelFunctions().RunRound(); break;
                 case "BtnCancelRound": new ExcelFunctions().CancelRound(); break;
-                case "BtnIfError0": new ExcelFunctions().RunIfError1(); break;
-                case "BtnIfErrorEmpty": new ExcelFunctions().RunIfError2(); break;
+                case "BtnIfError0": new ExcelFunctions().RunIfErrorZero(); break;
+                case "BtnIfErrorEmpty": new ExcelFunctions().RunIfErrorEmpty(); break;
                 case "BtnCancelIfError": new ExcelFunctions().CancelIfError(); break;
                 case "BtnTrimSpaces": new ExcelFunctions().Supprespace(); break;
                 case "BtnSumUp": new ExcelFunctions().RunSumUp(); break;

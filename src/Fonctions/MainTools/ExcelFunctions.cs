@@ -628,9 +628,9 @@ namespace FenlaLor.Fonctions.MainTools
 
                 int rowCount = part.Rows.Count;
                 int colCount = part.Columns.Count;
-                object[,] formulas2 = part.Formula as object[,];
+                object[,] formulas = part.Formula as object[,];
 
-                if (formulas2 == null)
+                if (formulas == null)
                 {
                     ChangeSignSingleCell(part);
                     count++;
@@ -651,13 +651,13 @@ namespace FenlaLor.Fonctions.MainTools
                             continue;
                         }
 
-                        string formula = formulas2[r, c] as string;
+                        string formula = formulas[r, c] as string;
                         if (string.IsNullOrEmpty(formula))
                         {
                             continue;
                         }
 
-                        formulas2[r, c] = ToggleSign(formula);
+                        formulas[r, c] = ToggleSign(formula);
                         count++;
                         areaChanged = true;
                     }
@@ -665,7 +665,7 @@ namespace FenlaLor.Fonctions.MainTools
 
                 if (areaChanged)
                 {
-                    part.Formula = formulas2;
+                    part.Formula = formulas;
                 }
 
                 ReleaseCom(part);
@@ -716,7 +716,7 @@ namespace FenlaLor.Fonctions.MainTools
 
         // Wraps every cell's formula in =ROUND(...,0) — converts a constant
         // like "2,5" to "=ROUND(2.5,0)" first rather than nesting =ROUND(2,5,0)
-        public void RunRoundUp()
+        public void RunRound()
         {
             RunUndoable(
                 Tr.Get("Undo.Label.Round"),
@@ -740,7 +740,7 @@ namespace FenlaLor.Fonctions.MainTools
 
                 if (formulas == null)
                 {
-                    RoundUpSingleCell(part);
+                    RoundSingleCell(part);
                     count++;
                     continue;
                 }
@@ -799,7 +799,7 @@ namespace FenlaLor.Fonctions.MainTools
         }
 
         // Single-cell fallback — called when the selection is one cell.
-        private void RoundUpSingleCell(Microsoft.Office.Interop.Excel.Range cell)
+        private void RoundSingleCell(Microsoft.Office.Interop.Excel.Range cell)
         {
             string formula = cell.Formula as string;
             if (string.IsNullOrEmpty(formula))
@@ -823,7 +823,7 @@ namespace FenlaLor.Fonctions.MainTools
             }
         }
 
-        // Removes the outermost ROUND(...,0) added by RunRoundUp
+        // Removes the outermost ROUND(...,0) added by RunRound
         public void CancelRound()
         {
             RunUndoable(
@@ -835,9 +835,9 @@ namespace FenlaLor.Fonctions.MainTools
         }
 
         // Wraps every cell's formula in =IFERROR(...,0) / =IFERROR(...,"")
-        public void RunIfError1() => RunUndoable(Tr.Get("Undo.Label.IfError"), SnapshotScope.Formula, ResolveSelectionUsedZone, () => IfErrorCore("=IFERROR(", ",0)"), "SiErreur");
+        public void RunIfErrorZero() => RunUndoable(Tr.Get("Undo.Label.IfError"), SnapshotScope.Formula, ResolveSelectionUsedZone, () => IfErrorCore("=IFERROR(", ",0)"), "SiErreur");
 
-        public void RunIfError2() => RunUndoable(Tr.Get("Undo.Label.IfErrorEmpty"), SnapshotScope.Formula, ResolveSelectionUsedZone, () => IfErrorCore("=IFERROR(", ",\"\")"), "SiErreur2");
+        public void RunIfErrorEmpty() => RunUndoable(Tr.Get("Undo.Label.IfErrorEmpty"), SnapshotScope.Formula, ResolveSelectionUsedZone, () => IfErrorCore("=IFERROR(", ",\"\")"), "SiErreur2");
 
         private int IfErrorCore(string prefix, string suffix)
         {
@@ -936,7 +936,7 @@ namespace FenlaLor.Fonctions.MainTools
             }
         }
 
-        // Removes a =IFERROR(...) wrapper added by RunIfError1/2
+        // Removes a =IFERROR(...) wrapper added by RunIfErrorZero/RunIfErrorEmpty
         public void CancelIfError() => RunUndoable(Tr.Get("Undo.Label.RemoveIfError"), SnapshotScope.Formula, ResolveSelectionUsedZone, () => UnwrapFormulaCore("=IFERROR(", 9), "Annulation_Sierreur");
 
         // Trims leading/trailing spaces and collapses runs of spaces inside each text cell
@@ -1184,16 +1184,16 @@ namespace FenlaLor.Fonctions.MainTools
             {
                 for (int c = 1; c <= colCount; c++)
                 {
-                    object val = formulas[r, c];
-                    object valVal = values[r, c];
-                    if (val == null)
+                    object f = formulas[r, c];
+                    object val = values[r, c];
+                    if (f == null)
                     {
                         continue;
                     }
-                    string formula = val.ToString();
+                    string formula = f.ToString();
 
                     // The value is parsed with the invariant culture and any number style.
-                    bool numericTest = double.TryParse(valVal?.ToString(), System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out _);
+                    bool numericTest = double.TryParse(val?.ToString(), System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out _);
 
                     // A cell whose value is a number but which holds no formula → hard-coded
                     if (!formula.StartsWith("=") & numericTest)
