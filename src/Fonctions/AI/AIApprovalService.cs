@@ -46,13 +46,13 @@ namespace FenlaLor.Fonctions.AI
         /// <summary>Outils déclarés "de saisie" qui doivent passer par la carte.</summary>
         private static readonly HashSet<string> _writeTools = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
         {
-            // Phase D (écriture valeurs/formules)
+            // écriture valeurs/formules
             "set_values", "clear_range", "delete_rows_where", "remove_duplicates",
-            // Phase D2 (écriture structure & format)
+            // écriture structure & format
             "insert_rows", "delete_rows", "insert_columns", "delete_columns",
             "sort_range", "create_named_range", "set_format", "set_data_validation",
             "add_conditional_format", "create_table",
-            // Phase D4 (structure classeur, objets, VBA)
+            // structure classeur, objets, VBA
             "add_sheet", "rename_sheet", "delete_sheet", "create_chart", "create_pivot_table",
             "vba_upsert_module", "vba_write_procedure", "vba_rename_component", "vba_delete_component"
         };

@@ -74,7 +74,7 @@ namespace FenlaLor.Fonctions.AI
                     // unknown-tool error.
                     switch (call.Tool)
                     {
-                        // --- Phase B (lecture seule) ---
+                        // --- lecture seule ---
                         case "read_range":
                             // Reads are capped at 5000 cells; includeFormat is true only for an
                             // explicit JSON true, so absent, null or false all mean false.
@@ -122,7 +122,7 @@ namespace FenlaLor.Fonctions.AI
                                 maxCells: 500_000);
                             break;
 
-                        // --- Phase D : écriture valeurs/formules ---
+                        // --- écriture valeurs/formules ---
                         case "set_values":
                             // Write tools take the raw args object and parse it themselves; this
                             // dispatch does not ask for approval, so approval must be settled
@@ -142,7 +142,7 @@ namespace FenlaLor.Fonctions.AI
                             result.Result = AIExcelWriter.RemoveDuplicates(app, args);
                             break;
 
-                        // --- Phase D2 : structure & format ---
+                        // --- structure & format ---
                         case "insert_rows":
                             result.Result = AIExcelWriter.InsertRows(app, args);
                             break;
@@ -183,7 +183,7 @@ namespace FenlaLor.Fonctions.AI
                             result.Result = AIExcelWriter.CreateTable(app, args);
                             break;
 
-                        // --- Phase D4 : structure classeur ---
+                        // --- structure classeur ---
                         case "add_sheet":
                             result.Result = AIExcelWriter.AddSheet(app, args);
                             break;
@@ -196,7 +196,7 @@ namespace FenlaLor.Fonctions.AI
                             result.Result = AIExcelWriter.DeleteSheet(app, args);
                             break;
 
-                        // --- Phase D4 : objets + VBA ---
+                        // --- objets + VBA ---
                         case "create_chart":
                             result.Result = AIExcelWriter.CreateChart(app, args);
                             break;

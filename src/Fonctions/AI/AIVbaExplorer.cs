@@ -23,7 +23,7 @@ namespace FenlaLor.Fonctions.AI
         /// <summary>Longueur max d'une signature conservée (alignée sur l'inventaire eager).</summary>
         private const int MaxSignatureLen = 140;
 
-        // ===== Couche B : inventaire eager (injecté dans le system prompt du mode Code) =====
+        // ===== inventaire eager (injecté dans le system prompt du mode Code) =====
 
         /// <summary>
         /// Construit un inventaire VBA compact (composants + signatures de procédure) injecté dans le
@@ -96,7 +96,7 @@ namespace FenlaLor.Fonctions.AI
             }
         }
 
-        // ===== Couche C : outils read-only =====
+        // ===== outils read-only =====
 
         /// <summary>Inventaire pour le modèle d'outil : noms, types, longueurs et signatures des procédures.</summary>
         public static JObject ListComponents(Excel.Application app)
