@@ -1076,8 +1076,8 @@ namespace FenlaLor.Fonctions.AI
                             // The fill is read only when ColorIndex is not xlColorIndexNone. Color
                             // alone does not tell an unfilled cell from a white fill.
                             object idx = interior.ColorIndex;
-                            int idxVal = idx != null ? Convert.ToInt32(idx) : -4142; // xlColorIndexNone
-                            if (idxVal != -4142)
+                            int idxVal = idx != null ? Convert.ToInt32(idx) : (int)Excel.XlColorIndex.xlColorIndexNone;
+                            if (idxVal != (int)Excel.XlColorIndex.xlColorIndexNone)
                             {
                                 object ic = interior.Color;
                                 if (ic != null)

@@ -82,7 +82,7 @@ namespace FenlaLor.Fonctions.AI
                                 app,
                                 (string)args["sheet"],
                                 (string)args["range"],
-                                maxCells: 5000,
+                                maxCells: AIExcelExplorer.MaxCellsPerRead,
                                 includeFormat: (bool?)args["includeFormat"] == true);
                             break;
 
@@ -119,7 +119,7 @@ namespace FenlaLor.Fonctions.AI
                                 (string)args["sheet"],
                                 (string)args["range"],
                                 ToStringList(args["columns"] as JArray),
-                                maxCells: 500_000);
+                                maxCells: AIExcelExplorer.MaxProfileCells);
                             break;
 
                         // --- écriture valeurs/formules ---
