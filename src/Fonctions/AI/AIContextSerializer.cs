@@ -247,7 +247,7 @@ namespace FenlaLor.Fonctions.AI
                 long rows = used.Rows.Count;
                 // Only the first 15 columns are sampled. The truncation flag appends a " | …"
                 // marker to each sampled row.
-                int cols = (int)Math.Min((long)used.Columns.Count, MaxSampleCols);
+                int cols = Math.Min(used.Columns.Count, MaxSampleCols);
                 bool colsTruncated = used.Columns.Count > MaxSampleCols;
 
                 // Valeurs : jusqu'à 5 premières lignes après l'en-tête, puis jusqu'à 3 dernières.

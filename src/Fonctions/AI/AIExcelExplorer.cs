@@ -975,7 +975,7 @@ namespace FenlaLor.Fonctions.AI
                     object v = mat[r, c];
                     // Null cells become JSON null. Other values go through JToken.FromObject, so
                     // doubles stay numbers and strings stay strings.
-                    row.Add(v == null ? (JToken)JValue.CreateNull() : JToken.FromObject(v));
+                    row.Add(v == null ? JValue.CreateNull() : JToken.FromObject(v));
                 }
                 results.Add(row);
             }
@@ -998,7 +998,7 @@ namespace FenlaLor.Fonctions.AI
                     // with the number of filled cells.
                     if (v == null || (v is string && ((string)v).Length == 0))
                     {
-                        row.Add((JToken)JValue.CreateNull());
+                        row.Add(JValue.CreateNull());
                         continue;
                     }
 
@@ -1010,7 +1010,7 @@ namespace FenlaLor.Fonctions.AI
                         cell = range.Cells[r + 1, c + 1] as Excel.Range;
                         if (cell == null)
                         {
-                            row.Add((JToken)JValue.CreateNull());
+                            row.Add(JValue.CreateNull());
                             continue;
                         }
                         font = cell.Font;
@@ -1090,12 +1090,12 @@ namespace FenlaLor.Fonctions.AI
                         }
                         catch { }
 
-                        row.Add(hasFormat ? (JToken)f : (JToken)JValue.CreateNull());
+                        row.Add(hasFormat ? (JToken)f : JValue.CreateNull());
                     }
                     catch (Exception ex)
                     {
                         Logger.Warn("ReadFormatsSparse (cell) : " + ex.Message);
-                        row.Add((JToken)JValue.CreateNull());
+                        row.Add(JValue.CreateNull());
                     }
                     finally
                     {
@@ -1154,19 +1154,17 @@ namespace FenlaLor.Fonctions.AI
                 ws = ResolveWorksheet(wb, sheetName) ?? throw new InvalidOperationException("Feuille introuvable : " + sheetName);
 
                 // Si on ne passe pas de plage, on prend l'UsedRange de la feuille.
-                Excel.Range candidate;
                 // The header is the first row of the range, so with UsedRange it is the first used
                 // row, which need not be row 1.
                 if (string.IsNullOrWhiteSpace(a1))
                 {
-                    candidate = ws.UsedRange;
+                    range = ws.UsedRange;
                 }
                 else
                 {
-                    candidate = ws.Range[a1] as Excel.Range
+                    range = ws.Range[a1] as Excel.Range
                         ?? throw new InvalidOperationException("Plage invalide : " + a1);
                 }
-                range = candidate;
                 if (range == null)
                 {
                     throw new InvalidOperationException("Aucune donnée à analyser.");

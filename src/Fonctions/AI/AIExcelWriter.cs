@@ -338,9 +338,7 @@ namespace FenlaLor.Fonctions.AI
                     // key with the wrong JSON type throws during the conversion.
                     if (args["bold"] != null) { font.Bold = (bool)args["bold"]; applied.Add("bold"); }
                     if (args["italic"] != null) { font.Italic = (bool)args["italic"]; applied.Add("italic"); }
-                    // The outer (double) cast is redundant. The inner cast is the JToken-to-double
-                    // conversion.
-                    if (args["fontSize"] != null) { font.Size = (double)(double)args["fontSize"]; applied.Add("fontSize"); }
+                    if (args["fontSize"] != null) { font.Size = (double)args["fontSize"]; applied.Add("fontSize"); }
                     if (args["fontHex"] != null) { font.Color = HexToOle((string)args["fontHex"]); applied.Add("fontHex"); }
                     if (args["fillHex"] != null) { interior.Color = HexToOle((string)args["fillHex"]); applied.Add("fillHex"); }
                     if (args["numberFormat"] != null) { rng.NumberFormat = (string)args["numberFormat"]; applied.Add("numberFormat"); }
@@ -355,8 +353,8 @@ namespace FenlaLor.Fonctions.AI
                         else rng.UnMerge();
                         applied.Add("merge");
                     }
-                    if (args["columnWidth"] != null) { rng.ColumnWidth = (double)(double)args["columnWidth"]; applied.Add("columnWidth"); }
-                    if (args["rowHeight"] != null) { rng.RowHeight = (double)(double)args["rowHeight"]; applied.Add("rowHeight"); }
+                    if (args["columnWidth"] != null) { rng.ColumnWidth = (double)args["columnWidth"]; applied.Add("columnWidth"); }
+                    if (args["rowHeight"] != null) { rng.RowHeight = (double)args["rowHeight"]; applied.Add("rowHeight"); }
                     // borderColor is read only when borderStyle is given. Sending a color on its
                     // own does nothing.
                     if (args["borderStyle"] != null)
@@ -807,7 +805,7 @@ namespace FenlaLor.Fonctions.AI
                             string f1 = (string)args["formula1"] ?? throw new InvalidOperationException("cell_value : 'formula1' requise.");
                             // A missing formula2 is passed as Type.Missing so COM leaves the
                             // optional argument out instead of receiving null.
-                            object f2 = (string)args["formula2"] ?? (object)Type.Missing;
+                            object f2 = (string)args["formula2"] ?? Type.Missing;
                             FormatCondition fc = (FormatCondition)fcs.Add(XlFormatConditionType.xlCellValue, op, f1, f2);
                             ApplyFcFormat(fc.Interior, fc.Font, args);
                             break;
@@ -968,9 +966,9 @@ namespace FenlaLor.Fonctions.AI
                     // Missing second and third keys are passed as Type.Missing, and their order
                     // defaults to ascending, which has no effect without a key.
                     rng.Sort(keyCellRanges[0], orders[0],
-                             keyCellRanges.Count > 1 ? keyCellRanges[1] : (object)Type.Missing,
+                             keyCellRanges.Count > 1 ? keyCellRanges[1] : Type.Missing,
                              Type.Missing, keyCellRanges.Count > 1 ? orders[1] : XlSortOrder.xlAscending,
-                             keyCellRanges.Count > 2 ? keyCellRanges[2] : (object)Type.Missing,
+                             keyCellRanges.Count > 2 ? keyCellRanges[2] : Type.Missing,
                              keyCellRanges.Count > 2 ? orders[2] : XlSortOrder.xlAscending,
                              header, Type.Missing, Type.Missing, XlSortOrientation.xlSortColumns,
                              XlSortMethod.xlPinYin, XlSortDataOption.xlSortNormal, XlSortDataOption.xlSortNormal, XlSortDataOption.xlSortNormal);
@@ -1208,7 +1206,7 @@ namespace FenlaLor.Fonctions.AI
                     long rowsB = rng.Rows.Count;
                     rng.RemoveDuplicates(colArr, hasHeaders ? XlYesNoGuess.xlYes : XlYesNoGuess.xlNo);
 
-                    JObject res = new JObject
+                    return new JObject
                     {
                         ["ok"] = true,
                         ["sheet"] = ws.Name,
@@ -1216,7 +1214,6 @@ namespace FenlaLor.Fonctions.AI
                         ["keyColumns"] = colArr.Length,
                         ["scanned"] = hasHeaders ? rowsB - 1 : rowsB
                     };
-                    return res;
                 }
                 finally { Rel(rng); Rel(ws); }
             });
