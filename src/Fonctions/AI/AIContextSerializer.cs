@@ -354,11 +354,11 @@ namespace FenlaLor.Fonctions.AI
                 return d.ToString("0.##", CultureInfo.InvariantCulture);
             }
             if (v is bool b) return b ? "TRUE" : "FALSE";
-            var stx = v.ToString();
+            var text = v.ToString();
             // The cut comes before the newline replacement, so the 40-char cap counts raw
             // characters. Line breaks are flattened so each row stays on one line.
-            if (stx.Length > MaxCellSample) stx = stx.Substring(0, MaxCellSample) + "…";
-            return stx.Replace('\n', ' ').Replace('\r', ' ');
+            if (text.Length > MaxCellSample) text = text.Substring(0, MaxCellSample) + "…";
+            return text.Replace('\n', ' ').Replace('\r', ' ');
         }
 
         /// <summary>

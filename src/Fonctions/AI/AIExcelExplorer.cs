@@ -33,13 +33,13 @@ namespace FenlaLor.Fonctions.AI
         /// </summary>
         public static WorkbookOverview CaptureOverview(Excel.Application app)
         {
-            WorkbookOverview results = new WorkbookOverview();
+            WorkbookOverview overview = new WorkbookOverview();
             if (app == null)
             {
-                return results;
+                return overview;
             }
             Excel.Workbook wb = null;
-            Excel.Worksheet targetWs = null;
+            Excel.Worksheet activeWs = null;
             Excel.Range activeCell = null;
             Excel.Range selection = null;
             Excel.Sheets sheets = null;
@@ -48,16 +48,16 @@ namespace FenlaLor.Fonctions.AI
                 wb = app.ActiveWorkbook;
                 if (wb == null)
                 {
-                    return results;
+                    return overview;
                 }
-                results.WorkbookName = wb.Name;
+                overview.WorkbookName = wb.Name;
 
                 // The active sheet can be a chart sheet, and then the cast gives null and
                 // ActiveSheet stays unset.
-                targetWs = app.ActiveSheet as Excel.Worksheet;
-                if (targetWs != null)
+                activeWs = app.ActiveSheet as Excel.Worksheet;
+                if (activeWs != null)
                 {
-                    results.ActiveSheet = targetWs.Name;
+                    overview.ActiveSheet = activeWs.Name;
                 }
 
                 try
@@ -65,7 +65,7 @@ namespace FenlaLor.Fonctions.AI
                     activeCell = app.ActiveCell;
                     if (activeCell != null)
                     {
-                        results.ActiveCell = activeCell.get_Address(true, true, Excel.XlReferenceStyle.xlA1);
+                        overview.ActiveCell = activeCell.get_Address(true, true, Excel.XlReferenceStyle.xlA1);
                     }
                 }
                 catch
@@ -79,7 +79,7 @@ namespace FenlaLor.Fonctions.AI
                     selection = app.Selection as Excel.Range;
                     if (selection != null)
                     {
-                        results.Selection = selection.get_Address(true, true, Excel.XlReferenceStyle.xlA1);
+                        overview.Selection = selection.get_Address(true, true, Excel.XlReferenceStyle.xlA1);
                     }
                 }
                 catch
@@ -129,7 +129,7 @@ namespace FenlaLor.Fonctions.AI
 
                         entry.Objects = CaptureSheetObjects(ws);
 
-                        results.Sheets.Add(entry);
+                        overview.Sheets.Add(entry);
                     }
                     catch (Exception ex)
                     {
@@ -151,10 +151,10 @@ namespace FenlaLor.Fonctions.AI
                 ReleaseCom(sheets);
                 ReleaseCom(selection);
                 ReleaseCom(activeCell);
-                ReleaseCom(targetWs);
+                ReleaseCom(activeWs);
                 ReleaseCom(wb);
             }
-            return results;
+            return overview;
         }
 
         private static List<string> ReadHeaderRow(Excel.Range used, int maxCols)
@@ -200,8 +200,8 @@ namespace FenlaLor.Fonctions.AI
                 // get_Value, not Value2, so date cells arrive as DateTime and currency cells as
                 // decimal. With Value2 both would come back as double, and the date count below
                 // would stay at zero.
-                object[,] value2 = block.get_Value(Type.Missing) as object[,];
-                if (value2 == null)
+                object[,] values = block.get_Value(Type.Missing) as object[,];
+                if (values == null)
                 {
                     return null;
                 }
@@ -209,13 +209,13 @@ namespace FenlaLor.Fonctions.AI
                 List<ColumnProfile> profiles = new List<ColumnProfile>();
                 for (int c = 1; c <= nCols; c++)
                 {
-                    string header = value2[1, c] != null ? value2[1, c].ToString() : "";
+                    string header = values[1, c] != null ? values[1, c].ToString() : "";
 
                     int nText = 0, nNum = 0, nDate = 0, nBool = 0;
                     List<string> samples = new List<string>();
                     for (int r = 2; r <= nRows; r++)
                     {
-                        object v = value2[r, c];
+                        object v = values[r, c];
                         if (v == null) continue;
                         string s = v as string;
                         // Empty strings count as blank, so formulas returning "" do not make a
@@ -1368,7 +1368,7 @@ namespace FenlaLor.Fonctions.AI
                 foreach (var n in numbers) sum += n;
                 double mean = numbers.Count > 0 ? sum / numbers.Count : 0;
                 int neg = 0;
-                foreach (var rh in numbers) if (rh < 0) neg++;
+                foreach (var n in numbers) if (n < 0) neg++;
 
                 // min and max are reported as read, without rounding.
                 result["min"] = numbers[0];

@@ -1014,8 +1014,8 @@ namespace FenlaLor.Fonctions.AI
             {
                 // The letter is turned into an index relative to the range. For example, with the
                 // range starting at C, column "E" becomes 5 − 3 + 1 = 3.
-                int abs = ColLetterToNum(column) - range.Column + 1;
-                if (abs >= 1 && abs <= colCount) return abs;
+                int rangeCol = ColLetterToNum(column) - range.Column + 1;
+                if (rangeCol >= 1 && rangeCol <= colCount) return rangeCol;
             }
             throw new InvalidOperationException("Colonne de tri introuvable : « " + column + " » (ni en-tête, ni lettre valide dans la plage).");
         }
@@ -1110,12 +1110,12 @@ namespace FenlaLor.Fonctions.AI
                     usedRange = ws.UsedRange;
                     // The scratch column is placed right of the sheet's whole UsedRange, not just
                     // the target range, so it never overwrites data.
-                    int refCol = usedRange.Column + usedRange.Columns.Count; // 1 colonne à droite de l'UsedRange
-                    scratchRng = ws.Range[string.Format("{0}{1}", ColNumToLetter(refCol), dataStartRow)];
+                    int scratchCol = usedRange.Column + usedRange.Columns.Count; // 1 colonne à droite de l'UsedRange
+                    scratchRng = ws.Range[string.Format("{0}{1}", ColNumToLetter(scratchCol), dataStartRow)];
                     // The formula is written once and then filled down, so relative references
                     // shift row by row. With a single data row, no fill is needed.
                     scratchRng.Formula = condition;
-                    fillRng = ws.Range[string.Format("{0}{1}:{2}{3}", ColNumToLetter(refCol), dataStartRow, ColNumToLetter(refCol), lastRow)];
+                    fillRng = ws.Range[string.Format("{0}{1}:{2}{3}", ColNumToLetter(scratchCol), dataStartRow, ColNumToLetter(scratchCol), lastRow)];
                     if (lastRow > dataStartRow) scratchRng.AutoFill(fillRng, XlAutoFillType.xlFillDefault);
 
                     // Lecture en bloc du masque.
@@ -1203,7 +1203,7 @@ namespace FenlaLor.Fonctions.AI
                     object[] colArr = ResolveKeyColumns(rng, keys, colCount, hasHeaders);
                     // The row count is read before RemoveDuplicates, so "scanned" is the size
                     // before the removal, minus the header when present.
-                    long rowsB = rng.Rows.Count;
+                    long rowsBefore = rng.Rows.Count;
                     rng.RemoveDuplicates(colArr, hasHeaders ? XlYesNoGuess.xlYes : XlYesNoGuess.xlNo);
 
                     return new JObject
@@ -1212,7 +1212,7 @@ namespace FenlaLor.Fonctions.AI
                         ["sheet"] = ws.Name,
                         ["address"] = rng.Address[false, false],
                         ["keyColumns"] = colArr.Length,
-                        ["scanned"] = hasHeaders ? rowsB - 1 : rowsB
+                        ["scanned"] = hasHeaders ? rowsBefore - 1 : rowsBefore
                     };
                 }
                 finally { Rel(rng); Rel(ws); }

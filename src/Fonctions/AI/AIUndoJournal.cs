@@ -329,7 +329,7 @@ namespace FenlaLor.Fonctions.AI
             {
                 // A failed entry does not stop the loop. Later, older entries are still restored,
                 // and failed ones stay in the journal.
-                if (Restore(app, entry, out string one))
+                if (Restore(app, entry, out string err))
                 {
                     lock (_lock)
                     {
@@ -341,7 +341,7 @@ namespace FenlaLor.Fonctions.AI
                 }
                 else
                 {
-                    failures.Add(one);
+                    failures.Add(err);
                 }
             }
             lock (_lock)
@@ -364,8 +364,8 @@ namespace FenlaLor.Fonctions.AI
             Excel.Workbook wb = null;
             Excel.Worksheet ws = null;
             Excel.Range range = null;
-            bool restoreScreen = true;
-            bool restoreEvents = true;
+            bool savedScreenUpdating = true;
+            bool savedEvents = true;
             Excel.XlCalculation savedCalc = Excel.XlCalculation.xlCalculationAutomatic;
             bool calcSaved = false;
             try
@@ -388,9 +388,9 @@ namespace FenlaLor.Fonctions.AI
                 // assignment.
                 try
                 {
-                    restoreScreen = app.ScreenUpdating;
+                    savedScreenUpdating = app.ScreenUpdating;
                     app.ScreenUpdating = false;
-                    restoreEvents = app.EnableEvents;
+                    savedEvents = app.EnableEvents;
                     app.EnableEvents = false;
                     savedCalc = app.Calculation;
                     app.Calculation = Excel.XlCalculation.xlCalculationManual;
@@ -440,14 +440,14 @@ namespace FenlaLor.Fonctions.AI
                     }
                     try
                     {
-                        app.EnableEvents = restoreEvents;
+                        app.EnableEvents = savedEvents;
                     }
                     catch
                     {
                     }
                     try
                     {
-                        app.ScreenUpdating = restoreScreen;
+                        app.ScreenUpdating = savedScreenUpdating;
                     }
                     catch
                     {

@@ -15,13 +15,13 @@ namespace FenlaLor.Fonctions.AI
 
         /// <summary>Upsert d'un module ou module de classe full-file (name, kind, code) :
         /// crée le composant si absent, sinon remplace tout son code.</summary>
-        public static JObject UpsertModule(Excel.Application app, JObject a)
+        public static JObject UpsertModule(Excel.Application app, JObject args)
         {
-            var name = (string)a["name"];
-            var kind = (string)a["kind"];
+            var name = (string)args["name"];
+            var kind = (string)args["kind"];
             // A missing code value means an empty module: existing code is cleared and nothing is
             // added.
-            var code = (string)a["code"] ?? "";
+            var code = (string)args["code"] ?? "";
 
             if (string.IsNullOrWhiteSpace(name))
                 throw new InvalidOperationException("Nom de composant manquant.");
@@ -79,11 +79,11 @@ namespace FenlaLor.Fonctions.AI
         }
 
         /// <summary>Ajoute ou remplace une procédure dans un composant existant.</summary>
-        public static JObject WriteProcedure(Excel.Application app, JObject a)
+        public static JObject WriteProcedure(Excel.Application app, JObject args)
         {
-            var componentName = (string)a["component"];
-            var procedure = (string)a["procedure"];
-            var code = (string)a["code"] ?? "";
+            var componentName = (string)args["component"];
+            var procedure = (string)args["procedure"];
+            var code = (string)args["code"] ?? "";
 
             if (string.IsNullOrWhiteSpace(componentName))
                 throw new InvalidOperationException("Composant cible manquant.");
@@ -142,10 +142,10 @@ namespace FenlaLor.Fonctions.AI
         }
 
         /// <summary>Renomme un composant VBA (name → newName) : opération simple sur la propriété Name.</summary>
-        public static JObject RenameComponent(Excel.Application app, JObject a)
+        public static JObject RenameComponent(Excel.Application app, JObject args)
         {
-            var name = (string)a["name"];
-            var newName = (string)a["newName"];
+            var name = (string)args["name"];
+            var newName = (string)args["newName"];
             if (string.IsNullOrWhiteSpace(name) || string.IsNullOrWhiteSpace(newName))
                 throw new InvalidOperationException("Nom de composant ou nouveau nom manquant.");
 
@@ -174,9 +174,9 @@ namespace FenlaLor.Fonctions.AI
 
         /// <summary>Supprime un module standard, un module de classe ou un UserForm du projet. Les modules
         /// de document (ThisWorkbook, feuilles) ne peuvent pas être supprimés.</summary>
-        public static JObject DeleteComponent(Excel.Application app, JObject a)
+        public static JObject DeleteComponent(Excel.Application app, JObject args)
         {
-            var name = (string)a["name"];
+            var name = (string)args["name"];
             if (string.IsNullOrWhiteSpace(name))
                 throw new InvalidOperationException("Nom de composant manquant.");
 
