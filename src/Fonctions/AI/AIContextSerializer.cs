@@ -247,7 +247,7 @@ namespace FenlaLor.Fonctions.AI
                 long rows = used.Rows.Count;
                 // Only the first 15 columns are sampled. The truncation flag appends a " | …"
                 // marker to each sampled row.
-                int cols = (int)Math.Min((long)used.Columns.Count, MaxSampleCols);
+                int cols = Math.Min(used.Columns.Count, MaxSampleCols);
                 bool colsTruncated = used.Columns.Count > MaxSampleCols;
 
                 // Valeurs : jusqu'à 5 premières lignes après l'en-tête, puis jusqu'à 3 dernières.
@@ -354,11 +354,11 @@ namespace FenlaLor.Fonctions.AI
                 return d.ToString("0.##", CultureInfo.InvariantCulture);
             }
             if (v is bool b) return b ? "TRUE" : "FALSE";
-            var stx = v.ToString();
+            var text = v.ToString();
             // The cut comes before the newline replacement, so the 40-char cap counts raw
             // characters. Line breaks are flattened so each row stays on one line.
-            if (stx.Length > MaxCellSample) stx = stx.Substring(0, MaxCellSample) + "…";
-            return stx.Replace('\n', ' ').Replace('\r', ' ');
+            if (text.Length > MaxCellSample) text = text.Substring(0, MaxCellSample) + "…";
+            return text.Replace('\n', ' ').Replace('\r', ' ');
         }
 
         /// <summary>

@@ -338,9 +338,7 @@ namespace FenlaLor.Fonctions.AI
                     // key with the wrong JSON type throws during the conversion.
                     if (args["bold"] != null) { font.Bold = (bool)args["bold"]; applied.Add("bold"); }
                     if (args["italic"] != null) { font.Italic = (bool)args["italic"]; applied.Add("italic"); }
-                    // The outer (double) cast is redundant. The inner cast is the JToken-to-double
-                    // conversion.
-                    if (args["fontSize"] != null) { font.Size = (double)(double)args["fontSize"]; applied.Add("fontSize"); }
+                    if (args["fontSize"] != null) { font.Size = (double)args["fontSize"]; applied.Add("fontSize"); }
                     if (args["fontHex"] != null) { font.Color = HexToOle((string)args["fontHex"]); applied.Add("fontHex"); }
                     if (args["fillHex"] != null) { interior.Color = HexToOle((string)args["fillHex"]); applied.Add("fillHex"); }
                     if (args["numberFormat"] != null) { rng.NumberFormat = (string)args["numberFormat"]; applied.Add("numberFormat"); }
@@ -355,8 +353,8 @@ namespace FenlaLor.Fonctions.AI
                         else rng.UnMerge();
                         applied.Add("merge");
                     }
-                    if (args["columnWidth"] != null) { rng.ColumnWidth = (double)(double)args["columnWidth"]; applied.Add("columnWidth"); }
-                    if (args["rowHeight"] != null) { rng.RowHeight = (double)(double)args["rowHeight"]; applied.Add("rowHeight"); }
+                    if (args["columnWidth"] != null) { rng.ColumnWidth = (double)args["columnWidth"]; applied.Add("columnWidth"); }
+                    if (args["rowHeight"] != null) { rng.RowHeight = (double)args["rowHeight"]; applied.Add("rowHeight"); }
                     // borderColor is read only when borderStyle is given. Sending a color on its
                     // own does nothing.
                     if (args["borderStyle"] != null)
@@ -807,7 +805,7 @@ namespace FenlaLor.Fonctions.AI
                             string f1 = (string)args["formula1"] ?? throw new InvalidOperationException("cell_value : 'formula1' requise.");
                             // A missing formula2 is passed as Type.Missing so COM leaves the
                             // optional argument out instead of receiving null.
-                            object f2 = (string)args["formula2"] ?? (object)Type.Missing;
+                            object f2 = (string)args["formula2"] ?? Type.Missing;
                             FormatCondition fc = (FormatCondition)fcs.Add(XlFormatConditionType.xlCellValue, op, f1, f2);
                             ApplyFcFormat(fc.Interior, fc.Font, args);
                             break;
@@ -968,9 +966,9 @@ namespace FenlaLor.Fonctions.AI
                     // Missing second and third keys are passed as Type.Missing, and their order
                     // defaults to ascending, which has no effect without a key.
                     rng.Sort(keyCellRanges[0], orders[0],
-                             keyCellRanges.Count > 1 ? keyCellRanges[1] : (object)Type.Missing,
+                             keyCellRanges.Count > 1 ? keyCellRanges[1] : Type.Missing,
                              Type.Missing, keyCellRanges.Count > 1 ? orders[1] : XlSortOrder.xlAscending,
-                             keyCellRanges.Count > 2 ? keyCellRanges[2] : (object)Type.Missing,
+                             keyCellRanges.Count > 2 ? keyCellRanges[2] : Type.Missing,
                              keyCellRanges.Count > 2 ? orders[2] : XlSortOrder.xlAscending,
                              header, Type.Missing, Type.Missing, XlSortOrientation.xlSortColumns,
                              XlSortMethod.xlPinYin, XlSortDataOption.xlSortNormal, XlSortDataOption.xlSortNormal, XlSortDataOption.xlSortNormal);
@@ -1016,8 +1014,8 @@ namespace FenlaLor.Fonctions.AI
             {
                 // The letter is turned into an index relative to the range. For example, with the
                 // range starting at C, column "E" becomes 5 − 3 + 1 = 3.
-                int abs = ColLetterToNum(column) - range.Column + 1;
-                if (abs >= 1 && abs <= colCount) return abs;
+                int rangeCol = ColLetterToNum(column) - range.Column + 1;
+                if (rangeCol >= 1 && rangeCol <= colCount) return rangeCol;
             }
             throw new InvalidOperationException("Colonne de tri introuvable : « " + column + " » (ni en-tête, ni lettre valide dans la plage).");
         }
@@ -1112,12 +1110,12 @@ namespace FenlaLor.Fonctions.AI
                     usedRange = ws.UsedRange;
                     // The scratch column is placed right of the sheet's whole UsedRange, not just
                     // the target range, so it never overwrites data.
-                    int refCol = usedRange.Column + usedRange.Columns.Count; // 1 colonne à droite de l'UsedRange
-                    scratchRng = ws.Range[string.Format("{0}{1}", ColNumToLetter(refCol), dataStartRow)];
+                    int scratchCol = usedRange.Column + usedRange.Columns.Count; // 1 colonne à droite de l'UsedRange
+                    scratchRng = ws.Range[string.Format("{0}{1}", ColNumToLetter(scratchCol), dataStartRow)];
                     // The formula is written once and then filled down, so relative references
                     // shift row by row. With a single data row, no fill is needed.
                     scratchRng.Formula = condition;
-                    fillRng = ws.Range[string.Format("{0}{1}:{2}{3}", ColNumToLetter(refCol), dataStartRow, ColNumToLetter(refCol), lastRow)];
+                    fillRng = ws.Range[string.Format("{0}{1}:{2}{3}", ColNumToLetter(scratchCol), dataStartRow, ColNumToLetter(scratchCol), lastRow)];
                     if (lastRow > dataStartRow) scratchRng.AutoFill(fillRng, XlAutoFillType.xlFillDefault);
 
                     // Lecture en bloc du masque.
@@ -1205,18 +1203,17 @@ namespace FenlaLor.Fonctions.AI
                     object[] colArr = ResolveKeyColumns(rng, keys, colCount, hasHeaders);
                     // The row count is read before RemoveDuplicates, so "scanned" is the size
                     // before the removal, minus the header when present.
-                    long rowsB = rng.Rows.Count;
+                    long rowsBefore = rng.Rows.Count;
                     rng.RemoveDuplicates(colArr, hasHeaders ? XlYesNoGuess.xlYes : XlYesNoGuess.xlNo);
 
-                    JObject res = new JObject
+                    return new JObject
                     {
                         ["ok"] = true,
                         ["sheet"] = ws.Name,
                         ["address"] = rng.Address[false, false],
                         ["keyColumns"] = colArr.Length,
-                        ["scanned"] = hasHeaders ? rowsB - 1 : rowsB
+                        ["scanned"] = hasHeaders ? rowsBefore - 1 : rowsBefore
                     };
-                    return res;
                 }
                 finally { Rel(rng); Rel(ws); }
             });
