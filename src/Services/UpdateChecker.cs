@@ -25,7 +25,7 @@ namespace FenlaLor.Services
     /// </summary>
     public static class UpdateChecker
     {
-        /// <summary>Racine des releases publiques GitHub (backend de distribution, RD-4).</summary>
+        /// <summary>Racine des releases publiques GitHub (backend de distribution).</summary>
         private static readonly string ManifestBaseUrl = Environment.GetEnvironmentVariable("FENLALOR_SERVER_URL") ??
             "https://github.com/example-org/excel-addin-releases/releases/download";
 
@@ -49,7 +49,7 @@ namespace FenlaLor.Services
         }
 
         /// <summary>
-        /// Point d'entrée non bloquant : jamais de dialogue dans le démarrage (RD-6).
+        /// Point d'entrée non bloquant : jamais de dialogue dans le démarrage.
         /// </summary>
         public static async Task CheckForUpdateAsync()
         {
@@ -57,7 +57,7 @@ namespace FenlaLor.Services
             {
                 // Any value other than exactly "beta", null included, selects the stable channel.
                 string channel = SettingsState.Current?.UpdateChannel == "beta" ? "beta" : "stable";
-                // Lecture fraîche du manifeste (cache-bust, RD-4).
+                // Lecture fraîche du manifeste (cache-bust).
                 string manifestUrl = string.Format("{0}/{1}/manifest.json?_={2}",
                     ManifestBaseUrl, channel, DateTime.UtcNow.Ticks);
                 // The ticks query string changes the URL on every call, so intermediate caches
@@ -157,7 +157,7 @@ namespace FenlaLor.Services
         }
 
         /// <summary>
-        /// Lance l'installation MSI silencieuse à la FERMETURE d'Excel (RD-6).
+        /// Lance l'installation MSI silencieuse à la FERMETURE d'Excel.
         /// Le lancement est détaché (installeur survivant) et ne bloque jamais la fermeture.
         /// </summary>
         public static void LaunchPendingInstallOnExit()
@@ -231,7 +231,7 @@ namespace FenlaLor.Services
         }
 
         /// <summary>
-        /// Verdict déterministe de vague (RD-4) : 4 premiers octets du SHA-256 de
+        /// Verdict déterministe de vague : 4 premiers octets du SHA-256 de
         /// (MachineName|UserName) modulo 100 < pourcentage. Assez bon pour un
         /// lâchage progressif ; pas un hash cryptographique contre l'utilisateur.
         /// </summary>

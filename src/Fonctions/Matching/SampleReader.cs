@@ -7,7 +7,7 @@ using FenlaLor.Services;
 
 namespace FenlaLor.Fonctions.Matching
 {
-    // Lit l'echantillon = la selection Excel (requirement M.1). Etend la
+    // Lit l'echantillon = la selection Excel. Etend la
     // selection au bloc Utilise (autofiltre/tableau) ; la ligne 1 de l'etendue
     // est traitee comme les EN-TETES (pas comme des donnees).
 
