@@ -123,7 +123,7 @@ namespace FenlaLor.Fonctions.Matching
             Excel.Range dataRange = null;
             Excel.Range headerRange = null;
             Excel.Range scoreRange = null;
-            Excel.Range spill = null;
+            Excel.Range newColumns = null;
             bool undoCaptured = false;
             bool macroCompleted = false;
 
@@ -285,8 +285,8 @@ namespace FenlaLor.Fonctions.Matching
                 }
 
                 // AutoFit.
-                spill = sheet.Range[sheet.Cells[headerRow, statusCol], sheet.Cells[headerRow, scoreCol]].EntireColumn;
-                try { spill.AutoFit(); } catch { /* best effort */ }
+                newColumns = sheet.Range[sheet.Cells[headerRow, statusCol], sheet.Cells[headerRow, scoreCol]].EntireColumn;
+                try { newColumns.AutoFit(); } catch { /* best effort */ }
 
                 return result;
             }
@@ -298,7 +298,7 @@ namespace FenlaLor.Fonctions.Matching
             }
             finally
             {
-                ReleaseCom(spill);
+                ReleaseCom(newColumns);
                 ReleaseCom(scoreRange);
                 ReleaseCom(headerRange);
                 ReleaseCom(dataRange);

@@ -39,7 +39,7 @@ namespace FenlaLor.Fonctions.Tva
 
                 Excel.Workbook wb = null;
                 Excel.Worksheet sheet = null;
-                Excel.Range nattachRng = null;
+                Excel.Range tableRng = null;
                 Excel.Range headerRng = null;
                 Excel.Range dateColRng = null;
                 Excel.Range dataColRng = null;
@@ -80,8 +80,8 @@ namespace FenlaLor.Fonctions.Tva
 
                     // A single Value2 assignment of the whole 2D array writes every cell in one
                     // interop call instead of one call per cell.
-                    nattachRng = sheet.Range[sheet.Cells[1, 1], sheet.Cells[rowCount, colCount]];
-                    nattachRng.Value2 = data;
+                    tableRng = sheet.Range[sheet.Cells[1, 1], sheet.Cells[rowCount, colCount]];
+                    tableRng.Value2 = data;
 
                     headerRng = sheet.Range[sheet.Cells[1, 1], sheet.Cells[1, colCount]];
                     headerRng.Font.Bold = true;
@@ -112,7 +112,7 @@ namespace FenlaLor.Fonctions.Tva
                     ReleaseCom(dataColRng);
                     ReleaseCom(dateColRng);
                     ReleaseCom(headerRng);
-                    ReleaseCom(nattachRng);
+                    ReleaseCom(tableRng);
                     ReleaseCom(sheet);
                     ReleaseCom(wb);
                 }
@@ -185,14 +185,14 @@ namespace FenlaLor.Fonctions.Tva
         private static Excel.Worksheet CreateSheetAtEnd(Excel.Workbook wb, string name)
         {
             Excel.Sheets sheets = null;
-            Excel.Worksheet before = null;
+            Excel.Worksheet last = null;
             try
             {
                 sheets = wb.Worksheets;
-                before = sheets[sheets.Count] as Excel.Worksheet;
+                last = sheets[sheets.Count] as Excel.Worksheet;
                 // The current last sheet is passed as the After argument, so the new sheet goes at
                 // the end of the workbook.
-                dynamic newSheet = sheets.Add(Type.Missing, (object)before, Type.Missing, Type.Missing);
+                dynamic newSheet = sheets.Add(Type.Missing, (object)last, Type.Missing, Type.Missing);
                 var ws = newSheet as Excel.Worksheet
                     ?? throw new InvalidOperationException("Création de la feuille échouée.");
                 ws.Name = name;
@@ -200,7 +200,7 @@ namespace FenlaLor.Fonctions.Tva
             }
             finally
             {
-                ReleaseCom(before);
+                ReleaseCom(last);
                 ReleaseCom(sheets);
             }
         }
