@@ -54,9 +54,9 @@ namespace FenlaLor.Fonctions.Invoice
             new InvoiceField("invoiceDate", GroupInvoice, "Invoice.Field.invoiceDate", inv => (object)inv.InvoiceDateValue ?? inv.InvoiceDate, InvoiceCellFormat.Date, true, "InvoiceDate"),
             new InvoiceField("dueDate", GroupInvoice, "Invoice.Field.dueDate", inv => (object)inv.DueDateValue ?? inv.DueDate, InvoiceCellFormat.Date, false, "DueDate"),
             new InvoiceField("currency", GroupInvoice, "Invoice.Field.currency", inv => inv.Currency, InvoiceCellFormat.Text, false),
-            new InvoiceField("subTotal", GroupAmounts, "Invoice.Field.subTotal", inv => (object)inv.SubTotal, InvoiceCellFormat.Amount, true, "SubTotal"),
-            new InvoiceField("totalTax", GroupAmounts, "Invoice.Field.totalTax", inv => (object)inv.TotalTax, InvoiceCellFormat.Amount, true, "TotalTax"),
-            new InvoiceField("invoiceTotal", GroupAmounts, "Invoice.Field.invoiceTotal", inv => (object)inv.InvoiceTotal, InvoiceCellFormat.Amount, true, "InvoiceTotal"),
+            new InvoiceField("subTotal", GroupAmounts, "Invoice.Field.subTotal", inv => inv.SubTotal, InvoiceCellFormat.Amount, true, "SubTotal"),
+            new InvoiceField("totalTax", GroupAmounts, "Invoice.Field.totalTax", inv => inv.TotalTax, InvoiceCellFormat.Amount, true, "TotalTax"),
+            new InvoiceField("invoiceTotal", GroupAmounts, "Invoice.Field.invoiceTotal", inv => inv.InvoiceTotal, InvoiceCellFormat.Amount, true, "InvoiceTotal"),
             new InvoiceField("itemsSummary", GroupItems, "Invoice.Field.itemsSummary", inv => JoinDescriptions(inv), InvoiceCellFormat.Text, false),
             new InvoiceField("itemCount", GroupItems, "Invoice.Field.itemCount", inv => (inv.Items != null && inv.Items.Count > 0) ? (object)inv.Items.Count : null, InvoiceCellFormat.Integer, false),
         };
@@ -95,7 +95,7 @@ namespace FenlaLor.Fonctions.Invoice
             var merged = string.Join(" ; ", inv.Items.Select(i => i?.Description).Where(d => !string.IsNullOrWhiteSpace(d)).Select(d => d.Trim()));
             // A list made only of blank descriptions yields null, leaving the cell empty instead
             // of writing "".
-            return string.IsNullOrWhiteSpace(merged) ? null : (object)merged;
+            return string.IsNullOrWhiteSpace(merged) ? null : merged;
         }
     }
 }

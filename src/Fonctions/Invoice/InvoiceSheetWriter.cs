@@ -66,8 +66,7 @@ namespace FenlaLor.Fonctions.Invoice
                 {
                     try
                     {
-                        var embedded = embed.EmbedPdf(doc.SourceFilePath);
-                        string id = embedded?.Id;
+                        string id = embed.EmbedPdf(doc.SourceFilePath)?.Id;
                         // A null id is cached too, so later invoices from the same path take null
                         // without trying again.
                         embedCache[doc.SourceFilePath] = id;
@@ -251,7 +250,7 @@ namespace FenlaLor.Fonctions.Invoice
                     try
                     {
                         cellRef = (Excel.Range)sheet.Cells[dataRow, dataCol];
-                        cellAddress = (string)cellRef.get_Address(ReferenceStyle: Excel.XlReferenceStyle.xlA1);
+                        cellAddress = cellRef.get_Address(ReferenceStyle: Excel.XlReferenceStyle.xlA1);
                         InvoiceClipStyle.Apply(cellRef, style);
                     }
                     catch (Exception ex)

@@ -192,8 +192,7 @@ namespace FenlaLor.Fonctions.Tva
                 last = sheets[sheets.Count] as Excel.Worksheet;
                 // The current last sheet is passed as the After argument, so the new sheet goes at
                 // the end of the workbook.
-                dynamic newSheet = sheets.Add(Type.Missing, (object)last, Type.Missing, Type.Missing);
-                var ws = newSheet as Excel.Worksheet
+                var ws = sheets.Add(Type.Missing, last, Type.Missing, Type.Missing) as Excel.Worksheet
                     ?? throw new InvalidOperationException("Création de la feuille échouée.");
                 ws.Name = name;
                 return ws;
