@@ -96,7 +96,7 @@ namespace FenlaLor.TaskPanes
 
             // Clip tableau : l'extraction renvoie la GRILLE (noms de colonnes +
             // valeurs). Sans OCR exploitable → null → aucun bloc, aucun
-            // séparateur (cf. table-clip.md, invariant non-destructif).
+            // séparateur (invariant non-destructif).
             if (IsTableClip(clip))
             {
                 // Listes de séparateurs vides = absence de séparateurs : les
@@ -125,7 +125,7 @@ namespace FenlaLor.TaskPanes
             PushClipMetaToViewer(clip);
         }
 
-        // Extrait le texte du clip via l'OCR + géométrie (v1.15.0). Économe
+        // Extrait le texte du clip via l'OCR + géométrie. Économe
         // en CPU : une seule lecture disque du store, pas de Docupipe / LLM.
         // null → la page n'a pas été scannée : l'écriture de la valeur est
         // alors ignorée (le clip est tout de même persisté).
@@ -142,11 +142,11 @@ namespace FenlaLor.TaskPanes
             catch (Exception ex) { Logger.Error("ExtractClipText : rapprochement OCR échoué", ex); return null; }
         }
 
-        // Texte du clip (v1.18.0, sommeClip v1.18.4) → valeur à poser en cellule
+        // Texte du clip → valeur à poser en cellule
         // liée, ou null (pas de valeur exploitable). Le clip est étanche au
         // retour ligne : pas de saut de ligne OCR sur la valeur écrite.
-        // « sum » (v1.18.4) : pas de nombre reconstitué, mais une FORMULE
-        // =P1+P2+… (cf. clip-modes.md §6.2).
+        // « sum » : pas de nombre reconstitué, mais une FORMULE
+        // =P1+P2+…
         private object ComputeClipValue(string pdfId, PdfClip clip)
         {
             if (string.Equals(clip?.Type, "sum", StringComparison.Ordinal))
@@ -175,7 +175,7 @@ namespace FenlaLor.TaskPanes
             return ExtractClipText(pdfId, clip)?.Replace("\r\n", " ").Replace('\n', ' ').Replace('\r', ' ');
         }
 
-        // Texte de TOUS les rectangles d'un clip « somme » (v1.20.0 pt 1) :
+        // Texte de TOUS les rectangles d'un clip « somme » :
         // rect principal puis extraRects, dans l'ordre. null si l'OCR est
         // absent ou si GetOcr/extract plante. Tous les autres types
         // conservent le rectangle unique (ExtractClipText ci-dessus).
@@ -230,7 +230,7 @@ namespace FenlaLor.TaskPanes
             // Two nulls count as the same clip; one null against a clip does not.
             if (a == null || b == null) return a == b;
             if (a.PageIndex != b.PageIndex) return false;
-            // Tolérance serrée (v1.26.4) : la répétition exacte de la MÊME sélection
+            // Tolérance serrée : la répétition exacte de la MÊME sélection
             // reproduit les % à l'identique (une ré-édition produit des écarts bien
             // supérieurs à 1e-5). 1e-3 faisait considérer « identiques » deux clips de
             // GÉOMÉTRIE distincte — un rectangle plus petit écrasait le bloc de l'autre
@@ -246,7 +246,7 @@ namespace FenlaLor.TaskPanes
             }
             if (string.Equals(a.Type, "sum", StringComparison.Ordinal))
             {
-                // v1.27 pt 27-26 : comparer ExtraRects rend le clip
+                // Comparer ExtraRects rend le clip
                 // « même position » déterministe. Sans ça, re-dessiner un
                 // rectangle identique à un clip sum existant suivi d'un clip
                 // DISTINCT écrasait l'existant (le second passait pour un move
@@ -404,7 +404,7 @@ namespace FenlaLor.TaskPanes
             finally { ReleaseCom(tgt); ReleaseCom(ws); ReleaseCom(wb); }
         }
 
-        // Pose le bloc d'un clip tableau (v1.23.1) à la cellule active et le lie.
+        // Pose le bloc d'un clip tableau à la cellule active et le lie.
         // La grille vient de l'OCR + géométrie ; sans grille exploitable, rien
         // n'est écrit.
         private void WriteTableToActiveCellAndLink(string pdfId, PdfClip clip)
@@ -441,7 +441,7 @@ namespace FenlaLor.TaskPanes
                 // Ancre du tableau : nom pointant sur sa cellule top-left.
                 _service.SetClipAnchor(clip.SheetName, clip.CellAddress, clip.Id);
 
-                // Pose atomique du BLOC entier (spec §5 : jamais un écrasé sans l'autre).
+                // Pose atomique du BLOC entier (jamais un écrasé sans l'autre).
                 var undo = BuildClipCreationUndoCallback(pdfId, clip.Id);
                 WriteTableUndoable(app, targetSheet, firstCell, 0, 0, table.Cells,
                     _clipFillTable, _clipBorderTable, undo);
@@ -515,10 +515,10 @@ namespace FenlaLor.TaskPanes
             catch (Exception ex) { Logger.Error("ExtractClipTable : rapprochement OCR échoué", ex); return null; }
         }
 
-        // v1.27 pt 27-18 : pose UNDOABLE d'un bloc tableau. Capture la gamme
+        // Pose UNDOABLE d'un bloc tableau. Capture la gamme
         // [topLeft, bottom-right de la nouvelle grille] AVANT l'écriture,
         // pousse la vue snapshot, ArmCtrlZForTop au succès → un Ctrl+Z
-        // direct efface le tableau (correction d'oubli, cf. undo.md V1).
+        // direct efface le tableau (correction d'oubli).
         // oldRows/oldCols 0/0 = pose fraîche (statut nu). Écrit AVANT
         // d'effacer les cellules excédentaires de l'ancienne grille.
         private static void WriteTableUndoable(Application app, Worksheet ws, Range topLeft,
@@ -615,7 +615,7 @@ namespace FenlaLor.TaskPanes
             }
         }
 
-        // v1.27 pt 27-18 : écriture typée d'une cellule — Value2 reçoit un
+        // Écriture typée d'une cellule — Value2 reçoit un
         // double si le texte est un nombre ; sinon une chaîne = texte ;
         // null = cellule vide.
         private static void WriteCellTyped(Range cell, string text)
@@ -627,7 +627,7 @@ namespace FenlaLor.TaskPanes
             else cell.Value2 = text;
         }
 
-        // v1.27 pt 27-18 : tous les borders du bloc en couleur accent
+        // Tous les borders du bloc en couleur accent
         // fine, indexes xlEdge* (extérieur) + xlInsideVertical (grille verticale)
         // + xlInsideHorizontal (grille horizontale). Sans ça : grille invisible
         // tant que la couleur Interior ne matérialise pas visuellement la frontière.
@@ -657,7 +657,7 @@ namespace FenlaLor.TaskPanes
             finally { ReleaseCom(borders); }
         }
 
-        // v1.27 pt 27-18 : efface l'ancienne grille au-delà de la nouvelle
+        // Efface l'ancienne grille au-delà de la nouvelle
         // région (cas oldRows>rows ou oldCols>cols). Le snapshot UndoManager
         // est posé AVANT cet appel par WriteTableUndoable.
         private static void ClearStaleCells(Worksheet ws, Range topLeft, int oldRows, int oldCols, int newRows, int newCols)

@@ -1095,7 +1095,7 @@ namespace FenlaLor.TaskPanes
       box.appendChild(mk('↻','Pivoter à droite',90));
       return box;
     }
-    // --- Étape 2 : migration des clips au changement de rotation ---
+    // --- Migration des clips au changement de rotation ---
     // Fait pivoter un rectangle {xPct,yPct,wPct,hPct}(+dims pouces) de d° HORAIRE dans le carré unité,
     // cohérent avec OrientOcr : (u,v)→ 90:(1-v,u) 180:(1-u,1-v) 270:(v,1-u). Le rect reste aligné aux axes.
     function rotRect(o,d){
