@@ -538,7 +538,7 @@ namespace FenlaLor.TaskPanes
             var prevEvents = app.EnableEvents;
             var prevScreen = app.ScreenUpdating;
             bool pushed = false;
-            Range cleanupRange = null, worseRange = null;
+            Range cleanupRange = null, blockRange = null;
             try
             {
                 app.ScreenUpdating = false;
@@ -561,10 +561,10 @@ namespace FenlaLor.TaskPanes
                     SnapshotScope.Formula | SnapshotScope.InteriorColor | SnapshotScope.Border,
                     out _, postRestore);
 
-                // Bloc nouveau : value + interior + border via worseRange.
-                var worseBR = topLeft.get_Offset(rows - 1, cols - 1);
-                try { worseRange = ws.Range[topLeft, worseBR]; }
-                finally { ReleaseCom(worseBR); }
+                // Bloc nouveau : value + interior + border via blockRange.
+                var blockBR = topLeft.get_Offset(rows - 1, cols - 1);
+                try { blockRange = ws.Range[topLeft, blockBR]; }
+                finally { ReleaseCom(blockBR); }
                 for (int r = 0; r < rows; r++)
                     for (int c = 0; c < cols; c++)
                     {
@@ -573,13 +573,13 @@ namespace FenlaLor.TaskPanes
                         {
                             // Excel cell indexes start at 1, so the zero-based grid position is
                             // shifted by one.
-                            cr = (Range)worseRange.Cells[r + 1, c + 1];
+                            cr = (Range)blockRange.Cells[r + 1, c + 1];
                             WriteCellTyped(cr, cells[r, c]);
                         }
                         finally { ReleaseCom(cr); }
                     }
-                worseRange.Interior.Color = ColorTranslator.ToOle(fill);
-                ApplyTableBorders(worseRange, border);
+                blockRange.Interior.Color = ColorTranslator.ToOle(fill);
+                ApplyTableBorders(blockRange, border);
 
                 // Cleanup des anciennes cellules au-delà de la nouvelle grille
                 // (cas oldRows>rows ou oldCols>cols).
@@ -600,7 +600,7 @@ namespace FenlaLor.TaskPanes
             }
             finally
             {
-                ReleaseCom(worseRange);
+                ReleaseCom(blockRange);
                 ReleaseCom(cleanupRange);
                 app.ScreenUpdating = prevScreen;
                 app.EnableEvents = prevEvents;
