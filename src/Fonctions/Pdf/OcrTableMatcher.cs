@@ -45,11 +45,11 @@ namespace FenlaLor.Fonctions.Pdf
 
             double rx = clip.XPct, ry = clip.YPct;
             // These are the right and bottom edges of the region, not its width and height.
-            double rw = clip.XPct + clip.WPct, rh = clip.YPct + clip.HPct;
-            double crx = clip.WPct, cry = clip.HPct;
+            double rRight = clip.XPct + clip.WPct, rBottom = clip.YPct + clip.HPct;
+            double rWidth = clip.WPct, rHeight = clip.HPct;
             // A zero-width or zero-height region yields an empty grid instead of dividing by zero
             // below.
-            if (crx <= 0 || cry <= 0) return Empty();
+            if (rWidth <= 0 || rHeight <= 0) return Empty();
 
             var hits = new List<Hit>();
             foreach (OcrWord w in page.Words)
@@ -69,8 +69,8 @@ namespace FenlaLor.Fonctions.Pdf
                 double nxMin = xMin / page.Width,  nxMax = xMax / page.Width;
                 double nyMin = yMin / page.Height, nyMax = yMax / page.Height;
 
-                double iw = Math.Min(rw, nxMax) - Math.Max(rx, nxMin);
-                double ih = Math.Min(rh, nyMax) - Math.Max(ry, nyMin);
+                double iw = Math.Min(rRight, nxMax) - Math.Max(rx, nxMin);
+                double ih = Math.Min(rBottom, nyMax) - Math.Max(ry, nyMin);
                 if (iw <= 0 || ih <= 0) continue;
                 // Degenerate zero-area boxes are skipped, since they would divide by zero in the
                 // overlap ratio.
@@ -81,10 +81,10 @@ namespace FenlaLor.Fonctions.Pdf
                 hits.Add(new Hit
                 {
                     Text = w.Text,
-                    Rx   = Clamp01((nxMin - rx) / crx),
-                    Ry   = Clamp01((nyMin - ry) / cry),
-                    Rxr  = Clamp01((nxMax - rx) / crx),
-                    Ryb  = Clamp01((nyMax - ry) / cry),
+                    Rx   = Clamp01((nxMin - rx) / rWidth),
+                    Ry   = Clamp01((nyMin - ry) / rHeight),
+                    Rxr  = Clamp01((nxMax - rx) / rWidth),
+                    Ryb  = Clamp01((nyMax - ry) / rHeight),
                 });
             }
             if (hits.Count == 0) return Empty();
@@ -95,7 +95,7 @@ namespace FenlaLor.Fonctions.Pdf
             List<float> autoRow = null;
             if (rowSeps == null)
             {
-                autoRow = AutoDetectRowSeparators(page, rx, ry, crx, cry, hits);
+                autoRow = AutoDetectRowSeparators(page, rx, ry, rWidth, rHeight, hits);
                 rowSeps = autoRow.ToArray();
             }
 
@@ -105,7 +105,7 @@ namespace FenlaLor.Fonctions.Pdf
             {
                 // Region width converted to points, which fixes the number of 1pt bins used for
                 // gutter search.
-                autoCols = AutoDetectColSeparators(hits, crx * page.Width * PointsPerUnit(page));
+                autoCols = AutoDetectColSeparators(hits, rWidth * page.Width * PointsPerUnit(page));
                 colSeps = autoCols.ToArray();
             }
 
@@ -178,14 +178,14 @@ namespace FenlaLor.Fonctions.Pdf
             if (hits == null || hits.Count == 0) return;
             // Tolerance is 20% of the median word height, with a tiny floor so zero-height words
             // still allow a gap.
-            double mediumHeight = Math.Max(Median(hits.Select(h => h.Ryb - h.Ry).ToList()) * 0.2, 1e-5);
+            double rowTol = Math.Max(Median(hits.Select(h => h.Ryb - h.Ry).ToList()) * 0.2, 1e-5);
             var sorted = hits.OrderBy(h => h.Ry).ToList();
             double cur = sorted[0].Ry, curEnd = sorted[0].Ryb;
             for (int i = 1; i < sorted.Count; i++)
             {
                 // A word starts a new row when its top is below the current row bottom minus the
                 // tolerance; otherwise it widens the current row.
-                if (sorted[i].Ry > curEnd - mediumHeight)
+                if (sorted[i].Ry > curEnd - rowTol)
                 {
                     rowTops.Add(cur);
                     rowBots.Add(curEnd);
@@ -294,18 +294,18 @@ namespace FenlaLor.Fonctions.Pdf
 
             var runStarts = new List<int>();
             var runEnds   = new List<int>();
-            int k2 = 0;
-            while (k2 < binsN && gutter[k2]) k2++;
-            while (k2 < binsN)
+            int bin = 0;
+            while (bin < binsN && gutter[bin]) bin++;
+            while (bin < binsN)
             {
-                while (k2 < binsN && !gutter[k2]) k2++;
-                if (k2 >= binsN) break;
-                int s2 = k2;
-                while (k2 < binsN && gutter[k2]) k2++;
+                while (bin < binsN && !gutter[bin]) bin++;
+                if (bin >= binsN) break;
+                int runStart = bin;
+                while (bin < binsN && gutter[bin]) bin++;
                 // A run that reaches the right edge ends the scan without being recorded.
-                if (k2 >= binsN) break;
-                runStarts.Add(s2);
-                runEnds.Add(k2);
+                if (bin >= binsN) break;
+                runStarts.Add(runStart);
+                runEnds.Add(bin);
             }
 
             int jenksMinPt = -1;
@@ -340,20 +340,20 @@ namespace FenlaLor.Fonctions.Pdf
             var seps = new List<float>();
             var dbgRuns = new List<string>();
             var ci = CultureInfo.InvariantCulture;
-            for (int k3 = 0; k3 < runStarts.Count; k3++)
+            for (int run = 0; run < runStarts.Count; run++)
             {
-                int s = runStarts[k3];
-                int ee = runEnds[k3];
-                bool kept = ee - s >= effMinBins;
+                int s = runStarts[run];
+                int e = runEnds[run];
+                bool kept = e - s >= effMinBins;
                 if (kept)
                 {
                     // The separator is placed in the middle of the gutter run, as a fraction of
                     // the region width.
-                    double midBin = (s + ee) / 2.0;
+                    double midBin = (s + e) / 2.0;
                     seps.Add((float)Clamp01(midBin / binsN));
                 }
                 double pStart = s * BIN_SIZE_PT;
-                double pEnd   = ee * BIN_SIZE_PT;
+                double pEnd   = e * BIN_SIZE_PT;
                 dbgRuns.Add(string.Format(ci,
                     "[{0:0}->{1:0} len={2:0}pt {3}]",
                     pStart, pEnd, pEnd - pStart, kept ? "OK" : "SKIP"));
