@@ -231,10 +231,10 @@ namespace FenlaLor.Interfaces
                 // The message is measured again at the narrower width left beside the scrollbar,
                 // because extra wrapping makes it taller than msgSize.
                 int innerW  = msgWidth - scrollbarW - 4;
-                var sIner   = TextRenderer.MeasureText(message, fMsg,
+                var innerSize = TextRenderer.MeasureText(message, fMsg,
                     new Size(innerW, 0), TextFormatFlags.WordBreak);
                 lblMsg.Location = new Point(0, 0);
-                lblMsg.Size     = new Size(innerW, sIner.Height + 2);
+                lblMsg.Size     = new Size(innerW, innerSize.Height + 2);
                 scrollPanel.Controls.Add(lblMsg);
                 Controls.Add(scrollPanel);
             }
@@ -315,8 +315,8 @@ namespace FenlaLor.Interfaces
             // border.
             using (var footerBrush = new SolidBrush(FooterBg))
                 g.FillRectangle(footerBrush, 1, footerY, ClientSize.Width - 2, FooterH - 1);
-            using (var norm = new Pen(FooterLine))
-                g.DrawLine(norm, 1, footerY, ClientSize.Width - 2, footerY);
+            using (var linePen = new Pen(FooterLine))
+                g.DrawLine(linePen, 1, footerY, ClientSize.Width - 2, footerY);
 
             if (!_hasIcon) return;
 

@@ -44,7 +44,7 @@ namespace FenlaLor.Interfaces
             Close();
         }
 
-        private void Button_Click(object sender, RoutedEventArgs e)
+        private void MoreColorsButton_Click(object sender, RoutedEventArgs e)
         {
             using (var dlg = new System.Windows.Forms.ColorDialog())
             {
@@ -59,7 +59,7 @@ namespace FenlaLor.Interfaces
             }
         }
 
-        private void StackPanel_MouseDown(object sender, MouseButtonEventArgs e)
+        private void NoFill_MouseDown(object sender, MouseButtonEventArgs e)
         {
             // "No fill" is reported as plain white, the same as the white swatch.
             HtmlSelection = "#FFFFFF";
