@@ -44,7 +44,7 @@ namespace FenlaLor.Interfaces
                     default:
                         return ExtraitOcr
                             ? Tr.Get("Dlg.FichiersLies.tooltip.ocrDone")
-                            : (string)null;
+                            : null;
                 }
             }
         }
